@@ -1,0 +1,125 @@
+using System;
+using System.Threading;
+
+namespace Wm15FwUpdateDll
+{
+    /// <summary>
+    /// Process-wide singleton that runs the update sequence and forwards progress to
+    /// UpdateFirmwareChanged subscribers.
+    /// </summary>
+    public class ApplicationModel : IStatusNotifier
+    {
+        public event EventHandler<Wm15FwUpdateEventArgs> UpdateFirmwareChanged;
+
+        public void NotifyEventStatus(Wm15FwUpdateEventArgs evtArgs)
+        {
+            // Raises the event directly, so with no subscriber attached this throws; the async
+            // path uses this instance as notifier when none is given.
+            UpdateFirmwareChanged(this, evtArgs);
+        }
+
+        private static ApplicationModel _instance;
+
+        /// <summary>
+        /// The static constructor runs once per AppDomain, so Instance is set before any caller
+        /// reads it.
+        /// </summary>
+        static ApplicationModel()
+        {
+            if (_instance == null)
+                _instance = new ApplicationModel();
+        }
+
+        public static ApplicationModel Instance
+        {
+            get
+            {
+                return _instance;
+            }
+        }
+
+        private ApplicationModel()
+        {
+
+        }
+
+        public RequestManager Master { get; }
+
+        public bool SyncStartUpdateFirmwareProcedure(string connectionPort, string firmwarePath)
+        {
+
+
+            return UcsFwUpdate(connectionPort, firmwarePath);
+
+        }
+
+        public void AsyncStartUpdateFirmwareProcedureWithEvent(string deviceIp, string firmwarePath, IStatusNotifier notifier = null)
+        {
+
+            // The update runs on a new foreground thread, so the process stays alive until the
+            // update returns, and its result is discarded.
+            Thread t = new Thread(() => UcsFwUpdate(deviceIp, firmwarePath, notifier ?? this));
+            t.Start();
+        }
+
+        /// <summary>
+        /// Steps run strictly in order: load, erase, wait, download, boot. Any failure closes the
+        /// port and returns false without running later steps.
+        /// </summary>
+        private bool UcsFwUpdate(string connectionPort, string firmwarePath, IStatusNotifier notifier = null)
+        {
+            RequestManager EvsMaster = new RequestManager(connectionPort, notifier);
+
+            if (!EvsMaster.Step3_LoadFirmware(firmwarePath))
+            {
+                EvsMaster.CloseComPort();
+                EvsMaster = null;
+                return false;
+            }
+
+
+            if (!EvsMaster.Step4_EraseEEprom())
+            {
+                EvsMaster.CloseComPort();
+                EvsMaster = null;
+                return false;
+            }
+
+            // The 40 is passed through as the wait bound for the erase to finish.
+            if (!EvsMaster.Step5_WaitErase(40))
+            {
+                EvsMaster.CloseComPort();
+                EvsMaster = null;
+                return false;
+            }
+
+            if (!EvsMaster.Step6_DownloadFirmware(connectionPort, firmwarePath))
+            {
+                EvsMaster.CloseComPort();
+                EvsMaster = null;
+                return false;
+            }
+
+            if (!EvsMaster.Step7_BootCommand())
+            {
+                EvsMaster.CloseComPort();
+                EvsMaster = null;
+                return false;
+            }
+
+
+            EvsMaster.CloseComPort();
+            EvsMaster = null;
+
+
+
+            // Pauses three seconds after the port is closed before reporting success.
+            Thread.Sleep(3000);
+                
+            return true;
+
+        }
+    }
+
+
+}
