@@ -32,6 +32,11 @@ namespace Tests
             IntelHexFile back = new IntelHexFile(output);
             Assert.Equal(hex.TargetMemory, back.TargetMemory);
             Assert.Equal(":00000001FF", File.ReadAllLines(output)[8]);
+
+            // 128 bytes at 24 a line: the last line holds the 8 that are left
+            string converted = Path.Combine(dir, "24.hex");
+            Assert.True(IntelHexFile.ConvertHexFileTo(output, 24, converted));
+            Assert.Equal(hex.TargetMemory, new IntelHexFile(converted).TargetMemory);
         }
 
         [Fact]

@@ -3,7 +3,7 @@
 # Ends with the line "N passed, N failed" and exits non-zero when a test fails.
 cd "$(dirname "$0")/.." || exit 1
 dotnet build Galrelia.sln -nologo -v q || exit 1
-export MONO_IOMAP=all
+export MONO_IOMAP=all LD_PRELOAD=$PWD/bin/libptyshim.so
 runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
 xvfb-run -a mono "$runner" bin/Tests.dll -noshadow -parallel none 2>&1 | tee bin/test.log
 rc=${PIPESTATUS[0]}

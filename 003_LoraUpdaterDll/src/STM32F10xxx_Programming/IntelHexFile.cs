@@ -285,17 +285,16 @@ namespace STM32F10xxx_Programming {
             List<string> lines = new List<string>(m_TargetMemory.Length % bytesInLine);
             for(int add = 0; add < m_TargetMemory.Length; add += bytesInLine) {
                 // The last line may hold fewer bytes than bytesInLine when the buffer length is
-                // not a multiple.
+                // not a multiple; its byte count and checksum cover only those.
                 int endAdd = Math.Min(add + bytesInLine, m_TargetMemory.Length);
                 // Addresses are written from 0 with four hex digits and no extended address
                 // records, so the file drops AddressOffset and buffers over 0xFFFF wrap.
-                string writeStr = string.Format(":{0:X2}{1:X4}{2:X2}", /* data bytes */ bytesInLine, /* address */ add, /* start of data bytes field */ 0);
+                string writeStr = string.Format(":{0:X2}{1:X4}{2:X2}", /* data bytes */ endAdd - add, /* address */ add, /* start of data bytes field */ 0);
                 for(int i = add; i < endAdd; i++) {
                     writeStr += m_TargetMemory[i].ToString("X2");
                 }
-                // The checksum is computed over the hex text just built, over bytesInLine data
-                // bytes.
-                int checksum = HexFileLine.calculateCrc(writeStr, bytesInLine);
+                // The checksum is computed over the hex text just built.
+                int checksum = HexFileLine.calculateCrc(writeStr, endAdd - add);
                 writeStr += checksum.ToString("X2");
                 lines.Add(writeStr);
             }

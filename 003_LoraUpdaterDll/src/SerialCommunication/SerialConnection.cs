@@ -126,6 +126,16 @@ namespace SerialCommunication
 
         byte[] _dataReceivedBuffer;
 
+        // Mono's SerialPort neither raises DataReceived nor sets ReceivedBytesThreshold and DiscardNull: there the
+        // pending bytes are polled, as Galrelia's Communication does on its RX thread.
+        private static readonly bool IsMono = Type.GetType("Mono.Runtime") != null;
+        private System.Threading.Timer PollTimer;
+
+        private void PollReceivedCallBack(object state)
+        {
+            lock (_bufferRX) Connessione_DataReceived(null, null);
+        }
+
         /// <summary>
         /// Costructor class serial connection with parity
         /// </summary>
@@ -138,14 +148,15 @@ namespace SerialCommunication
         {
             //setup serial port
             _SerialPort = new System.IO.Ports.SerialPort(port, baud, parity, dataBits, bits);
-            _SerialPort.ReceivedBytesThreshold = 1;
+            if (!IsMono) _SerialPort.ReceivedBytesThreshold = 1;
             _SerialPort.Handshake = Handshake.None;
-            _SerialPort.DiscardNull = false;
+            if (!IsMono) _SerialPort.DiscardNull = false;
             _SerialPort.WriteTimeout = 5000; //5seconds
 
 
             _SerialPort.DataReceived += new SerialDataReceivedEventHandler(Connessione_DataReceived);
             TimeOutTimer = new System.Threading.Timer(ResponseTimeoutCallBack, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            if (IsMono) PollTimer = new System.Threading.Timer(PollReceivedCallBack, null, 5, 5);
         }
 
         /// <summary>
@@ -157,13 +168,14 @@ namespace SerialCommunication
         {
             //setup serial port
             _SerialPort = new System.IO.Ports.SerialPort(port, baud);
-            _SerialPort.ReceivedBytesThreshold = 1;
+            if (!IsMono) _SerialPort.ReceivedBytesThreshold = 1;
             _SerialPort.Handshake = Handshake.None;
-            _SerialPort.DiscardNull = false;
+            if (!IsMono) _SerialPort.DiscardNull = false;
             _SerialPort.WriteTimeout = 5000; //5seconds
 
             _SerialPort.DataReceived += new SerialDataReceivedEventHandler(Connessione_DataReceived);
             TimeOutTimer = new System.Threading.Timer(ResponseTimeoutCallBack, null, System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
+            if (IsMono) PollTimer = new System.Threading.Timer(PollReceivedCallBack, null, 5, 5);
         }
 
         /// <summary>
@@ -182,6 +194,7 @@ namespace SerialCommunication
         {
             if (_SerialPort.IsOpen == true)
                 _SerialPort.Close();
+            if (PollTimer != null) PollTimer.Dispose();
         }
 
         /// <summary>
