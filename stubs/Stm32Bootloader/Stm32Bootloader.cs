@@ -91,32 +91,35 @@ namespace Stm32Bootloader
             }
         }
 
-        /// <summary>Reads the 4-byte address with its XOR checksum; -1 when it is wrong or outside the flash.</summary>
-        private int ReadAddress()
-        {
-            byte[] address = ReadBytes(4);
-            byte checksum = ReadByte();
-            if ((address[0] ^ address[1] ^ address[2] ^ address[3]) != checksum)
-                return -1;
-            int offset = ((address[0] << 24) | (address[1] << 16) | (address[2] << 8) | address[3]) - FlashStart;
-            return offset >= 0 && offset < Flash.Length ? offset : -1;
-        }
-
-        private void ReadMemory()
+        /// <summary>
+        /// First steps of Read and Write Memory: refused under readout protection, then the 4-byte
+        /// address with its XOR checksum. Gives the flash offset, or -1 after a NACK.
+        /// </summary>
+        private int StartTransfer()
         {
             if (ReadoutProtected)
             {
                 Write(NACK);
-                return;
+                return -1;
             }
             Write(ACK);
-            int offset = ReadAddress();
-            if (offset < 0)
+            byte[] address = ReadBytes(4);
+            byte checksum = ReadByte();
+            int offset = ((address[0] << 24) | (address[1] << 16) | (address[2] << 8) | address[3]) - FlashStart;
+            if ((address[0] ^ address[1] ^ address[2] ^ address[3]) != checksum || offset < 0 || offset >= Flash.Length)
             {
                 Write(NACK);
-                return;
+                return -1;
             }
             Write(ACK);
+            return offset;
+        }
+
+        private void ReadMemory()
+        {
+            int offset = StartTransfer();
+            if (offset < 0)
+                return;
             byte count = ReadByte();
             if (ReadByte() != (byte)(count ^ 0xFF) || offset + count + 1 > Flash.Length)
             {
@@ -131,19 +134,9 @@ namespace Stm32Bootloader
 
         private void WriteMemory()
         {
-            if (ReadoutProtected)
-            {
-                Write(NACK);
-                return;
-            }
-            Write(ACK);
-            int offset = ReadAddress();
+            int offset = StartTransfer();
             if (offset < 0)
-            {
-                Write(NACK);
                 return;
-            }
-            Write(ACK);
             byte count = ReadByte();
             byte[] data = ReadBytes(count + 1);
             byte checksum = count;
