@@ -59,9 +59,22 @@ namespace SerialBench
             _out.Flush();
         }
 
-        /// <summary>Runs a stand-in as a program: device path as first argument, until it is killed.</summary>
+        /// <summary>When set, the stand-in writes what it holds to this file after a change.</summary>
+        public string DumpFile;
+
+        /// <summary>
+        /// Runs a stand-in as a program until it is killed: the device side as first argument, the
+        /// dump file as an optional second one.
+        /// </summary>
         protected static void Run(DeviceSide device, string[] args)
         {
+            if (args.Length < 1)
+            {
+                Console.WriteLine("Usage: " + device.GetType().Name + ".exe <device side of the bench> [dump file]");
+                return;
+            }
+            if (args.Length > 1)
+                device.DumpFile = args[1];
             device.Start(args[0]);
             device._thread.Join();
         }

@@ -19,8 +19,6 @@ namespace Stm32Bootloader
 
         public byte[] Flash = new byte[0x100000];
         public bool ReadoutProtected;
-        /// <summary>When set, the flash is written to this file after every change.</summary>
-        public string DumpFile;
 
         public Stm32Bootloader()
         {
@@ -29,15 +27,7 @@ namespace Stm32Bootloader
 
         static void Main(string[] args)
         {
-            if (args.Length < 1)
-            {
-                Console.WriteLine("Usage: Stm32Bootloader.exe <device side of the bench> [flash dump file]");
-                return;
-            }
-            Stm32Bootloader device = new Stm32Bootloader();
-            if (args.Length > 1)
-                device.DumpFile = args[1];
-            Run(device, args);
+            Run(new Stm32Bootloader(), args);
         }
 
         protected override void Serve()

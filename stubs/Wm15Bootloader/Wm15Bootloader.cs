@@ -23,22 +23,12 @@ namespace Wm15Bootloader
         public List<byte> Firmware = new List<byte>();
         /// <summary>Set when a complete firmware was started by the boot command.</summary>
         public bool Booted;
-        /// <summary>When set, the received firmware is written to this file when it is complete.</summary>
-        public string DumpFile;
         private int _erasePolls;
         private int _expectedPacket;
 
         static void Main(string[] args)
         {
-            if (args.Length < 1)
-            {
-                Console.WriteLine("Usage: Wm15Bootloader.exe <device side of the bench> [firmware dump file]");
-                return;
-            }
-            Wm15Bootloader device = new Wm15Bootloader();
-            if (args.Length > 1)
-                device.DumpFile = args[1];
-            Run(device, args);
+            Run(new Wm15Bootloader(), args);
         }
 
         protected override void Serve()
