@@ -4,8 +4,9 @@
 cd "$(dirname "$0")/.." || exit 1
 dotnet build Galrelia.sln -nologo -v q || exit 1
 export MONO_IOMAP=all LD_PRELOAD=$PWD/bin/libptyshim.so
-runner="${NUGET_PACKAGES:-$HOME/.nuget/packages}/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe"
-xvfb-run -a mono "$runner" bin/Tests.dll -noshadow -parallel none 2>&1 | tee bin/test.log
+# the runner runs from bin/, so that Application.StartupPath is the program's folder
+cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* bin/
+xvfb-run -a mono bin/xunit.console.exe bin/Tests.dll -noshadow -parallel none 2>&1 | tee bin/test.log
 rc=${PIPESTATUS[0]}
 totals=$(grep -o 'Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*, Skipped: [0-9]*' bin/test.log | tail -1)
 read -r total errors failed skipped <<< "$(echo "$totals" | tr -dc '0-9 ' | tr -s ' ')"
