@@ -286,6 +286,9 @@ namespace Galrelia
 					break;
 				case 2:
 					//attende la risposta al ping
+					// Mono's SerialPort raises no DataReceived, so pending bytes are parsed here too.
+					if (_port != null && _port.BytesToRead > 0)
+						_port_DataReceived(null, null);
 					if (_ping_ok)
 						_sm_search++;
 					else
