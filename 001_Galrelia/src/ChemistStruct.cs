@@ -369,6 +369,25 @@ namespace Galrelia
             THERMAL_PWR_TYPE_MAX = 2,
         }
 
+        /// <summary>
+        /// Modalità di analisi automatica (ConfigOperator.auto_analysis)
+        /// </summary>
+        public enum AUTO_ANALYSIS
+        {
+            NOT_USE = 0,
+            INTERVAL = 1,
+            TIME_AT_SET = 2,
+        }
+
+        /// <summary>
+        /// Valori sì/no della configurazione (ConfigOperator.auto_printer)
+        /// </summary>
+        public enum ANA
+        {
+            NO = 0,
+            YES = 1,
+        }
+
         #region Funzioni generiche di scrittura/lettura
         /// <summary>
         /// Pads to at least two characters with leading zeros, then to three with a leading space.

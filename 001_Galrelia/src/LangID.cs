@@ -62,18 +62,16 @@ namespace Galrelia
 
         public string GetTextFromID(string id)
         {
-            if (_texts == null)
+            if (_texts == null && LanguageList.Language(_language) != null)
                 _texts = Load(LanguageList.Language(_language));
             string text;
-            if (_texts.TryGetValue(id, out text))
+            if (_texts != null && _texts.TryGetValue(id, out text))
                 return text;
             return "[" + id + "]";
         }
 
         private static Dictionary<string, string> Load(Language language)
         {
-            if (language == null)
-                return new Dictionary<string, string>();
             lock (_files)
             {
                 Dictionary<string, string> texts;

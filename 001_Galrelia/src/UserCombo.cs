@@ -12,7 +12,7 @@ namespace Galrelia
     {
         bool _modified;
         int _focus_index;
-        GroupBox _focus_box;
+        Control _focus_box;
         public UserCombo()
         {
             KeyDown += new KeyEventHandler(UserCombo_KeyDown);
@@ -58,7 +58,7 @@ namespace Galrelia
                 _focus_index = value;
             }
         }
-        public GroupBox FocusBox
+        public Control FocusBox
         {
             get
             {

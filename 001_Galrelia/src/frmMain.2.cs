@@ -67,7 +67,7 @@ namespace Galrelia
               // the save stop after the configuration write (see state 31).
               if(!trademarks.Contains(_chemist_data.trademark))
               {
-                if(_security_level == EnabledLevel.None)
+                if(_security_level == SECURITYLEVEL.NONE)
                 {
                   CloseFormRead();
                   ShowMessageBox(LanguageManager.GetTextFromID("1143"), LanguageManager.GetTextFromID("1142"));
@@ -1212,7 +1212,7 @@ namespace Galrelia
         // save prompt.
         if(!_trade_mark_ok)
         {
-          if(_security_level == EnabledLevel.None)
+          if(_security_level == SECURITYLEVEL.NONE)
           {
             CloseChemistComm();
             btnConnect.Value = false;

@@ -360,52 +360,52 @@ namespace Galrelia
                     // -4 for A1, A2 and B; -3 for the conversion factors and water mass; 0 for the
                     // heating values.
                     _temp = this.GetTextInputValue("txtCO2max", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].CO2t = (uint)DecimalToF24(_temp, _converted, -2);
+                    _chemist_data._CoefUNI10389[_i_fuel].CO2t = DecimalToF24(_temp, _converted, -2);
 
                     _temp = this.GetTextInputValue("txtA1_", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].A1 = (uint)DecimalToF24(_temp, _converted, -4);
+                    _chemist_data._CoefUNI10389[_i_fuel].A1 = DecimalToF24(_temp, _converted, -4);
 
                     _temp = this.GetTextInputValue("txtA2_", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].A2 = (uint)DecimalToF24(_temp, _converted, -4);
+                    _chemist_data._CoefUNI10389[_i_fuel].A2 = DecimalToF24(_temp, _converted, -4);
 
                     _temp = this.GetTextInputValue("txtB_", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].B = (uint)DecimalToF24(_temp, _converted, -4);
+                    _chemist_data._CoefUNI10389[_i_fuel].B = DecimalToF24(_temp, _converted, -4);
 
                     _temp = this.GetTextInputValue("txtCOconv", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].CO_conv = (uint)DecimalToF24(_temp, _converted, -3);
+                    _chemist_data._CoefUNI10389[_i_fuel].CO_conv = DecimalToF24(_temp, _converted, -3);
 
                     _temp = this.GetTextInputValue("txtNOconv", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].NO_conv = (uint)DecimalToF24(_temp, _converted, -3);
+                    _chemist_data._CoefUNI10389[_i_fuel].NO_conv = DecimalToF24(_temp, _converted, -3);
 
                     _temp = this.GetTextInputValue("txtNOxconv", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].NO2_conv = (uint)DecimalToF24(_temp, _converted, -3);
+                    _chemist_data._CoefUNI10389[_i_fuel].NO2_conv = DecimalToF24(_temp, _converted, -3);
 
                     _temp = this.GetTextInputValue("txtSOxconv", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].SO2_conv = (uint)DecimalToF24(_temp, _converted, -3);
+                    _chemist_data._CoefUNI10389[_i_fuel].SO2_conv = DecimalToF24(_temp, _converted, -3);
 
                     _temp = this.GetTextInputValue("txtPCI", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].LHV = (uint)DecimalToF24(_temp, _converted, 0);
+                    _chemist_data._CoefUNI10389[_i_fuel].LHV = DecimalToF24(_temp, _converted, 0);
 
                     _temp = this.GetTextInputValue("txtPCS", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].HHV = (uint)DecimalToF24(_temp, _converted, 0);
+                    _chemist_data._CoefUNI10389[_i_fuel].HHV = DecimalToF24(_temp, _converted, 0);
 
                     _temp = this.GetTextInputValue("txtmH2O", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].m_H2O = (uint)DecimalToF24(_temp, _converted, -3);
+                    _chemist_data._CoefUNI10389[_i_fuel].m_H2O = DecimalToF24(_temp, _converted, -3);
 
                     _temp = this.GetTextInputValue("txtmAria", _i_fuel + 1, out _converted);
-                    _chemist_data._CoefUNI10389[_i_fuel].m_aria = (uint)DecimalToF24(_temp, _converted, -2);
+                    _chemist_data._CoefUNI10389[_i_fuel].m_aria = DecimalToF24(_temp, _converted, -2);
 
                     if (_show_gas_dry)
                     {
                         _temp = this.GetTextInputValue("txtVGasDry", _i_fuel + 1, out _converted);
-                        _chemist_data._CoefUNI10389[_i_fuel].Vgas_dry = (uint)DecimalToF24(_temp, _converted, -2);
+                        _chemist_data._CoefUNI10389[_i_fuel].Vgas_dry = DecimalToF24(_temp, _converted, -2);
                     }
 
 
                     if (_i_fuel >= 16 && _i_fuel < 32)
                     {
                         _temp = this.GetTextInputValue("txtRho", _i_fuel + 1, out _converted);
-                        _chemist_data._CoefUNI10389[_i_fuel].rho = (uint)DecimalToF24(_temp, _converted, -2);
+                        _chemist_data._CoefUNI10389[_i_fuel].rho = DecimalToF24(_temp, _converted, -2);
 
                         _temp = (decimal)this.GetUserComboValue("txtPhaseUser", _i_fuel + 1, out _converted);
                         // The phase is written only when the combo converted and its value is

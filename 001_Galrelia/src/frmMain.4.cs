@@ -396,7 +396,7 @@ namespace Galrelia
 			{
 				this.lblGasSensor1.ForeColor = System.Drawing.SystemColors.ControlText;
 				this.labelGasSensor1.ForeColor = System.Drawing.SystemColors.ControlText;
-				this.lblGasSensor1.Text = F24.TYPEGasToString(data._ConfigOperator.type_gas1, LanguageManager);
+				this.lblGasSensor1.Text = F24.TYPEGasToString((F24.F24TYPE)data._ConfigOperator.type_gas1, LanguageManager);
 				if (this.SensorPresent(data._ConfigOperator.type_gas1, data))
 				{
 					this.lblUnita1.Visible = true;
@@ -414,7 +414,7 @@ namespace Galrelia
 			{
 				this.lblGasSensor2.ForeColor = System.Drawing.SystemColors.ControlText;
 				this.labelGasSensor2.ForeColor = System.Drawing.SystemColors.ControlText;
-				this.lblGasSensor2.Text = F24.TYPEGasToString(data._ConfigOperator.type_gas2, LanguageManager);
+				this.lblGasSensor2.Text = F24.TYPEGasToString((F24.F24TYPE)data._ConfigOperator.type_gas2, LanguageManager);
 				if (this.SensorPresent(data._ConfigOperator.type_gas2, data))
 				{
 					this.lblUnita2.Visible = true;
@@ -439,7 +439,7 @@ namespace Galrelia
 			{
 				this.lblGasSensor3.ForeColor = System.Drawing.SystemColors.ControlText;
 				this.labelGasSensor3.ForeColor = System.Drawing.SystemColors.ControlText;
-				this.lblGasSensor3.Text = F24.TYPEGasToString(data._ConfigOperator.type_gas3, LanguageManager);
+				this.lblGasSensor3.Text = F24.TYPEGasToString((F24.F24TYPE)data._ConfigOperator.type_gas3, LanguageManager);
 				if (this.SensorPresent(data._ConfigOperator.type_gas3, data))
 				{
 					this.lblUnita3.Visible = true;
@@ -464,7 +464,7 @@ namespace Galrelia
 			{
 				this.lblGasSensor4.ForeColor = System.Drawing.SystemColors.ControlText;
 				this.labelGasSensor4.ForeColor = System.Drawing.SystemColors.ControlText;
-				this.lblGasSensor4.Text = F24.TYPEGasToString(data._ConfigOperator.type_gas4, LanguageManager);
+				this.lblGasSensor4.Text = F24.TYPEGasToString((F24.F24TYPE)data._ConfigOperator.type_gas4, LanguageManager);
 				if (this.SensorPresent(data._ConfigOperator.type_gas4, data))
 				{
 					this.lblUnita4.Visible = true;

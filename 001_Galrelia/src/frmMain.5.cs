@@ -684,7 +684,7 @@ namespace Galrelia
             // selected.
             foreach (AlarmItem a in alarm.Items)
             {
-                if (a.Value == value.param)
+                if (a.Value == (byte)value.param)
                 {
                     alarm.SelectedItem = a;
                 }

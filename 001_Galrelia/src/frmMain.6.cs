@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Data;
 using System.Windows.Forms;
 using LicenseClass;
-using SX;
 using System.IO;
 using Microsoft.Win32;
 
@@ -263,7 +262,7 @@ namespace Galrelia
                     // The validity state of the fourth calculation alone decides whether CO2 is
                     // exported. If that state is not OK, all four columns show dashes.
                     F24.F24ToDecimal(cl[3].gasCO2, out dcv, out st, out tp, out isexp, out types);
-                    if (st == F24.F24STATE.STATE_OK)
+                    if (st == F24.F24STATE.MEAS_OK)
                     {
                         CO2 = new ExportField(LanguageManager.GetTextFromID("1197"), "%", ConvF24Value(cl[0].gasCO2, out unit, out types),
                                                                                 ConvF24Value(cl[1].gasCO2, out unit, out types),

@@ -1082,6 +1082,5 @@ namespace Galrelia
             }
         }
 
-        private delegate void _ShowReport(int index);
     }
 }

@@ -3,8 +3,6 @@ namespace Galrelia
     using System;
     using System.Windows.Forms;
     using System.Windows.Forms.DataVisualization.Charting;
-    using sun;
-    using Analyzer;
     using System.Management;
     using System.Reflection.Emit;
     using System.ComponentModel.Design;
@@ -148,7 +146,6 @@ namespace Galrelia
 
         #region delegate
 
-        delegate void _SetConfigVersion();
         private void SetConfigVersion()
         {
             // Controls may only be touched on the UI thread, so a call from another thread

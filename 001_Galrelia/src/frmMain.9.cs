@@ -2,11 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using Rebex.Net;
-using CadCaeCommon;
 using System.Drawing.Imaging;
 using System.Security.Permissions;
 using Microsoft.Win32;
-using InputMask;
 
 namespace Galrelia
 { 
@@ -92,7 +90,7 @@ namespace Galrelia
         }
 
 
-        public enum SECURITYLEVEL { CLIENTE = 0, DISTRIBUTORE, PRODUTTORE };
+        public enum SECURITYLEVEL { CLIENTE = 0, DISTRIBUTORE, PRODUTTORE, NONE, GUEST };
         #endregion
 
         #region Classe utilizzata per caricare i combobox per scegliere il tipo di allarme
@@ -126,7 +124,7 @@ namespace Galrelia
                 Fields = new List<ExportField>();
             }
 
-            public void AddField(string descrizione, string um, object[] values)
+            public void AddField(string descrizione, string um, params object[] values)
             {
                 Fields.Add(new ExportField(descrizione, um, values));
             }
@@ -148,7 +146,7 @@ namespace Galrelia
             public string Descrizione;
             public object[] Values;
 
-            public ExportField(string descrizione, string um,object [] values)
+            public ExportField(string descrizione, string um, params object[] values)
             {
                 UM = um;
                 Descrizione = descrizione;

@@ -376,7 +376,7 @@ namespace Galrelia
             list.Add(gasAnalysis);
             gasAnalysis = new GasAnalysis();
             F24.F24ToDecimal(array[3].gasNOx, out d, out f24STATE, out type, out flag, out num);
-            if (f24STATE == F24.F24STATE.FREE)
+            if (f24STATE == F24.F24STATE.MEAS_OK)
             {
                 gasAnalysis.TYPE = F24.F24TYPE.TYPE_TrueNOx;
                 gasAnalysis.gas = new int[]

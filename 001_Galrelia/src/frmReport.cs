@@ -1,0 +1,27 @@
+using System.Drawing;
+using System.Windows.Forms;
+
+namespace Galrelia
+{
+    /// <summary>
+    /// Rapporto di un'analisi, disegnato da UserReport nella lingua del programma
+    /// </summary>
+    public class frmReport : Form
+    {
+        private UserReport _report = new UserReport();
+
+        public frmReport(frmMain main)
+        {
+            Text = main.LanguageManager.GetTextFromID("1113");
+            StartPosition = FormStartPosition.CenterParent;
+            ClientSize = new Size(800, 640);
+            AutoScroll = true;
+            _report.Location = new Point(0, 0);
+            _report.Size = new Size(780, 1100);
+            _report.SetLanguage(main.LanguageManager.Language);
+            Controls.Add(_report);
+        }
+
+        public UserReport Report { get { return _report; } }
+    }
+}
