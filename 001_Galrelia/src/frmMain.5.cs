@@ -711,9 +711,9 @@ namespace Galrelia
             AlarmItem item = (AlarmItem)source.SelectedItem;
             if (item == null) return;
 
-            // Parameters 0 and 6 use the O2 unit set, 1 to 4 the general concentration set, 5 the
-            // CxHy set, 7 pressure, and 8 and 9 temperature. Any other value leaves the unit list
-            // empty with no selection.
+            // Parameters follow ConfAllarm_PAR_NAME: 0 uses the O2 unit set, 1 to 4 the general
+            // concentration set, 5 the CxHy set, 6 pressure, and 7 and 8 temperature. Any other
+            // value leaves the unit list empty with no selection.
             switch (item.Value)
             {
                 case 0: dest.Items.AddRange(CONCENTRAZIONE_O2); break;
@@ -722,8 +722,8 @@ namespace Galrelia
                 case 3: dest.Items.AddRange(CONCENTRAZIONE); break;
                 case 4: dest.Items.AddRange(CONCENTRAZIONE); break;
                 case 5: dest.Items.AddRange(CONCENTRAZIONE_CxHy); break;
-                case 6: dest.Items.AddRange(CONCENTRAZIONE_O2); break;
-                case 7: dest.Items.AddRange(PRESSIONE); break;
+                case 6: dest.Items.AddRange(PRESSIONE); break;
+                case 7: dest.Items.AddRange(TEMPERATURA); break;
                 case 8: dest.Items.AddRange(TEMPERATURA); break;
                 case 9: dest.Items.AddRange(TEMPERATURA); break;
                 default: dest.Text = ""; return;

@@ -793,7 +793,7 @@ namespace Galrelia
 
 		private void CreateTextInputCombustible()
 		{
-			groupConfigurazione.SuspendLayout();
+			groupCombustibili.SuspendLayout();
 
             groupCombustibili.Visible = false;
             groupCombustibili.Dock = System.Windows.Forms.DockStyle.Fill;

@@ -23,8 +23,8 @@ namespace Galrelia
         /// </summary>
         private readonly List<byte> trademarks = new List<byte> { 127 };
 
-        // unità di misura, nell'ordine dei codici dello strumento
-        private readonly string[] CONCENTRAZIONE = { "ppm", "mg/m3", "mg/kWh", "%" };
+        // unità di misura, nell'ordine dei codici dello strumento (le tabelle di Conversion)
+        private readonly string[] CONCENTRAZIONE = { "ppm", "mg/m3", "mg/kWh", "mg/MJ", "g/m3", "g/kWh", "%" };
         private readonly string[] CONCENTRAZIONE_O2 = { "%" };
         private readonly string[] CONCENTRAZIONE_CxHy = { "ppm", "%" };
         private readonly string[] TEMPERATURA = { "°C", "°F" };
@@ -628,6 +628,13 @@ namespace Galrelia
             Fill(cmbThPowType, "2201", "2202");
             foreach (UserCombo state in new[] { cmbStatoAlarm1, cmbStatoAlarm2, cmbStatoAlarm3, cmbStatoAlarm4, cmbStatoAlarm5 })
                 Fill(state, "2203", "2204");
+            // fase dei combustibili utente, nell'ordine di COMB_PHASE_ENUM
+            for (int i = 17; i <= 32; i++)
+            {
+                UserCombo phase = FindUserCombo("txtPhaseUser", i);
+                if (phase != null)
+                    Fill(phase, "2206", "2207", "2208");
+            }
             string[] names = { F24.TYPEtoString(F24.F24TYPE.TYPE_O2, LanguageManager), F24.TYPEtoString(F24.F24TYPE.TYPE_CO, LanguageManager),
                 F24.TYPEtoString(F24.F24TYPE.TYPE_NO, LanguageManager), F24.TYPEtoString(F24.F24TYPE.TYPE_NO2, LanguageManager),
                 F24.TYPEtoString(F24.F24TYPE.TYPE_SO2, LanguageManager), F24.TYPEtoString(F24.F24TYPE.TYPE_CxHy, LanguageManager),

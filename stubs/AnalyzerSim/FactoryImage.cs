@@ -94,11 +94,11 @@ namespace AnalyzerSim
             op.type_gas2 = (byte)F24.F24TYPE.TYPE_CO;
             op.type_gas3 = (byte)F24.F24TYPE.TYPE_NO;
             op.type_gas4 = (byte)F24.F24TYPE.TYPE_NO2;
-            op.O2ref_CO = 3;
-            op.O2ref_NO2 = 3;
-            op.O2ref_SO2 = 3;
-            op.O2ref_CxHy = 3;
-            op.O2ref_CO2IR = 3;
+            op.O2ref_CO = 30;
+            op.O2ref_NO2 = 30;
+            op.O2ref_SO2 = 30;
+            op.O2ref_CxHy = 30;
+            op.O2ref_CO2IR = 30;
             op.NOx_fact = 500;
             op.report_model = 1;
             op.report_number = 1;
@@ -260,7 +260,7 @@ namespace AnalyzerSim
             plant.ion.sernum = new byte[9];
             plant.ion.C = F24Value(0, F24.F24TYPE.TYPE_Iion, 0) | 7;
             plant.speed_gas.V = F24Value(0, F24.F24TYPE.TYPE_SPEED_GAS, 0) | 7;
-            plant.thermal_power = F24Value(24.5, F24.F24TYPE.TYPE_DUMMY, -1);
+            plant.thermal_power = 2450;
 
             ChemistStruct.ANALYSIS[] analyses = new ChemistStruct.ANALYSIS[4];
             // the marshalled sizes: an analysis and its calculation, four times after the record
