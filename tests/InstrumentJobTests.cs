@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using AnalyzerSim;
 using System.Windows.Forms;
 using Galrelia;
@@ -59,6 +60,25 @@ namespace Tests
         }
 
         [Fact]
+        public void AutoConnect_ConnectsAtStart()
+        {
+            Galrelia.Properties.Settings.Default.AutoConnect = true;
+            try
+            {
+                using (frmMain second = new frmMain())
+                {
+                    second.Show();
+                    Assert.True(UI.Pump(() => UI.Field<Label>(second, "lblVersioneFW").Text == "1.08", 60000));
+                    second.Close();
+                }
+            }
+            finally
+            {
+                Galrelia.Properties.Settings.Default.AutoConnect = false;
+            }
+        }
+
+        [Fact]
         public void Save_WritesTheChangedFieldsAndRefusesAnInvalidOne()
         {
             Connect();
@@ -70,13 +90,16 @@ namespace Tests
             // the operator block at 0x40: autozero is the ushort at offset 6
             Assert.Equal(90, BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6));
 
+            // blanked fields, not saved, then read again from the instrument
             Text("txtTempoAutozero").Text = "";
             Text("txtOperatore1").Text = "";
+            _dialogs.Answer = DialogResult.No;
             UI.Click(UI.Menu(_main, "File", "Leggi configurazione"));
             Assert.True(UI.Pump(() => Text("txtTempoAutozero").Text == "90" && Idle(), 30000));
             Assert.Equal("MARIA ROSSI", Text("txtOperatore1").Text);
             Assert.Equal("150", Text("txtSogliaAlarm1").Text);
 
+            _dialogs.Answer = DialogResult.Yes;
             byte[] before = (byte[])_analyzer.Memory.Clone();
             Text("txtTempoAutozero").Text = "abc";
             Text("txtOperatore2").Text = "NON SCRITTO";
@@ -103,6 +126,121 @@ namespace Tests
             File.WriteAllText(file, "no configuration");
             UI.Click(UI.Menu(_main, "File", "Leggi da file"));
             Assert.Contains("Il file non è una configurazione valida.", _dialogs.Messages);
+        }
+    
+        private static T Find<T>(Form form, string name) where T : Control
+        {
+            return UI.Find<T>(form, name);
+        }
+
+        [Fact]
+        public void Clock_IsSynchronisedAndItsFormatKept()
+        {
+            Connect();
+            _analyzer.ClockOffset = TimeSpan.FromHours(-5);
+            _dialogs.OnDialog = form =>
+            {
+                form.Controls.OfType<Button>().First(b => b.Text == "Sincronizza con il PC").PerformClick();
+                form.Controls.OfType<RadioButton>().First(r => r.Text.StartsWith("USA")).Checked = true;
+                form.DialogResult = DialogResult.OK;
+            };
+            UI.Click(UI.Menu(_main, "Strumenti", "Orologio"));
+            Assert.True(Math.Abs(_analyzer.ClockOffset.TotalSeconds) < 5);
+            Assert.True(Galrelia.Properties.Settings.Default.TimeUS);
+            Assert.Equal(0, UI.Field<ComboBox>(_main, "cmbClockEU").SelectedIndex);
+        }
+
+        [Fact]
+        public void SensorAndMaintenanceData_AreShown()
+        {
+            Connect();
+            string[] shown = new string[4];
+            _dialogs.OnDialog = form =>
+            {
+                ListView list = Find<ListView>(form, "listSensori");
+                shown[0] = list.Items[1].SubItems[2].Text;
+                shown[1] = list.Items[1].SubItems[3].Text;
+                form.Close();
+            };
+            UI.Click(UI.Menu(_main, "Strumenti", "Dati sensori"));
+            _dialogs.OnDialog = form =>
+            {
+                shown[2] = Find<Label>(form, "lblValue4").Text;
+                shown[3] = Find<Label>(form, "lblValue5").Text;
+                form.Close();
+            };
+            UI.Click(UI.Menu(_main, "Strumenti", "Dati di manutenzione"));
+            Assert.Equal(new[] { "CO", "260311", "342h 56min", new DateTime(2026, 6, 15).ToShortDateString() }, shown);
+        }
+
+        [Fact]
+        public void MaintenanceResetsAndErrorReset_AreWritten()
+        {
+            Connect();
+            Button resetErrors = UI.Field<Button>(_main, "btnResetNMI");
+            Assert.True(resetErrors.Enabled);
+            resetErrors.PerformClick();
+            // the status word of the maintenance block at 0x1380 + 12
+            Assert.Equal(0xFFFF, BitConverter.ToUInt16(_analyzer.Memory, 0x1380 + 12));
+            UI.Field<Button>(_main, "btnUpdateManutenzione").PerformClick();
+            UI.Field<Button>(_main, "btnUpdateManutenzioneTime").PerformClick();
+            UI.Click(UI.Menu(_main, "File", "Salva modifiche"));
+            Assert.True(UI.Pump(() => _dialogs.Messages.Contains("Configurazione salvata nello strumento."), 30000));
+            Assert.Equal(new byte[] { (byte)DateTime.Today.Day, (byte)DateTime.Today.Month, (byte)(DateTime.Today.Year - 2000) }, new ArraySegment<byte>(_analyzer.Memory, 0x1381, 3));
+            Assert.Equal(0, BitConverter.ToInt32(_analyzer.Memory, 0x1380 + 8));
+        }
+
+        [Fact]
+        public void FactoryReset_RestoresTheAnalyzerAndReadsItAgain()
+        {
+            Connect();
+            Text("txtTempoAutozero").Text = "90";
+            UI.Click(UI.Menu(_main, "File", "Salva modifiche"));
+            Assert.True(UI.Pump(() => BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6) == 90 && Idle(), 30000));
+            UI.Click(UI.Menu(_main, "Strumenti", "Ripristina valori di fabbrica"));
+            Assert.True(UI.Pump(() => Text("txtTempoAutozero").Text == "60" && Idle(), 30000));
+            Assert.Equal(60, BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6));
+        }
+
+        [Fact]
+        public void InstrumentLanguage_ChangesTheFuelNames()
+        {
+            Connect();
+            ComboBox language = UI.Field<ComboBox>(_main, "cmbLingua");
+            language.SelectedIndex = 1;
+            Assert.True(UI.Pump(() => Text("txtNomeComb1").Text == "Natural gas", 20000));
+            Assert.Equal("Diesel oil", Text("txtNomeComb5").Text);
+        }
+
+        [Fact]
+        public void Disconnect_AsksToSaveAndCloses()
+        {
+            Connect();
+            Text("txtOperatore3").Text = "NON SALVATO";
+            _dialogs.Answer = DialogResult.No;
+            UI.Click(UI.Menu(_main, "Comunicazione", "Chiudi"));
+            Assert.Contains("Ci sono modifiche non salvate. Salvarle nello strumento?", _dialogs.Messages);
+            Assert.True(UI.Pump(() => Text("txtState").Text == "Non connesso", 5000));
+            Assert.False(UI.Field<Communication>(_main, "_chemist_comm").IsConnected);
+        }
+
+        [Fact]
+        public void PageButtonsAndMenus_ShowTheirPagesAndTheCustomerLevelLocksTheServiceTexts()
+        {
+            Connect();
+            string[] buttons = { "btnConfig", "btnTesti", "btnCombustibili", "btnAllarmi", "btnAnalisi", "btnInfo" };
+            string[] pages = { "groupConfigurazione", "groupTesti", "groupCombustibili", "groupAllarmi", "groupAnalisi", "groupInfoDispoistivo" };
+            for (int i = 0; i < buttons.Length; i++)
+            {
+                UI.Field<UserButton>(_main, buttons[i]).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                    .Invoke(UI.Field<UserButton>(_main, buttons[i]), new object[] { EventArgs.Empty });
+                Assert.Equal(pages[i], _main.Controls.Find(pages[i], true)[0].Parent.Controls[0].Name);
+            }
+            UI.Click(UI.Menu(_main, "Finestre", "Combustibili"));
+            Assert.Equal("groupCombustibili", UI.Find<GroupBox>(_main, "groupCombustibili").Parent.Controls[0].Name);
+            GroupBox serviceTexts = UI.Field<GroupBox>(_main, "groupBox8");
+            Assert.True(serviceTexts.Visible);
+            Assert.False(serviceTexts.Enabled);
         }
     }
 }

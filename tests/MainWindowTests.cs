@@ -27,5 +27,23 @@ namespace Tests
                 main.Close();
             }
         }
+    
+        [Fact]
+        public void Connect_WithNoInstrument_CanBeAborted()
+        {
+            Galrelia.Properties.Settings.Default.ComPort = "COM1";
+            using (Dialogs dialogs = new Dialogs())
+            using (frmMain main = new frmMain())
+            {
+                main.Show();
+                UI.Click(UI.Menu(main, "Comunicazione", "Apri"));
+                frmWait wait = Application.OpenForms.OfType<frmWait>().Single();
+                UI.Pump(() => false, 1500);
+                wait.Controls.OfType<Button>().Single().PerformClick();
+                Assert.True(UI.Pump(() => !Application.OpenForms.OfType<frmWait>().Any() && UI.Find<TextInput>(main, "txtState").Text == "Non connesso", 5000));
+                Assert.False(UI.Field<Communication>(main, "_chemist_comm").IsConnected);
+                main.Close();
+            }
+        }
     }
 }

@@ -104,7 +104,6 @@ namespace Galrelia
         private Panel panelButtons;
         private UserButton btnConnect, btnInfo, btnConfig, btnTesti, btnCombustibili, btnAllarmi, btnAnalisi, btnSalva;
         private TextInput txtState;
-        private Panel panelPages;
         private System.Windows.Forms.Timer timerConnessione;
 
         private GroupBox groupInfoDispoistivo;
@@ -234,8 +233,9 @@ namespace Galrelia
 
         private GroupBox AddPage(string name, string id)
         {
+            // le pagine stanno direttamente nella finestra: CheckFieldModified cerca nei GroupBox
             GroupBox page = new GroupBox { Name = name, Dock = DockStyle.Fill, Visible = false };
-            panelPages.Controls.Add(page);
+            Controls.Add(page);
             LanguageManager.AddControl(page, id);
             return page;
         }
@@ -323,7 +323,6 @@ namespace Galrelia
             btnSalva = AddPageButton("0164", 355, btnSalva_Click);
             txtState = AddString(panelButtons, "txtState", 8, 420, 144, 40);
             txtState.TextEnabled = false;
-            panelPages = new Panel { Dock = DockStyle.Fill };
 
             InitializePageInfo();
             InitializePageConfigurazione();
@@ -335,7 +334,6 @@ namespace Galrelia
             timerConnessione = new System.Windows.Forms.Timer(components) { Interval = 1000, Enabled = true };
             timerConnessione.Tick += new EventHandler(timerConnessione_Tick);
 
-            Controls.Add(panelPages);
             Controls.Add(panelButtons);
             Controls.Add(menuStrip);
             MainMenuStrip = menuStrip;

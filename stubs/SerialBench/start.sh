@@ -9,12 +9,12 @@ n=$1; shift
 port=/dev/ttyUSB$n
 side=/tmp/serialbench$n
 pidfile=/tmp/serialbench$n.pid
-socat pty,raw,echo=0,link=$port pty,raw,echo=0,link=$side &
+socat pty,raw,echo=0,link=$port pty,raw,echo=0,link=$side < /dev/null > /dev/null 2>&1 &
 echo $! > $pidfile
 for i in $(seq 50); do [ -e $port ] && [ -e $side ] && break; sleep 0.1; done
 if [ $# -gt 0 ]; then
     exe=$1; shift
-    MONO_IOMAP=all mono "$exe" $side "$@" &
+    MONO_IOMAP=all mono "$exe" $side "$@" < /dev/null > /dev/null 2>&1 &
     echo $! >> $pidfile
 fi
 echo $port
