@@ -158,9 +158,6 @@ namespace Galrelia
 				}
 				else
 					Thread.Sleep(10);
-				// Pumps the Windows message queue from this worker thread on every pass.
-				System.Windows.Forms.Application.DoEvents();
-
 			}
 		}
 
