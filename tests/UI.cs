@@ -45,7 +45,11 @@ namespace Tests
                         ((Button)Member(dialog, "openSaveButton")).PerformClick();
                     }
                     else if (form.Modal && OnDialog != null && _seen.Add(form))
-                        OnDialog(form);
+                    {
+                        // outside the timer's tick, so that a message box the answer opens is answered too
+                        Action<Form> answer = OnDialog;
+                        form.BeginInvoke(new MethodInvoker(() => answer(form)));
+                    }
                 }
             };
             _timer.Start();

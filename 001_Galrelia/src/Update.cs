@@ -572,7 +572,7 @@ namespace Galrelia
         public void LaunchUpdate()
         {
             _ftp.Disconnect();
-            string ex_name = Application.StartupPath + "\\update.exe";
+            string ex_name = Path.Combine(Application.StartupPath, "update.exe");
             StartProcess(ex_name, "$TMPUPD\\update.dat EJ.exe");
         }
 
