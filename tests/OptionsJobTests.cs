@@ -36,7 +36,8 @@ namespace Tests
             _main._db_name = file;
             _dialogs.OnDialog = form =>
             {
-                Galrelia.Data.Models data = ((frmModelli)form).Data;
+                // the data set behind the dialog's models grid, as the user's edits change it
+                Galrelia.Data.Models data = (Galrelia.Data.Models)((Galrelia.Data.Models.ModelliDataTable)((DataGridView)form.Controls.Find("gridModelli", false)[0]).DataSource).DataSet;
                 data.Modelli.AddModelliRow("Chemist 500");
                 ((Galrelia.Data.Models.ModelliRow)data.Modelli.Rows[1]).Nome = "Chemist 410";
                 data.Modelli.Rows[2].Delete();

@@ -45,10 +45,5 @@ namespace Galrelia
                 }
             };
         }
-
-        /// <summary>
-        /// I dati mostrati, che OK salva
-        /// </summary>
-        public Models Data { get { return _models; } }
     }
 }
