@@ -28,31 +28,60 @@ namespace Tests
             _main.Dispose();
         }
 
-        [Fact]
-        public void Models_AreEditedSavedAndTheCombosFollow()
+        /// <summary>A key pressed on a control, through the message loop's steps.</summary>
+        private static void Key(Control control, Keys key)
         {
-            string file = Path.GetTempFileName();
-            File.Copy(_main._db_name, file, true);
-            _main._db_name = file;
+            Message message = Message.Create(control.Handle, 0x100, (IntPtr)key, IntPtr.Zero);
+            if (!control.PreProcessMessage(ref message))
+                typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(control, new object[] { message });
+        }
+
+        /// <summary>A name typed in a cell of the grid and ended with Enter.</summary>
+        private static void Type(DataGridView grid, int row, string text)
+        {
+            grid.CurrentCell = grid.Rows[row].Cells[0];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            Key(grid.EditingControl, Keys.Enter);
+        }
+
+        [Fact]
+        public void Models_AreAddedInTheGridSavedAndTheCombosFollowAfterARestart()
+        {
+            byte[] saved = File.ReadAllBytes(_main._db_name);
+            bool retailersReadOnly = false;
             _dialogs.OnDialog = form =>
             {
-                // the data set behind the dialog's models grid, as the user's edits change it
-                Galrelia.Data.Models data = (Galrelia.Data.Models)((Galrelia.Data.Models.ModelliDataTable)((DataGridView)form.Controls.Find("gridModelli", false)[0]).DataSource).DataSet;
-                data.Modelli.AddModelliRow("Chemist 500");
-                ((Galrelia.Data.Models.ModelliRow)data.Modelli.Rows[1]).Nome = "Chemist 410";
-                data.Modelli.Rows[2].Delete();
-                data.Retailers.AddRetailersRow(2, "Bruciatori Neri");
-                form.DialogResult = DialogResult.OK;
+                DataGridView grid = (DataGridView)form.Controls.Find("gridModelli", false)[0];
+                grid.Focus();
+                Type(grid, grid.NewRowIndex, "Chemist 500");
+                Type(grid, 1, "Chemist 410");
+                grid.CurrentCell = grid.Rows[2].Cells[0];
+                grid.Rows[2].Selected = true;
+                Key(grid, Keys.Delete);
+                retailersReadOnly = ((DataGridView)form.Controls.Find("gridRetailers", false)[0]).ReadOnly;
+                form.Controls.OfType<Button>().First(b => b.Text == "OK").PerformClick();
             };
-            UI.Click(UI.Menu(_main, "Strumenti", "Modelli e rivenditori"));
-            UI.Pump(() => false, 500);
-            string xml = File.ReadAllText(file);
-            Assert.Contains("Chemist 500", xml);
-            Assert.Contains("Chemist 410", xml);
-            Assert.DoesNotContain("Chemist 300", xml);
-            ComboBox models = UI.Field<ComboBox>(_main, "cmbModel");
-            Assert.Equal(new[] { "Chemist 400B", "Chemist 410", "Chemist 500" }, models.Items.Cast<Galrelia.Data.Models.ModelliRow>().Select(r => r.Nome).ToArray());
-            Assert.Equal(3, UI.Field<ComboBox>(_main, "cmbRetailer").Items.Count);
+            try
+            {
+                UI.Click(UI.Menu(_main, "Strumenti", "Modelli e rivenditori"));
+                UI.Pump(() => false, 500);
+                string[] expected = { "Chemist 400B", "Chemist 410", "Chemist 500" };
+                Assert.Equal(expected, UI.Field<ComboBox>(_main, "cmbModel").Items.Cast<Galrelia.Data.Models.ModelliRow>().Select(r => r.Nome).ToArray());
+                // below the distributor level the retailers stay as they are
+                Assert.True(retailersReadOnly);
+                using (frmMain restarted = new frmMain())
+                {
+                    restarted.Show();
+                    UI.Pump(() => false, 500);
+                    Assert.Equal(expected, UI.Field<ComboBox>(restarted, "cmbModel").Items.Cast<Galrelia.Data.Models.ModelliRow>().Select(r => r.Nome).ToArray());
+                    Assert.Equal(2, UI.Field<ComboBox>(restarted, "cmbRetailer").Items.Count);
+                }
+            }
+            finally
+            {
+                File.WriteAllBytes(_main._db_name, saved);
+            }
         }
 
         [Fact]
@@ -148,18 +177,23 @@ namespace Tests
                 // a search ends a second after its message
                 Assert.True(UI.Pump(() => UI.Field<Update>(_main, "_update") == null, 5000));
                 File.WriteAllBytes(Path.Combine(dir, "updates", "Galrelia0000000201.exe"), setup);
+                Form options = null;
                 _dialogs.OnDialog = form =>
                 {
+                    // the options stay open while the update runs; they close with the program
+                    options = form;
                     form.Controls.OfType<Button>().First(b => b.Text == "Controlla ora").PerformClick();
-                    form.DialogResult = DialogResult.Cancel;
                 };
+                Timer giveUp = new Timer { Interval = 30000 };
+                giveUp.Tick += delegate { giveUp.Stop(); options.DialogResult = DialogResult.Cancel; };
+                giveUp.Start();
                 UI.Click(UI.Menu(_main, "Strumenti", "Opzioni generali"));
-                Assert.True(UI.Pump(() => File.Exists(log), 30000));
+                giveUp.Dispose();
                 Assert.Contains("È disponibile un aggiornamento del programma.\r\nVersione 201", _dialogs.Messages);
-                // Mono's argument splitting drops the backslash of $TMPUPD\update.dat
-                Assert.Matches(@"^\$TMPUPD\\?update\.dat EJ\.exe$", File.ReadAllLines(log)[0]);
+                // update.exe's arguments: the downloaded file, as a path under Mono, and the program
+                Assert.Equal(new[] { "$TMPUPD/update.dat", "EJ.exe" }, File.ReadAllLines(log)[0].Split(' '));
                 Assert.Equal(setup, File.ReadAllBytes(Path.Combine(Application.StartupPath, "$TMPUPD", "update.dat")));
-                Assert.True(UI.Pump(() => !_main.Visible, 5000));
+                Assert.True(UI.Pump(() => _main.IsDisposed, 5000));
             }
             finally
             {

@@ -27,14 +27,6 @@ namespace Galrelia.Data
                 Columns.Add("Nome", typeof(string));
             }
 
-            public ModelliRow AddModelliRow(string nome)
-            {
-                ModelliRow row = (ModelliRow)NewRow();
-                row.Nome = nome;
-                Rows.Add(row);
-                return row;
-            }
-
             protected override Type GetRowType()
             {
                 return typeof(ModelliRow);
@@ -52,15 +44,6 @@ namespace Galrelia.Data
             {
                 Columns.Add("ID", typeof(byte));
                 Columns.Add("Nome", typeof(string));
-            }
-
-            public RetailersRow AddRetailersRow(byte id, string nome)
-            {
-                RetailersRow row = (RetailersRow)NewRow();
-                row.ID = id;
-                row.Nome = nome;
-                Rows.Add(row);
-                return row;
             }
 
             protected override Type GetRowType()

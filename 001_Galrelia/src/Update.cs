@@ -573,7 +573,7 @@ namespace Galrelia
         {
             _ftp.Disconnect();
             string ex_name = Path.Combine(Application.StartupPath, "update.exe");
-            StartProcess(ex_name, "$TMPUPD\\update.dat EJ.exe");
+            StartProcess(ex_name, Path.Combine("$TMPUPD", "update.dat") + " EJ.exe");
         }
 
         /// <summary>
@@ -609,6 +609,19 @@ namespace Galrelia
                 _CloseForm OPT = new _CloseForm(CloseMain);
                 _frm_main.Invoke(OPT);
                 return;
+            }
+
+            // Mono ignora la chiusura della finestra principale mentre una finestra modale (le
+            // opzioni da cui parte "Controlla ora") la disabilita: si chiude prima quella, poi
+            // la principale, quando il ciclo modale è finito (ShowDialog ne distrugge l'handle)
+            foreach (Form form in Application.OpenForms)
+            {
+                if (form.Modal)
+                {
+                    form.HandleDestroyed += delegate { _frm_main.BeginInvoke(new _CloseForm(CloseMain)); };
+                    form.Close();
+                    return;
+                }
             }
 
             _frm_main.Close();

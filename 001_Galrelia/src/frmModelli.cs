@@ -1,6 +1,8 @@
 using System;
+using System.Data;
 using System.Drawing;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 using Galrelia.Data;
 
@@ -9,7 +11,9 @@ namespace Galrelia
     /// <summary>
     /// Gestione dei modelli e dei rivenditori del file Models.xml: si aggiungono, rinominano e
     /// tolgono nelle due griglie; OK salva il file. I rivenditori si modificano dal livello
-    /// distributore in su.
+    /// distributore in su. Le griglie non sono legate alle tabelle (con Mono l'aggiunta di una
+    /// riga in una griglia legata a una DataTable va in errore): si riempiono all'apertura e con OK
+    /// le tabelle si riscrivono dalle righe delle griglie.
     /// </summary>
     public class frmModelli : Form
     {
@@ -24,8 +28,8 @@ namespace Galrelia
             StartPosition = FormStartPosition.CenterParent;
             MinimizeBox = false;
             ClientSize = new Size(520, 320);
-            DataGridView gridModelli = new DataGridView { Name = "gridModelli", DataSource = _models.Modelli, Bounds = new Rectangle(12, 32, 240, 236) };
-            DataGridView gridRetailers = new DataGridView { Name = "gridRetailers", DataSource = _models.Retailers, Bounds = new Rectangle(268, 32, 240, 236) };
+            DataGridView gridModelli = CreateGrid("gridModelli", _models.Modelli, new Rectangle(12, 32, 240, 236));
+            DataGridView gridRetailers = CreateGrid("gridRetailers", _models.Retailers, new Rectangle(268, 32, 240, 236));
             gridRetailers.ReadOnly = level != frmMain.SECURITYLEVEL.DISTRIBUTORE && level != frmMain.SECURITYLEVEL.PRODUTTORE;
             gridRetailers.AllowUserToAddRows = gridRetailers.AllowUserToDeleteRows = !gridRetailers.ReadOnly;
             Label lblModelli = new Label { Text = lang.GetTextFromID("1078"), Bounds = new Rectangle(12, 10, 240, 20) };
@@ -39,11 +43,39 @@ namespace Galrelia
             {
                 if (DialogResult == DialogResult.OK)
                 {
-                    Validate();
+                    SaveGrid(gridModelli, _models.Modelli);
+                    SaveGrid(gridRetailers, _models.Retailers);
                     _models.AcceptChanges();
                     _models.WriteXml(main._db_name);
                 }
             };
+        }
+
+        private static DataGridView CreateGrid(string name, DataTable table, Rectangle bounds)
+        {
+            DataGridView grid = new DataGridView { Name = name, Bounds = bounds };
+            foreach (DataColumn column in table.Columns)
+            {
+                grid.Columns[grid.Columns.Add(column.ColumnName, column.ColumnName)].ValueType = column.DataType;
+            }
+            foreach (DataRow row in table.Rows)
+            {
+                grid.Rows.Add(row.ItemArray);
+            }
+            return grid;
+        }
+
+        private static void SaveGrid(DataGridView grid, DataTable table)
+        {
+            grid.EndEdit();
+            table.Clear();
+            foreach (DataGridViewRow row in grid.Rows)
+            {
+                if (!row.IsNewRow)
+                {
+                    table.Rows.Add(row.Cells.Cast<DataGridViewCell>().Select(c => c.Value ?? DBNull.Value).ToArray());
+                }
+            }
         }
     }
 }
