@@ -83,9 +83,18 @@ namespace Tests
         {
             Download();
             UserReport report = null;
+            bool averageShown = false;
             _dialogs.OnDialog = form =>
             {
                 report = ((frmReport)form).Report;
+                // the average column, right of x 800, is drawn inside the report
+                using (System.Drawing.Bitmap image = new System.Drawing.Bitmap(report.Width, report.Height))
+                {
+                    report.DrawToBitmap(image, new System.Drawing.Rectangle(0, 0, report.Width, report.Height));
+                    for (int x = 800; x < image.Width; x++)
+                        for (int y = 0; y < 300; y++)
+                            averageShown |= image.GetPixel(x, y).GetBrightness() < 0.3;
+                }
                 form.Close();
             };
             Select(1);
@@ -100,6 +109,7 @@ namespace Tests
             Assert.Equal(new DateTime(2026, 11, 28).ToShortDateString(), report.Data[0]);
             Assert.Equal("4.2", report.Gas_O2[3].Replace(',', '.'));
             Assert.Equal("61", report.Gas_CO[3]);
+            Assert.True(averageShown);
         }
 
         [Fact]

@@ -85,18 +85,34 @@ namespace Tests
         }
 
         [Fact]
-        public void ProgramLanguage_SwitchesEveryText()
+        public void ProgramLanguage_SwitchesEveryTextAndKeepsTheChoices()
         {
-            _dialogs.OnDialog = form =>
+            using (new Bench(7, new AnalyzerSim.Analyzer()))
             {
-                ListView list = form.Controls.OfType<ListView>().Single();
-                list.Items.Cast<ListViewItem>().Single(i => i.Text == "English").Selected = true;
-                form.DialogResult = DialogResult.OK;
-            };
-            UI.Click(UI.Menu(_main, "Strumenti", "Lingua"));
-            Assert.Equal(new[] { "File", "Communication", "Windows", "Tools", "Help" },
-                _main.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
-            Assert.Equal("Device information", UI.Find<GroupBox>(_main, "groupInfoDispoistivo").Text);
+                UI.Click(UI.Menu(_main, "Comunicazione", "Apri"));
+                Assert.True(UI.Pump(() => UI.Field<Label>(_main, "lblVersioneFW").Text == "1.08" && UI.Field<int>(_main, "_read_chemist_state") == 1000, 60000));
+                _dialogs.OnDialog = form =>
+                {
+                    ListView list = form.Controls.OfType<ListView>().Single();
+                    list.Items.Cast<ListViewItem>().Single(i => i.Text == "English").Selected = true;
+                    form.DialogResult = DialogResult.OK;
+                };
+                UI.Click(UI.Menu(_main, "Strumenti", "Lingua"));
+                Assert.Equal(new[] { "File", "Communication", "Windows", "Tools", "Help" },
+                    _main.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
+                Assert.Equal("Device information", UI.Find<GroupBox>(_main, "groupInfoDispoistivo").Text);
+                UserButton connect = UI.Field<UserButton>(_main, "btnConnect");
+                Assert.Equal(new[] { "Connect", "Disconnect" }, new[] { connect.OffText, connect.OnText });
+                Assert.Equal("Analysis", UI.Field<ListView>(_main, "listAnalisi").Columns[4].Text);
+                // the lists read from the instrument change language and keep what was chosen
+                Assert.Equal("Low", UI.Find<ComboBox>(_main, "cmbBuzzer").Text);
+                Assert.Equal("Normal", UI.Find<ComboBox>(_main, "cmbModelloScontrino").Text);
+                Assert.Equal("Draught", UI.Find<ComboBox>(_main, "cmbAlarm5").Text);
+                Assert.Equal("hPa", UI.Find<ComboBox>(_main, "cmbUM5").Text);
+                Assert.Equal("Unit of measure O2", UI.Field<Label>(_main, "lblUnita1").Text);
+                // a new language is no change to save
+                Assert.False((bool)typeof(frmMain).GetMethod("CheckFieldModified", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(_main, new object[] { _main }));
+            }
         }
 
         [Fact]

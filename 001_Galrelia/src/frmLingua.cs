@@ -46,6 +46,7 @@ namespace Galrelia
                 {
                     lang.Language = ((Language)listLingue.SelectedItems[0].Tag).ID;
                     lang.SetLanguage();
+                    main.SetLanguageTexts();
                 }
             };
         }

@@ -240,13 +240,15 @@ namespace Galrelia
             return page;
         }
 
-        private ToolStripMenuItem AddMenu(ToolStripItemCollection items, string id, EventHandler click)
+        /// <summary>
+        /// Una voce di menu; il suo testo lo registra in LangID SetOtherCtrlLanguageID
+        /// </summary>
+        private ToolStripMenuItem AddMenu(ToolStripItemCollection items, EventHandler click)
         {
             ToolStripMenuItem item = new ToolStripMenuItem();
             if (click != null)
                 item.Click += click;
             items.Add(item);
-            LanguageManager.AddControl(item, id);
             return item;
         }
 
@@ -274,41 +276,42 @@ namespace Galrelia
 
             // menu
             menuStrip = new MenuStrip();
-            fileToolStripMenuItem = AddMenu(menuStrip.Items, "0162", null);
-            toolReadConfig = AddMenu(fileToolStripMenuItem.DropDownItems, "0163", leggiConfigurazioneDelloStrumentoToolStripMenuItem_Click);
-            toolSalvaModifiche = AddMenu(fileToolStripMenuItem.DropDownItems, "0164", toolSalvaModifiche_Click);
+            fileToolStripMenuItem = AddMenu(menuStrip.Items, null);
+            toolReadConfig = AddMenu(fileToolStripMenuItem.DropDownItems, leggiConfigurazioneDelloStrumentoToolStripMenuItem_Click);
+            toolSalvaModifiche = AddMenu(fileToolStripMenuItem.DropDownItems, toolSalvaModifiche_Click);
             fileToolStripMenuItem.DropDownItems.Add(new ToolStripSeparator());
-            toolReadFromFile = AddMenu(fileToolStripMenuItem.DropDownItems, "0165", leggiConfigurazioneDaFileToolStripMenuItem_Click);
-            toolSaveToFile = AddMenu(fileToolStripMenuItem.DropDownItems, "0166", salvaConfigurazioneSuFileToolStripMenuItem_Click);
+            toolReadFromFile = AddMenu(fileToolStripMenuItem.DropDownItems, leggiConfigurazioneDaFileToolStripMenuItem_Click);
+            toolSaveToFile = AddMenu(fileToolStripMenuItem.DropDownItems, salvaConfigurazioneSuFileToolStripMenuItem_Click);
             fileToolStripMenuItem.DropDownItems.Add(new ToolStripSeparator());
-            toolClose = AddMenu(fileToolStripMenuItem.DropDownItems, "0167", chiudiToolStripMenuItem1_Click);
-            toolComunication = AddMenu(menuStrip.Items, "0168", null);
-            toolOpenCommunication = AddMenu(toolComunication.DropDownItems, "0169", apriComunicazioneToolStripMenuItem_Click);
-            toolCloseComunication = AddMenu(toolComunication.DropDownItems, "0170", chiudiComunicazioneToolStripMenuItem_Click);
-            toolOptionsComunication = AddMenu(toolComunication.DropDownItems, "0171", opzioniToolStripMenuItem1_Click);
-            finestreToolStripMenuItem = AddMenu(menuStrip.Items, "0172", null);
-            toolInformazioni = AddMenu(finestreToolStripMenuItem.DropDownItems, "0173", toolInformazioni_Click);
-            toolImpostazioni = AddMenu(finestreToolStripMenuItem.DropDownItems, "0174", toolImpostazioni_Click);
-            toolTesti = AddMenu(finestreToolStripMenuItem.DropDownItems, "0175", toolTesti_Click);
-            toolCombustibili = AddMenu(finestreToolStripMenuItem.DropDownItems, "0176", toolCombustibili_Click);
-            toolAllarmi = AddMenu(finestreToolStripMenuItem.DropDownItems, "0177", toolAllarmi_Click);
-            toolAnalisi = AddMenu(finestreToolStripMenuItem.DropDownItems, "0178", toolAnalisi_Click);
-            toolStrumenti = AddMenu(menuStrip.Items, "0179", toolStrumenti_Click);
-            toolScaricaAnalisi = AddMenu(toolStrumenti.DropDownItems, "0180", toolScaricaAnalisi_Click);
-            toolUpdateName = AddMenu(toolStrumenti.DropDownItems, "0190", toolUpdateName_Click);
+            toolClose = AddMenu(fileToolStripMenuItem.DropDownItems, chiudiToolStripMenuItem1_Click);
+            toolComunication = AddMenu(menuStrip.Items, null);
+            toolOpenCommunication = AddMenu(toolComunication.DropDownItems, apriComunicazioneToolStripMenuItem_Click);
+            toolCloseComunication = AddMenu(toolComunication.DropDownItems, chiudiComunicazioneToolStripMenuItem_Click);
+            toolOptionsComunication = AddMenu(toolComunication.DropDownItems, opzioniToolStripMenuItem1_Click);
+            finestreToolStripMenuItem = AddMenu(menuStrip.Items, null);
+            toolInformazioni = AddMenu(finestreToolStripMenuItem.DropDownItems, toolInformazioni_Click);
+            toolImpostazioni = AddMenu(finestreToolStripMenuItem.DropDownItems, toolImpostazioni_Click);
+            toolTesti = AddMenu(finestreToolStripMenuItem.DropDownItems, toolTesti_Click);
+            toolCombustibili = AddMenu(finestreToolStripMenuItem.DropDownItems, toolCombustibili_Click);
+            toolAllarmi = AddMenu(finestreToolStripMenuItem.DropDownItems, toolAllarmi_Click);
+            toolAnalisi = AddMenu(finestreToolStripMenuItem.DropDownItems, toolAnalisi_Click);
+            toolStrumenti = AddMenu(menuStrip.Items, toolStrumenti_Click);
+            toolScaricaAnalisi = AddMenu(toolStrumenti.DropDownItems, toolScaricaAnalisi_Click);
+            toolUpdateName = AddMenu(toolStrumenti.DropDownItems, toolUpdateName_Click);
             toolStrumenti.DropDownItems.Add(new ToolStripSeparator());
-            toolOpzioni = AddMenu(toolStrumenti.DropDownItems, "0181", toolOpzioni_Click);
-            toolDatiSensori = AddMenu(toolStrumenti.DropDownItems, "0183", datiSensoriToolStripMenuItem_Click);
-            datiManutenzioneToolStripMenuItem = AddMenu(toolStrumenti.DropDownItems, "2040", datiManutenzioneToolStripMenuItem_Click);
-            toolResetFactory = AddMenu(toolStrumenti.DropDownItems, "0195", toolResetFactory_Click);
+            toolOpzioni = AddMenu(toolStrumenti.DropDownItems, toolOpzioni_Click);
+            toolDatiSensori = AddMenu(toolStrumenti.DropDownItems, datiSensoriToolStripMenuItem_Click);
+            datiManutenzioneToolStripMenuItem = AddMenu(toolStrumenti.DropDownItems, datiManutenzioneToolStripMenuItem_Click);
+            LanguageManager.AddControl(datiManutenzioneToolStripMenuItem, "2040");
+            toolResetFactory = AddMenu(toolStrumenti.DropDownItems, toolResetFactory_Click);
             toolStrumenti.DropDownItems.Add(new ToolStripSeparator());
-            toolModelli = AddMenu(toolStrumenti.DropDownItems, "0182", gestioneModelliToolStripMenuItem_Click);
-            toolLingua = AddMenu(toolStrumenti.DropDownItems, "0194", toolLingua_Click);
-            toolOpzioniGenerali = AddMenu(toolStrumenti.DropDownItems, "0197", toolOpzioniGenerali_Click);
-            toolAiuto = AddMenu(menuStrip.Items, "0184", null);
-            toolGuida = AddMenu(toolAiuto.DropDownItems, "0196", toolGuida_Click);
-            toolUnlock = AddMenu(toolAiuto.DropDownItems, "0186", sbloccaApplicazioneToolStripMenuItem_Click);
-            toolInfo = AddMenu(toolAiuto.DropDownItems, "0185", informazioniToolStripMenuItem_Click);
+            toolModelli = AddMenu(toolStrumenti.DropDownItems, gestioneModelliToolStripMenuItem_Click);
+            toolLingua = AddMenu(toolStrumenti.DropDownItems, toolLingua_Click);
+            toolOpzioniGenerali = AddMenu(toolStrumenti.DropDownItems, toolOpzioniGenerali_Click);
+            toolAiuto = AddMenu(menuStrip.Items, null);
+            toolGuida = AddMenu(toolAiuto.DropDownItems, toolGuida_Click);
+            toolUnlock = AddMenu(toolAiuto.DropDownItems, sbloccaApplicazioneToolStripMenuItem_Click);
+            toolInfo = AddMenu(toolAiuto.DropDownItems, informazioniToolStripMenuItem_Click);
 
             // pulsanti delle pagine e stato della comunicazione
             panelButtons = new Panel { Dock = DockStyle.Left, Width = 160 };
@@ -606,7 +609,8 @@ namespace Galrelia
             colStato = listAnalisi.Columns.Add("", 30);
             colDataOraAnalisi = listAnalisi.Columns.Add("", 180);
             colCliente = listAnalisi.Columns.Add("", 260);
-            colNumero = listAnalisi.Columns.Add(LanguageManager.GetTextFromID("1081"), 80);
+            colNumero = listAnalisi.Columns.Add("", 80);
+            LanguageManager.AddControl(colNumero, "1081");
             listAnalisi.MouseDoubleClick += new MouseEventHandler(listAnalisi_MouseDoubleClick);
             listAnalisi.SelectedIndexChanged += new EventHandler(listAnalisi_SelectedIndexChanged);
             groupAnalisi.Controls.Add(listAnalisi);
@@ -624,6 +628,8 @@ namespace Galrelia
             Fill(cmbDeprimometro, "2196", "2197");
             Fill(cmbThPowMode, "2198", "2199");
             Fill(cmbThPowType, "2201", "2202");
+            Fill(cmbModelloScontrino, "1165", "1166", "1167");
+            Fill(cmbDiluitorMode, "1176", "1177", "1178");
             foreach (UserCombo state in new[] { cmbStatoAlarm1, cmbStatoAlarm2, cmbStatoAlarm3, cmbStatoAlarm4, cmbStatoAlarm5 })
                 Fill(state, "2203", "2204");
             // fase dei combustibili utente, nell'ordine di COMB_PHASE_ENUM
@@ -637,25 +643,48 @@ namespace Galrelia
                 F24.TYPEtoString(F24.F24TYPE.TYPE_NO, LanguageManager), F24.TYPEtoString(F24.F24TYPE.TYPE_NO2, LanguageManager),
                 F24.TYPEtoString(F24.F24TYPE.TYPE_SO2, LanguageManager), F24.TYPEtoString(F24.F24TYPE.TYPE_CxHy, LanguageManager),
                 LanguageManager.GetTextFromID("1089"), LanguageManager.GetTextFromID("1087"), LanguageManager.GetTextFromID("1088") };
+            object[] alarms = new object[names.Length];
+            for (int i = 0; i < names.Length; i++)
+                alarms[i] = new AlarmItem(names[i], (byte)i);
             foreach (UserCombo alarm in new[] { cmbAlarm1, cmbAlarm2, cmbAlarm3, cmbAlarm4, cmbAlarm5 })
-            {
-                int index = alarm.SelectedIndex;
-                alarm.Items.Clear();
-                for (int i = 0; i < names.Length; i++)
-                    alarm.Items.Add(new AlarmItem(names[i], (byte)i));
-                if (index < alarm.Items.Count)
-                    alarm.SelectedIndex = index;
-            }
+                Fill(alarm, alarms);
+        }
+
+        /// <summary>
+        /// Dopo un cambio di lingua (frmLingua), i testi che LangID.SetLanguage non assegna: il
+        /// pulsante Connetti/Disconnetti, le liste a scelta fissa e i nomi dei sensori letti
+        /// </summary>
+        internal void SetLanguageTexts()
+        {
+            btnConnect.OffText = LanguageManager.GetTextFromID("2200");
+            btnConnect.OnText = LanguageManager.GetTextFromID("2205");
+            SetComboBoxLanguage();
+            if (_original_chemist_data != null)
+                SetGasControlView(_chemist_data);
         }
 
         private void Fill(ComboBox combo, params string[] ids)
         {
-            int index = combo.SelectedIndex;
+            object[] texts = new object[ids.Length];
+            for (int i = 0; i < ids.Length; i++)
+                texts[i] = LanguageManager.GetTextFromID(ids[i]);
+            Fill(combo, texts);
+        }
+
+        /// <summary>
+        /// Le voci di una lista; se ci sono già, ognuna cambia al suo posto: la scelta resta, senza
+        /// SelectedIndexChanged, e non conta come modifica
+        /// </summary>
+        private static void Fill(ComboBox combo, object[] items)
+        {
+            if (combo.Items.Count == items.Length)
+            {
+                for (int i = 0; i < items.Length; i++)
+                    combo.Items[i] = items[i];
+                return;
+            }
             combo.Items.Clear();
-            foreach (string id in ids)
-                combo.Items.Add(LanguageManager.GetTextFromID(id));
-            if (index < combo.Items.Count)
-                combo.SelectedIndex = index;
+            combo.Items.AddRange(items);
         }
         #endregion
     }

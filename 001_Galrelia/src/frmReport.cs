@@ -14,10 +14,11 @@ namespace Galrelia
         {
             Text = main.LanguageManager.GetTextFromID("1113");
             StartPosition = FormStartPosition.CenterParent;
-            ClientSize = new Size(800, 640);
+            // UserReport disegna la colonna della media fino a x 950
+            ClientSize = new Size(980, 640);
             AutoScroll = true;
             _report.Location = new Point(0, 0);
-            _report.Size = new Size(780, 1100);
+            _report.Size = new Size(960, 1100);
             _report.SetLanguage(main.LanguageManager.Language);
             Controls.Add(_report);
         }
