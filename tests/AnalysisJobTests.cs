@@ -69,13 +69,15 @@ namespace Tests
             Assert.Equal("CONDOMINIO VERDI", _list.Items[2].SubItems[3].Text);
             Assert.Equal("", _list.Items[3].SubItems[2].Text);
 
-            // a download of the 301 slots takes over 15 s; its wait window's button stops it
+            // a download of the 301 slots takes over 15 s; its wait window's button stops it,
+            // and the slots read so far are listed
+            _list.Items.Clear();
             UI.Click(UI.Menu(_main, "Strumenti", "Scarica analisi"));
             Assert.True(UI.Pump(() => Application.OpenForms.OfType<frmWait>().Any(), 5000));
             UI.Pump(() => false, 1000);
             frmWait wait = Application.OpenForms.OfType<frmWait>().First();
             wait.BeginInvoke(new MethodInvoker(() => wait.Controls.OfType<Button>().Single().PerformClick()));
-            Assert.True(UI.Pump(() => UI.Menu(_main, "Strumenti", "Scarica analisi").Enabled, 5000));
+            Assert.True(UI.Pump(() => _list.Items.Count == 300 && UI.Menu(_main, "Strumenti", "Scarica analisi").Enabled, 5000));
         }
 
         [Fact]

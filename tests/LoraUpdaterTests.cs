@@ -66,11 +66,16 @@ namespace Tests
         }
 
         [Fact]
-        public void Update_OnAPortWithNoBridge_FailsAndWritesNothing()
+        public void Update_OnAPortWithNoBridgeOrFromAMissingFile_FailsAndWritesNothing()
         {
             Stm32Bootloader.Stm32Bootloader module = new Stm32Bootloader.Stm32Bootloader();
-            using (new Bench(8, module))
+            string missing = Path.Combine(Path.GetTempPath(), "missing" + Guid.NewGuid().ToString("N") + ".hex");
+            using (Bench bench = new Bench(8, module))
+            {
                 Assert.False(Utils.SyncStartUpdateFirmwareProcedure("/dev/ttyUSB98", MakeHex(), 1, 2, 3, true, (byte)Utils.Device.Dali2, false));
+                Assert.False(ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure(bench.Port, missing, 0, 0, 0, false, Utils.Device.LoRa, true));
+                Assert.False(Utils.SyncStartUpdateFirmwareProcedure(bench.Port, missing, 1, 2, 3, true, (byte)Utils.Device.LoRa, true));
+            }
             Assert.True(module.Flash.All(b => b == 0xFF));
         }
     }

@@ -59,6 +59,7 @@ namespace Tests
         public void Update_FailsOnAMissingPortOrAnEmptyFile()
         {
             Assert.False(ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure("/dev/ttyUSB97", MakeFirmware(10)));
+            Assert.False(Utils.SyncWm15StartUpdateFirmwareProcedureUcs("/dev/ttyUSB97", MakeFirmware(10)));
             Wm15Bootloader.Wm15Bootloader module = new Wm15Bootloader.Wm15Bootloader();
             using (Bench bench = new Bench(6, module))
                 Assert.False(ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure(bench.Port, MakeFirmware(0)));

@@ -17,13 +17,9 @@ namespace Wm15FwUpdateDll
         private const int FRAME_HEADER_LEN = 9;
         private const int RETRIES = 3;
 
-        /// <summary>Bootloader states answered to SBL_PCK_CMD_GET_STATE.</summary>
-        public const byte STATE_IDLE = 0x00;
+        /// <summary>Bootloader states answered to SBL_PCK_CMD_GET_STATE while it erases.</summary>
         public const byte STATE_ERASING = 0x01;
         public const byte STATE_ERASED = 0x02;
-        public const byte STATE_RECEIVING = 0x03;
-        public const byte STATE_COMPLETE = 0x04;
-        public const byte STATE_ERROR = 0xFF;
 
         IStatusNotifier _notifier;
         SerialPort _port;

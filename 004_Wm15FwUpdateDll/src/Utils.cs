@@ -18,10 +18,8 @@ namespace Wm15FwUpdateDll
             {
                 // Strips slashes, dots and backslashes, so "\\.\COM3" becomes "COM3".
                 string s = wm15ConnectionPort.Replace("/", "").Replace(".", "").Replace("\\", "");
-                // The update's own bool result is ignored; true means only that no exception
-                // escaped.
-                ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure(s, firmwarePath);
-                return true;
+                // The update's own result; an exception gives false too.
+                return ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure(s, firmwarePath);
             }
             catch (Exception)
             {

@@ -2,8 +2,8 @@
 // test bench. It answers the frames that Wm15FwUpdateDll's RequestManager sends ("SBL0" header,
 // command, packet counter, data length, data; the reply echoes command and counter, and its data
 // begins with a status byte, 0 for ok): erase (busy for a few state polls), get state, firmware
-// reset, numbered packets, end with the total length, boot, reboot and get revision. It keeps the
-// firmware it received, so it can be compared with the file that was sent.
+// reset, numbered packets, end with the total length and boot. It keeps the firmware it received,
+// so it can be compared with the file that was sent.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -49,10 +49,6 @@ namespace Wm15Bootloader
                     status = State == STATE_COMPLETE ? OK : REFUSED;
                     Booted = status == OK;
                     break;
-                case 0x01: // reboot
-                    State = STATE_IDLE;
-                    Booted = false;
-                    break;
                 case 0x02: // erase
                     Firmware.Clear();
                     State = STATE_ERASING;
@@ -88,9 +84,6 @@ namespace Wm15Bootloader
                     if (State == STATE_ERASING && --_erasePolls <= 0)
                         State = STATE_ERASED;
                     answer = new[] { State };
-                    break;
-                case 0x0B: // get revision
-                    answer = new byte[] { 1, 0 };
                     break;
                 default:
                     status = REFUSED;

@@ -154,9 +154,7 @@ namespace LoraUpdaterDll
                 NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"----------------------------------------------------------------------------------------", IsUpdating = false });
             }
 
-            // Always returns true whatever the result, so SyncStartUpdateFirmwareProcedure cannot
-            // report a failure to its caller.
-            return true;
+            return result;
         }
         #endregion
     }
