@@ -197,9 +197,16 @@ namespace Tests
             Text("txtTempoAutozero").Text = "90";
             UI.Click(UI.Menu(_main, "File", "Salva modifiche"));
             Assert.True(UI.Pump(() => BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6) == 90 && Idle(), 30000));
-            UI.Click(UI.Menu(_main, "Strumenti", "Ripristina valori di fabbrica"));
-            Assert.True(UI.Pump(() => Text("txtTempoAutozero").Text == "60" && Idle(), 30000));
+            // each reset is read back whole, with no communication error
+            for (int i = 0; i < 3; i++)
+            {
+                Text("txtTempoAutozero").Text = "90";
+                UI.Click(UI.Menu(_main, "Strumenti", "Ripristina valori di fabbrica"));
+                Assert.True(UI.Pump(() => Text("txtTempoAutozero").Text == "60" && Idle(), 30000));
+            }
             Assert.Equal(60, BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6));
+            Assert.True(UI.Field<Communication>(_main, "_chemist_comm").IsConnected);
+            Assert.DoesNotContain("Errore di comunicazione con lo strumento.", _dialogs.Messages);
         }
 
         [Fact]

@@ -482,7 +482,7 @@ namespace Galrelia
 				return false;
 
 			// A 6-byte 0B 0B 00 00 packet is the device reset notice; it also ends a plant
-			// download with the data buffer set to null.
+			// download with the data buffer set to null, and is not parsed as plant data.
 			if (_received_data.Length == 6 && _received_data[0] == 0x0B && _received_data[1] == 0x0B && _received_data[2] == 0x00 && _received_data[3] == 0x00)
 			{
 				//Pacchetto arduino resettato
@@ -493,6 +493,8 @@ namespace Galrelia
 				}
 				_buffer_dati_plant = null;
 				_end_receive_plant = true;
+				_received_data = null;
+				return false;
 			}
 
 			// Returns false to wait for more bytes until a full packet is buffered.
