@@ -164,13 +164,14 @@ namespace Tests
         public void CustomerNames_AreEditedAndWritten()
         {
             Download();
-            EditableListView list = (EditableListView)_list;
-            list.EditCell(0, 3);
-            TextBox editor = list.Controls.OfType<TextBox>().Single();
+            // a click on the customer cell opens its editor; the menu item takes what was typed
+            System.Drawing.Rectangle cell = _list.Items[0].SubItems[3].Bounds;
+            _list.GetType().GetMethod("OnMouseUp", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)
+                .Invoke(_list, new object[] { new MouseEventArgs(MouseButtons.Left, 1, cell.X + 5, cell.Y + cell.Height / 2, 0) });
+            TextBox editor = _list.Controls.OfType<TextBox>().Single(t => t.Visible);
             editor.Text = "VERDI GIUSEPPE";
-            list.HideTextBox();
-            Assert.Equal("VERDI GIUSEPPE", _list.Items[0].SubItems[3].Text);
             UI.Click(UI.Menu(_main, "Strumenti", "Scrivi nomi clienti"));
+            Assert.Equal("VERDI GIUSEPPE", _list.Items[0].SubItems[3].Text);
             Assert.True(UI.Pump(() => ChemistStruct.GetString(new ArraySegment<byte>(_analyzer.Memory, ChemistStruct.ADDRESS_PLANT + 256 + 16, 25).ToArray()) == "VERDI GIUSEPPE", 60000));
             Download();
             Assert.Equal("VERDI GIUSEPPE", _list.Items[0].SubItems[3].Text);

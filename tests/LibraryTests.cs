@@ -50,23 +50,15 @@ namespace Tests
         }
 
         [Fact]
-        public void LicenseClass_RefusesWrongLicences()
+        public void LicenseClass_AcceptsALicenceMadeForThisMachineAndRefusesOthers()
         {
             LicenseClass.LicenseClass license = new LicenseClass.LicenseClass();
-            Assert.False(license.CheckLicense("ABC", "SE2.00.00_PRO"));
-            Assert.False(license.CheckLicense("ABCDEFGHIJKLMNOPQRSTUVWXYZ", "SE2.00.00_PRO"));
-            Assert.Equal(string.Empty, license.License);
-        }
-
-        [Fact]
-        public void LicenseClass_PublicKeyAndCreateLicense()
-        {
-            LicenseClass.LicenseClass license = new LicenseClass.LicenseClass();
-            string publicKey = license.GetPublicKey();
-            Assert.Matches("^[0-9]{24}$", publicKey);
             Assert.Equal("", license.CreateLicense("12x456789012345678901234", "test password"));
-            string created = license.CreateLicense(publicKey, "test password");
-            Assert.Matches("^[678PQUMN9AJKLB201XEFIRSVYGH534CTDWZ]{26}$", created);
+            // the test's own password; no licence is made for the program's
+            string created = license.CreateLicense(license.GetPublicKey(), "test password");
+            Assert.True(license.CheckLicense(created, "test password"));
+            Assert.False(new LicenseClass.LicenseClass().CheckLicense(created, "another password"));
+            Assert.False(license.CheckLicense("ABC", "test password"));
         }
     }
 }

@@ -63,7 +63,7 @@ namespace Galrelia
         /// <summary>
         /// Apre la casella di modifica sopra la cella
         /// </summary>
-        public void EditCell(int row, int col)
+        private void EditCell(int row, int col)
         {
             HideTextBox();
             ListViewItem item = Items[row];
