@@ -155,11 +155,9 @@ namespace Galrelia
             InitializeComponent();
 
             SetOtherCtrlLanguageID();
-            btnConnect.OffText = LanguageManager.GetTextFromID("2200");
-            btnConnect.OnText = LanguageManager.GetTextFromID("2205");
             CreateTextInputCombustible();
             AddCombustibleSelection();
-            SetComboBoxLanguage();
+            SetLanguageTexts();
             SetFuelsLabels(new Font("Arial", 8));
 
             _read_chemist_timer = new System.Timers.Timer(1000);
@@ -651,8 +649,8 @@ namespace Galrelia
         }
 
         /// <summary>
-        /// Dopo un cambio di lingua (frmLingua), i testi che LangID.SetLanguage non assegna: il
-        /// pulsante Connetti/Disconnetti, le liste a scelta fissa e i nomi dei sensori letti
+        /// All'avvio e dopo un cambio di lingua (frmLingua), i testi che LangID.SetLanguage non
+        /// assegna: il pulsante Connetti/Disconnetti, le liste a scelta fissa e i nomi dei sensori letti
         /// </summary>
         internal void SetLanguageTexts()
         {
