@@ -31,7 +31,9 @@ namespace Tests
             hex.WriteBufferToHexFile(output);
             IntelHexFile back = new IntelHexFile(output);
             Assert.Equal(hex.TargetMemory, back.TargetMemory);
-            Assert.Equal(":00000001FF", File.ReadAllLines(output)[8]);
+            Assert.Equal(hex.AddressOffset, back.AddressOffset);
+            Assert.Equal(":020000040800F2", File.ReadAllLines(output)[0]);
+            Assert.Equal(":00000001FF", File.ReadAllLines(output)[9]);
 
             // 128 bytes at 24 a line: the last line holds the 8 that are left
             string converted = Path.Combine(dir, "24.hex");

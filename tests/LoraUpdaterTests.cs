@@ -75,6 +75,10 @@ namespace Tests
                 Assert.False(Utils.SyncStartUpdateFirmwareProcedure("/dev/ttyUSB98", MakeHex(), 1, 2, 3, true, (byte)Utils.Device.Dali2, false));
                 Assert.False(ApplicationModel.Instance.SyncStartUpdateFirmwareProcedure(bench.Port, missing, 0, 0, 0, false, Utils.Device.LoRa, true));
                 Assert.False(Utils.SyncStartUpdateFirmwareProcedure(bench.Port, missing, 1, 2, 3, true, (byte)Utils.Device.LoRa, true));
+                // the failure reaches the notifier given
+                ApplicationModel.Instance.AsyncStartUpdateFirmwareProcedureWithEvent(bench.Port, missing, 0, 0, 0, false, Utils.Device.LoRa, true, this);
+                Assert.True(_done.WaitOne(30000));
+                Assert.Contains(_lines, l => l.Contains("ERROR ON FIRMWARE UPDATE"));
             }
             Assert.True(module.Flash.All(b => b == 0xFF));
         }

@@ -147,11 +147,11 @@ namespace LoraUpdaterDll
             }
             else
             {
-                // These messages go through this instance's event and not through the notifier
-                // passed in.
-                NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"----------------------------------------------------------------------------------------", IsUpdating = false });
-                NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"---------------------------ERROR ON FIRMWARE UPDATE----------------------------", IsUpdating = false });
-                NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"----------------------------------------------------------------------------------------", IsUpdating = false });
+                // These messages go to the notifier passed in, or to this instance's event when
+                // there is none.
+                (notifier ?? this).NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"----------------------------------------------------------------------------------------", IsUpdating = false });
+                (notifier ?? this).NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"---------------------------ERROR ON FIRMWARE UPDATE----------------------------", IsUpdating = false });
+                (notifier ?? this).NotifyEventStatus(new LoraUpdaterEventArgs { Info = @"----------------------------------------------------------------------------------------", IsUpdating = false });
             }
 
             return result;

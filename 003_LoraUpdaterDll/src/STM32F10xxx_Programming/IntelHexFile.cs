@@ -283,13 +283,21 @@ namespace STM32F10xxx_Programming {
 
             // The capacity is only a hint; the list grows as lines are added.
             List<string> lines = new List<string>(m_TargetMemory.Length % bytesInLine);
+            int upperAddress = 0;
             for(int add = 0; add < m_TargetMemory.Length; add += bytesInLine) {
                 // The last line may hold fewer bytes than bytesInLine when the buffer length is
                 // not a multiple; its byte count and checksum cover only those.
                 int endAdd = Math.Min(add + bytesInLine, m_TargetMemory.Length);
-                // Addresses are written from 0 with four hex digits and no extended address
-                // records, so the file drops AddressOffset and buffers over 0xFFFF wrap.
-                string writeStr = string.Format(":{0:X2}{1:X4}{2:X2}", /* data bytes */ endAdd - add, /* address */ add, /* start of data bytes field */ 0);
+                // Lines are written at AddressOffset: an extended linear address record carries
+                // the upper 16 bits whenever they are not those of the line before (0 at the
+                // start), and each line its lower 16 bits.
+                int address = AddressOffset + add;
+                if((address >> 16) != upperAddress) {
+                    upperAddress = address >> 16;
+                    string extended = string.Format(":02000004{0:X4}", upperAddress);
+                    lines.Add(extended + HexFileLine.calculateCrc(extended, 2).ToString("X2"));
+                }
+                string writeStr = string.Format(":{0:X2}{1:X4}{2:X2}", /* data bytes */ endAdd - add, /* address */ address & 0xFFFF, /* start of data bytes field */ 0);
                 for(int i = add; i < endAdd; i++) {
                     writeStr += m_TargetMemory[i].ToString("X2");
                 }

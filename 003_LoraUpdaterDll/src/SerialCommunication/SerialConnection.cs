@@ -114,6 +114,8 @@ namespace SerialCommunication
 
         private int _rxIndex = 0;
         private int _byteToRead = 0;
+        // Expected count of the last two-argument SendSerial, for the one-argument overload.
+        private int _lastByteToRead = 0;
         private byte[] _bufferRX = new byte[1024];
         private int _sendCounter = 0;
         private int _timoutCounterLimit = 0;
@@ -238,8 +240,9 @@ namespace SerialCommunication
             }
 
             // Completion stops the timer before publishing the frame, so a late timeout cannot
-            // clear the buffer or resend after success.
-            if (_rxIndex >= _byteToRead)
+            // clear the buffer or resend after success. Bytes that come when no exchange waits
+            // (count 0) leave the frame as it is.
+            if (_byteToRead > 0 && _rxIndex >= _byteToRead)
             {
                 TimeOutTimer.Change(System.Threading.Timeout.Infinite, System.Threading.Timeout.Infinite);
                 // The caller gets a fresh copy sized to exactly the expected count, e.g. 6 bytes
@@ -309,6 +312,7 @@ namespace SerialCommunication
                     _rxIndex = 0;
                     lastMessageSent = message;
                     _byteToRead = byteToRead;
+                    _lastByteToRead = byteToRead;
                     // Stale input is dropped before writing so that old bytes are not counted
                     // toward the new reply.
                     _SerialPort.DiscardInBuffer();
@@ -339,8 +343,8 @@ namespace SerialCommunication
         }
 
         /// <summary>
-        /// This overload leaves _byteToRead unchanged, so the count from the previous exchange
-        /// still decides when a reply is complete.
+        /// This overload takes the count of the previous exchange again, so it decides when a reply
+        /// is complete.
         /// </summary>
         public bool SendSerial(byte[] message)
         {
@@ -360,6 +364,7 @@ namespace SerialCommunication
                     _dataReceivedBuffer = null;
                     _rxIndex = 0;
                     lastMessageSent = message;
+                    _byteToRead = _lastByteToRead;
                     _SerialPort.DiscardInBuffer();
                     _SerialPort.DiscardOutBuffer();
 
