@@ -53,6 +53,14 @@ namespace Tests
             Assert.Contains("Firmware downloading... 600 / 600 Bytes", lines);
             Assert.Equal("Firmware update successfully", lines[lines.Count - 1]);
             Assert.Equal(600, module.Firmware.Count);
+
+            // started again with no one listening
+            module = new Wm15Bootloader.Wm15Bootloader();
+            using (Bench bench = new Bench(6, module))
+            {
+                ApplicationModel.Instance.AsyncStartUpdateFirmwareProcedureWithEvent(bench.Port, MakeFirmware(600));
+                Assert.True(SpinWait.SpinUntil(() => module.Booted, 30000));
+            }
         }
 
         [Fact]

@@ -13,9 +13,9 @@ namespace Wm15FwUpdateDll
 
         public void NotifyEventStatus(Wm15FwUpdateEventArgs evtArgs)
         {
-            // Raises the event directly, so with no subscriber attached this throws; the async
-            // path uses this instance as notifier when none is given.
-            UpdateFirmwareChanged(this, evtArgs);
+            // The async path uses this instance as notifier when none is given, so there may be
+            // no subscriber.
+            UpdateFirmwareChanged?.Invoke(this, evtArgs);
         }
 
         private static ApplicationModel _instance;
