@@ -32,6 +32,8 @@ namespace Tests
         public void Dispose()
         {
             _dialogs.Dispose();
+            // closed here, and not by the finalizer at the runner's exit, where Mono cannot abort its thread
+            UI.Field<Communication>(_main, "_chemist_comm").Close();
             _main.Dispose();
             _bench.Dispose();
         }
@@ -147,13 +149,15 @@ namespace Tests
         public void Delete_RemovesTheSelectedAnalyses()
         {
             Download();
-            Select(1);
+            Select(1, 2);
             ((ToolStripButton)UI.Field<ToolStripButton>(_main, "btnEliminaAnalisi")).PerformClick();
             Assert.Contains("Eliminare le analisi selezionate dallo strumento?", _dialogs.Messages);
             Download();
             Assert.Equal("", _list.Items[1].SubItems[2].Text);
             Assert.Equal("ROSSI MARIO", _list.Items[0].SubItems[3].Text);
             Assert.Equal(0xFFFF, BitConverter.ToUInt16(_analyzer.Memory, ChemistStruct.ADDRESS_PLANT + 2 * 256));
+            // slot 3 was the last one written: the last-memory pointer (offset 10 of the operator block) goes back to slot 1
+            Assert.Equal(1, BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 10));
 
             _list.SelectedItems.Clear();
             ((ToolStripButton)UI.Field<ToolStripButton>(_main, "btnEliminaAnalisi")).PerformClick();

@@ -41,5 +41,14 @@ namespace Tests
             Assert.Equal(F24.F24STATE.MEAS_LIM_SUP, F24.GetF24STATE(packed));
             Assert.Equal(F24.F24TYPE.TYPE_CO, F24.GetF24Type(packed));
         }
+
+        [Fact]
+        public void CoConversion_RoundsDilutedSensorsToTheirResolution()
+        {
+            int coeff = F24.DoubleToF24(1, F24.F24STATE.MEAS_OK, F24.F24TYPE.TYPE_CO, 0);
+            int resol;
+            Assert.Equal(12300m, Conversion.CfgUnitConv_CO(12345m, 0, coeff, 0, F24.F24TYPE.TYPE_CO_DIL, out resol));
+            Assert.Equal(2, resol);
+        }
     }
 }

@@ -27,6 +27,8 @@ namespace Tests
         public void Dispose()
         {
             _dialogs.Dispose();
+            // closed here, and not by the finalizer at the runner's exit, where Mono cannot abort its thread
+            UI.Field<Communication>(_main, "_chemist_comm").Close();
             _main.Dispose();
             _bench.Dispose();
         }
@@ -47,6 +49,25 @@ namespace Tests
             Assert.Equal("Metano", UI.Find<TextInput>(_main, "txtNomeComb1").Text);
             Assert.Equal("Biogas", UI.Find<TextInput>(_main, "txtNomeComb17").Text);
             Assert.Equal("60", UI.Find<TextInput>(_main, "txtTempoAutozero").Text);
+        }
+
+        private sealed class Silent : SerialBench.DeviceSide
+        {
+            protected override void Serve() { ReadByte(); }
+        }
+
+        [Fact]
+        public void Abort_WhileAPortIsProbed_ReleasesIt()
+        {
+            using (Bench silent = new Bench(5, new Silent()))
+            {
+                Galrelia.Properties.Settings.Default.ComPort = silent.Port;
+                UI.Click(UI.Menu(_main, "Comunicazione", "Apri"));
+                Communication comm = UI.Field<Communication>(_main, "_chemist_comm");
+                Assert.True(UI.Pump(() => UI.Field<System.IO.Ports.SerialPort>(comm, "_port") != null, 5000));
+                Application.OpenForms.OfType<frmWait>().Single().Controls.OfType<Button>().Single().PerformClick();
+                Assert.Null(UI.Field<System.IO.Ports.SerialPort>(comm, "_port"));
+            }
         }
     
         private TextInput Text(string name)
@@ -85,10 +106,15 @@ namespace Tests
             Text("txtTempoAutozero").Text = "90";
             Text("txtOperatore1").Text = "MARIA ROSSI";
             Text("txtSogliaAlarm1").Text = "150";
+            Text("txtPres1").Text = "UNI 10389";
+            // the instrument counts its hours meanwhile; the Norm rows at 0x1240 end at the Magg block
+            _analyzer.Memory[0x1380 + 8] = 0x77;
             UI.Click(UI.Menu(_main, "File", "Salva modifiche"));
             Assert.True(UI.Pump(() => _dialogs.Messages.Contains("Configurazione salvata nello strumento."), 30000));
             // the operator block at 0x40: autozero is the ushort at offset 6
             Assert.Equal(90, BitConverter.ToUInt16(_analyzer.Memory, 0x40 + 6));
+            Assert.Equal(0x77, _analyzer.Memory[0x1380 + 8]);
+            Assert.Equal("BENVENUTO", ChemistStruct.GetString(new ArraySegment<byte>(_analyzer.Memory, 0x1340, 15).ToArray()));
 
             // blanked fields, not saved, then read again from the instrument
             Text("txtTempoAutozero").Text = "";
@@ -107,6 +133,12 @@ namespace Tests
             Assert.True(UI.Pump(() => _dialogs.Messages.Contains("Tempo di autozero non valido."), 5000));
             UI.Pump(() => false, 1500);
             Assert.Equal(before, _analyzer.Memory);
+
+            // a disconnect asks to save first; the invalid field keeps the connection
+            _dialogs.Messages.Clear();
+            UI.Click(UI.Menu(_main, "Comunicazione", "Chiudi"));
+            Assert.Contains("Tempo di autozero non valido.", _dialogs.Messages);
+            Assert.True(UI.Field<Communication>(_main, "_chemist_comm").IsConnected);
         }
 
         [Fact]
@@ -119,9 +151,17 @@ namespace Tests
             Assert.True(File.Exists(file));
             Assert.Contains("Configurazione salvata su file.", _dialogs.Messages);
 
+            // a draft inlet and a user fuel's phase beyond their lists are passed over, and the rest is read
+            byte[] data = File.ReadAllBytes(file);
+            int config = 8 + 0x40;
+            data[config + (int)System.Runtime.InteropServices.Marshal.OffsetOf(typeof(ChemistStruct.ConfigOperator), "DraftExtInlet")] = 9;
+            data[config + 0x80 + 16 * 0x80 + (int)System.Runtime.InteropServices.Marshal.OffsetOf(typeof(ChemistStruct.CoefUNI10389), "phase")] = 3;
+            File.WriteAllBytes(file, data);
             Text("txtOperatore1").Text = "CAMBIATO";
+            Text("txtSogliaAlarm1").Text = "999";
             UI.Click(UI.Menu(_main, "File", "Leggi da file"));
             Assert.Equal("LUCA NERI", Text("txtOperatore1").Text);
+            Assert.Equal("100", Text("txtSogliaAlarm1").Text);
 
             File.WriteAllText(file, "no configuration");
             UI.Click(UI.Menu(_main, "File", "Leggi da file"));

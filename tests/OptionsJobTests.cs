@@ -25,6 +25,8 @@ namespace Tests
         public void Dispose()
         {
             _dialogs.Dispose();
+            // closed here, and not by the finalizer at the runner's exit, where Mono cannot abort its thread
+            UI.Field<Communication>(_main, "_chemist_comm").Close();
             _main.Dispose();
         }
 
@@ -64,10 +66,13 @@ namespace Tests
             };
             try
             {
+                UI.Field<ComboBox>(_main, "cmbModel").SelectedIndex = 1;
                 UI.Click(UI.Menu(_main, "Strumenti", "Modelli e rivenditori"));
                 UI.Pump(() => false, 500);
                 string[] expected = { "Chemist 400B", "Chemist 410", "Chemist 500" };
                 Assert.Equal(expected, UI.Field<ComboBox>(_main, "cmbModel").Items.Cast<Galrelia.Data.Models.ModelliRow>().Select(r => r.Nome).ToArray());
+                // the model chosen before stays chosen
+                Assert.Equal("Chemist 410", UI.Field<ComboBox>(_main, "cmbModel").Text);
                 // below the distributor level the retailers stay as they are
                 Assert.True(retailersReadOnly);
                 using (frmMain restarted = new frmMain())

@@ -243,6 +243,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_ConfigNoOperator, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_ConfigNoOperator));
+                Marshal.FreeHGlobal(pnt);
 
                 // in linea di massima non serve il controllo, la struttura non può essere a 0
                 bool write = false;
@@ -508,6 +509,7 @@ namespace Galrelia
                     IntPtr pntsStruct_NoOP = Marshal.AllocHGlobal(Marshal.SizeOf(_ConfigNoOperator));
                     Marshal.StructureToPtr(_ConfigNoOperator, pntsStruct_NoOP, false);
                     Marshal.Copy(pntsStruct_NoOP, eeprom_map_NoOP, 0, Marshal.SizeOf(_ConfigNoOperator));
+                    Marshal.FreeHGlobal(pntsStruct_NoOP);
 
                     //copio il contenuto in eeprom_map, senza i 2 caratteri di crc
                     eeprom_map = new byte[eeprom_map_NoOP.Length + arr_cfg.Length - 2];
@@ -548,11 +550,13 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_ConfigOperator, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_ConfigOperator));
+                Marshal.FreeHGlobal(pnt);
 
                 byte[] eeprom_map_NoOP = new byte[Marshal.SizeOf(_ConfigNoOperator)];
                 IntPtr pntsStruct_NoOP = Marshal.AllocHGlobal(Marshal.SizeOf(_ConfigNoOperator));
                 Marshal.StructureToPtr(_ConfigNoOperator, pntsStruct_NoOP, false);
                 Marshal.Copy(pntsStruct_NoOP, eeprom_map_NoOP, 0, Marshal.SizeOf(_ConfigNoOperator));
+                Marshal.FreeHGlobal(pntsStruct_NoOP);
                
                 //mi assicuro di non conteggiare il crc originale che è stato alterato
                 byte[] eeprom_map_OP = new byte[eeprom_map_NoOP.Length + arr_cfg.Length - 2];
@@ -561,7 +565,7 @@ namespace Galrelia
 
                 ushort checksum = 0;
 
-                for (int i = 0; i < eeprom_map.Length; i++)
+                for (int i = 0; eeprom_map != null && i < eeprom_map.Length; i++)
                 {
                     byte recv_data = eeprom_map[i];
                     byte send_data = eeprom_map_OP[i];
@@ -605,11 +609,13 @@ namespace Galrelia
             IntPtr pnt = Marshal.AllocHGlobal(Marshal.SizeOf(_ConfigOperator));
             Marshal.StructureToPtr(_ConfigOperator, pnt, false);
             Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_ConfigOperator));
+            Marshal.FreeHGlobal(pnt);
 
             byte[] eeprom_map_NoOP = new byte[Marshal.SizeOf(_ConfigNoOperator)];
             IntPtr pntsStruct_NoOP = Marshal.AllocHGlobal(Marshal.SizeOf(_ConfigNoOperator));
             Marshal.StructureToPtr(_ConfigNoOperator, pntsStruct_NoOP, false);
             Marshal.Copy(pntsStruct_NoOP, eeprom_map_NoOP, 0, Marshal.SizeOf(_ConfigNoOperator));
+            Marshal.FreeHGlobal(pntsStruct_NoOP);
 
             int checksum = 0;
 
@@ -807,6 +813,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_CoefUNI10389[id], pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_CoefUNI10389[id]));
+                Marshal.FreeHGlobal(pnt);
 
                 //mi assicuro di non conteggiare il crc originale che è stato alterato
                 byte[] arr_mem = new byte[arr_cfg.Length - 2];
@@ -941,6 +948,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_ConfAllAllarm, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_ConfAllAllarm));
+                Marshal.FreeHGlobal(pnt);
 
                 byte[] arr_mem = new byte[arr_cfg.Length - 2];
                 Buffer.BlockCopy(arr_cfg, 0, arr_mem, 0, arr_mem.Length);
@@ -975,7 +983,7 @@ namespace Galrelia
                 {
                     if (buf[i] == 0xff)
                     {
-                        end = i - 1;
+                        end = i;
                         break;
                     }
                     if (buf[i] == 0x00)
@@ -1016,7 +1024,7 @@ namespace Galrelia
                 {
                     if (buf[i] == 0xff)
                     {
-                        end = i - 1;
+                        end = i;
                         break;
                     }
                     if (buf[i] == 0x00)
@@ -1241,6 +1249,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_StringHeaderPrint, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_StringHeaderPrint));
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }
@@ -1326,6 +1335,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_StringOperator, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_StringOperator));
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }
@@ -1433,6 +1443,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_StringService, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_StringService));
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }
@@ -1601,11 +1612,14 @@ namespace Galrelia
             {
                 int address = ADDRESS_StringPresentationNorm;
 
-                byte[] arr_cfg = new byte[Marshal.SizeOf(_StringPresentationNorm)];
+                // Only the bytes up to the Magg block at 0x1340 are written: the marshalled struct
+                // is longer and would overwrite the Magg and maintenance blocks.
+                byte[] arr_cfg = new byte[ADDRESS_StringPresentationMagg - address];
                 IntPtr pnt = Marshal.AllocHGlobal(Marshal.SizeOf(_StringPresentationNorm));
 
                 Marshal.StructureToPtr(_StringPresentationNorm, pnt, false);
-                Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_StringPresentationNorm));
+                Marshal.Copy(pnt, arr_cfg, 0, arr_cfg.Length);
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }
@@ -1705,6 +1719,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_StringPresentationMagg, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_StringPresentationMagg));
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }
@@ -1800,6 +1815,7 @@ namespace Galrelia
 
                 Marshal.StructureToPtr(_Maintenance, pnt, false);
                 Marshal.Copy(pnt, arr_cfg, 0, Marshal.SizeOf(_Maintenance));
+                Marshal.FreeHGlobal(pnt);
 
                 return WritePage(com, address, arr_cfg);
             }

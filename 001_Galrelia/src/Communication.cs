@@ -647,10 +647,12 @@ namespace Galrelia
 
 			try
 			{
-				// Throws if the search never opened a port, since the timer is then null; the
-				// catch below absorbs it.
-				_send_timer.Stop();
-				_send_timer.Elapsed -= new System.Timers.ElapsedEventHandler(_send_timer_Elapsed);
+				// The send timer is null while the search is still probing a port.
+				if (_send_timer != null)
+				{
+					_send_timer.Stop();
+					_send_timer.Elapsed -= new System.Timers.ElapsedEventHandler(_send_timer_Elapsed);
+				}
 				if (_port != null && _port.IsOpen)
 				{
 					_port.Close();
@@ -830,7 +832,7 @@ namespace Galrelia
         {
 			_retry_command = 0;
 			_send_state = 2;
-			_expected_response_len = 0;
+			_expected_response_len = 8;
 			_last_ping_time = DateTime.Now;
 			_send_data = new byte[7];
 			_send_data[0] = 0x01;

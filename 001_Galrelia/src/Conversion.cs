@@ -241,6 +241,9 @@ namespace Galrelia
 			// decim.
 			int idx_type = (int)type - (int)F24.F24TYPE.TYPE_CO;
 			resol = Unit_CO.decim[idx_type][UNIT_CO];
+			// A positive resol (diluted and high-range sensors) rounds to a multiple of 10^resol.
+			if (resol > 0)
+				return Math.Round((Unit_CO.comb_depend[UNIT_CO] ? gas_ref_0 * Unit_CO.conv[UNIT_CO] * CO_coeff : gas * Unit_CO.conv[UNIT_CO]) * Pow(resol)) / Pow(resol);
 			if (Unit_CO.comb_depend[UNIT_CO])
 				return Math.Round(gas_ref_0 * Unit_CO.conv[UNIT_CO] * CO_coeff, -resol);
 			else

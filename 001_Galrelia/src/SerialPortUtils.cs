@@ -20,6 +20,9 @@ namespace Galrelia
 				
 				foreach (ManagementObject queryObj in searcher.Get())
 				{
+					// Devices without a class are not ports.
+					if (queryObj["ClassGUID"] == null)
+						continue;
 					// The ClassGUID read is repeated on the next line.
 					queryObj["ClassGUID"].ToString();
 					// {4D36E978-E325-11CE-BFC1-08002BE10318} Ports
@@ -44,7 +47,7 @@ namespace Galrelia
 			{
 			}
 
-			// Any failure in the WMI query, including a device without ClassGUID or Name, falls
+			// Any failure in the WMI query, including a port without Name, falls
 			// back to the framework's port list and drops names already found.
 			return System.IO.Ports.SerialPort.GetPortNames();
 		}

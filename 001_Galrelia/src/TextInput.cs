@@ -117,9 +117,7 @@ namespace Galrelia
                         {
                             // Snaps toward zero onto a multiple of Step, counted from zero rather
                             // than from MinValue. Step 0.5: 2.7 gives 2.5, and -2.7 gives -2.5.
-                            // The quotient must fit in an int, because the decimal-to-int cast
-                            // throws otherwise.
-                            val = ((int)(val / _step)) * _step;
+                            val = Math.Truncate(val / _step) * _step;
                             txt.Text = val.ToString();
                         }
                     }

@@ -143,7 +143,10 @@ namespace Galrelia
 
             // carico le impostazioni di aggiornamento
             if (!LoadUpdateSettings(silent))
+            {
+                CloseProgressForm();
                 return;
+            }
 
             // fisso il check silente
             _silent = silent;
@@ -236,6 +239,7 @@ namespace Galrelia
                              ShowMessage(_language_manager.GetTextFromID("1207"), _language_manager.GetTextFromID("1200"));
 
                         Logger.AddLog(true, "_timer_Elapsed", ex.Message);
+                        _state = 101;
                     }
                     break;
                 case 4:
@@ -384,6 +388,7 @@ namespace Galrelia
                     {
                         if (!silent)
                             MessageBox.Show(_frm_main, _language_manager.GetTextFromID("1202"), _language_manager.GetTextFromID("1200"));
+                        tr.Close();
                         return false;
                     }
                 }
@@ -461,7 +466,7 @@ namespace Galrelia
                     _fileSize = _itemtoupdate.Size;
 
                 }
-                catch (FtpException ex)
+                catch (Exception ex)
                 {
                     if (!_silent)
                         ShowMessage(_language_manager.GetTextFromID("1208"), _language_manager.GetTextFromID("1200"));
@@ -491,6 +496,11 @@ namespace Galrelia
                 {
                     _state = 5;
                 }
+                else
+                {
+                    ShowMessage(_language_manager.GetTextFromID("1208"), _language_manager.GetTextFromID("1200"));
+                    _state = 101;
+                }
             }
             catch (FtpException ex)
             {
@@ -500,8 +510,12 @@ namespace Galrelia
                 if (_ftp != null)
                     _ftp.Flush(1000);
             }
-            catch (Exception)
-            { }
+            catch (Exception ex)
+            {
+                ShowMessage(_language_manager.GetTextFromID("1208"), _language_manager.GetTextFromID("1200"));
+                Logger.AddLog(true, "DownloadCallback", ex.Message);
+                _state = 101;
+            }
 
             CloseProgressForm();
 

@@ -154,6 +154,7 @@ namespace Galrelia
             // edge.
             SizeF fz = g.MeasureString(tt,f, Width,sf);
             g.DrawString(tt, f, new SolidBrush(Color.RoyalBlue), new Rectangle(0, Height-(int)(fz.Height)-4, Width, (int)fz.Height),sf);
+            f.Dispose();
 
             // The border is drawn last so it sits over the fill and the image.
             eg.DrawRoundRectangle(new Pen(Color.DarkGray), 0, 0, Width - 1, Height - 1, 6);

@@ -99,8 +99,9 @@ namespace Galrelia
             {
                 // Needs an embedded resource whose name ends with "check1.ico". It is read again
                 // on every paint.
-                Image img = Image.FromStream(ExtractStream("check1.ico"));
-                g.DrawImage(img, rect);
+                using (Stream stream = ExtractStream("check1.ico"))
+                using (Image img = Image.FromStream(stream))
+                    g.DrawImage(img, rect);
             }
 
 
@@ -114,7 +115,9 @@ namespace Galrelia
             }
 
             // The text starts 2 px right of the box and is centred vertically.
-            g.DrawString(_text, new Font("Microsoft Sans Serif", 10), new SolidBrush(cc), new Rectangle(r + 2, 0, Width - r - 2, Height), txt_format);
+            using (Font font = new Font("Microsoft Sans Serif", 10))
+                g.DrawString(_text, font, new SolidBrush(cc), new Rectangle(r + 2, 0, Width - r - 2, Height), txt_format);
+            txt_format.Dispose();
 
         }
 

@@ -169,6 +169,7 @@ namespace Galrelia
             System.Drawing.Drawing2D.Matrix m = new System.Drawing.Drawing2D.Matrix();
             m.Translate(10, 10);
             g.Transform = m;
+            m.Dispose();
             
             g.DrawString(LanguageManager.GetTextFromID("1113"), fB, br, 0, 0);
 
@@ -285,7 +286,7 @@ namespace Galrelia
             if (Gas_NOx_refO2 != null)
             {
                 DS(g, ref y, LanguageManager.GetTextFromID("1129"), "%", O2refNO2);
-                DS(g, ref y, LanguageManager.GetTextFromID("1188"), Gas_NO_UM, Gas_NOx_refO2);
+                DS(g, ref y, LanguageManager.GetTextFromID("1188"), Gas_NOx_UM, Gas_NOx_refO2);
             }
 
             if (Gas_CO2IR_refO2 != null)
@@ -436,7 +437,7 @@ namespace Galrelia
                 format.Alignment = StringAlignment.Far;
                 g.DrawString(avg, fn, br, rrr, format);
             }
-            
+            format.Dispose();
 
             y += (yy + 4);
         }

@@ -831,10 +831,9 @@ namespace Galrelia
             // device.
             if(nome_cliente != original)
             {
-              // A non-empty name claims the slot by storing its index as the number. The value is
-              // cast to byte.
+              // A non-empty name claims the slot by storing its index as the number.
               if(nome_cliente != null && nome_cliente != "")
-                _chemist_data._plant[_write_page_analisi_combustibile].number = (byte)_write_page_analisi_combustibile;
+                _chemist_data._plant[_write_page_analisi_combustibile].number = (ushort)_write_page_analisi_combustibile;
 
               Galrelia.ChemistStruct.StringToBuffer(nome_cliente, _chemist_data._plant[_write_page_analisi_combustibile].name);
 

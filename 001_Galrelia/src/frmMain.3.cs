@@ -513,9 +513,9 @@ namespace Galrelia
         }
 
         /// <summary>
-        /// Returns true when the caller may proceed without saving: nothing was ever read, the user
-        /// answered No, or validation failed. When the user answered Yes and validation passed, it
-        /// starts the save and returns false; Cancel also returns false.
+        /// Returns true when the caller may proceed without saving: nothing was ever read, or the
+        /// user answered No. When the user answered Yes and validation passed, it starts the save
+        /// and returns false; failed validation and Cancel also return false.
         /// </summary>
         private bool CheckSaveData()
         {
@@ -526,7 +526,7 @@ namespace Galrelia
             switch (MessageBox.Show(LanguageManager.GetTextFromID("1059"), LanguageManager.GetTextFromID("1037"), MessageBoxButtons.YesNoCancel, MessageBoxIcon.Question))
             {
                 case DialogResult.Yes:
-                    if (!FillDataStruct()) return true;
+                    if (!FillDataStruct()) return false;
                     StartSetChemistInfo();
                     return false;
                 case DialogResult.No:

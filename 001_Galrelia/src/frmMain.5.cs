@@ -358,9 +358,8 @@ namespace Galrelia
                 if (_file_data._ConfigOperator.diluitor_mode < cmbDiluitorMode.Items.Count)
                     cmbDiluitorMode.SelectedIndex = _file_data._ConfigOperator.diluitor_mode;
                 txtDiluitorThres.Text = _file_data._ConfigOperator.diluitor_thres.ToString();
-                // This index is assigned without a range check and throws when it is out of range.
-                // The catch below then skips every remaining field.
-                cmbDeprimometro.SelectedIndex = _file_data._ConfigOperator.DraftExtInlet;
+                if (_file_data._ConfigOperator.DraftExtInlet < cmbDeprimometro.Items.Count)
+                    cmbDeprimometro.SelectedIndex = _file_data._ConfigOperator.DraftExtInlet;
                 // NOx_fact is stored in hundredths, so 125 is shown as "1.25".
                 txtNOx_PERC.Text = string.Format("{0:0.00}", _file_data._ConfigOperator.NOx_fact / 100.0f);
 
@@ -401,9 +400,7 @@ namespace Galrelia
                 {
                     if (_file_data._CoefUNI10389[i].pattern == 0xa2 && _file_data._CoefUNI10389[i].number != 0xff)
                     {
-                        // The fuel name is decoded with the language taken from _chemist_data, not
-                        // from _file_data, so it depends on the device data currently loaded.
-                        FindTextInput("txtNomeComb", i + 1).Text = ChemistStruct.GetString(_file_data._CoefUNI10389[i].nome, _chemist_data._ConfigOperator.language);
+                        FindTextInput("txtNomeComb", i + 1).Text = ChemistStruct.GetString(_file_data._CoefUNI10389[i].nome, _file_data._ConfigOperator.language);
                         FindTextInput("txtCO2max", i + 1).Text = F24CombToString(_file_data._CoefUNI10389[i].CO2t);
                         FindTextInput("txtA1_", i + 1).Text = F24CombToString(_file_data._CoefUNI10389[i].A1);
                         FindTextInput("txtA2_", i + 1).Text = F24CombToString(_file_data._CoefUNI10389[i].A2);
@@ -418,9 +415,9 @@ namespace Galrelia
                         FindTextInput("txtmAria", i + 1).Text = F24CombToString(_file_data._CoefUNI10389[i].m_aria);
                         FindTextInput("txtVGasDry", i + 1).Text = F24CombToString(_file_data._CoefUNI10389[i].Vgas_dry);
                         UserCombo phase = FindUserCombo("txtPhaseUser", i + 1);
-                        // Unlike the device path, the phase value is applied here without a range
-                        // check. The rho field is also not filled from the file.
-                        if (phase != null) phase.SelectedIndex = _file_data._CoefUNI10389[i].phase;
+                        // As on the device path, only phases 0 to 2 are applied. The rho field is
+                        // not filled from the file.
+                        if (phase != null && _file_data._CoefUNI10389[i].phase < 3) phase.SelectedIndex = _file_data._CoefUNI10389[i].phase;
                     }
                     else
                     {

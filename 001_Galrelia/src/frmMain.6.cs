@@ -306,7 +306,7 @@ namespace Galrelia
 							convertValuesForCxHy(gas, unit);
 
 							O2_CxHy = new ExportField(LanguageManager.GetTextFromID("1304"), "%", _chemist_data._ConfigOperator.O2ref_CxHy / 10f);
-							CxHy_CO2 = new ExportField(LanguageManager.GetTextFromID("1305"), "%", gas);
+							CxHy_CO2 = new ExportField(LanguageManager.GetTextFromID("1305"), unit, gas);
 						}
 					}
 

@@ -652,6 +652,7 @@ namespace Galrelia
             // ShowDialog is modal, so this method does not return until the report form has been
             // closed.
             reportForm.ShowDialog();
+            reportForm.Dispose();
 
         }//END METHOD ShowReport
 
@@ -854,8 +855,10 @@ namespace Galrelia
                 F24.F24STATE sEffSPI;
                 F24.F24TYPE eSPI;
                 bool changedF24;
+                int raw_resol;
 
-                F24.F24ToDecimal(gas[i], out Value, out sEffSPI, out eSPI, out changedF24, out resol);
+                // The raw decode only gives the state; resol comes from the conversion.
+                F24.F24ToDecimal(gas[i], out Value, out sEffSPI, out eSPI, out changedF24, out raw_resol);
                 if (sEffSPI == F24.F24STATE.MEAS_OK)
                 {
                     value[i] = this.ConvF24GasValue(gas[i], gas_ref0[i], num_comb, out sUM, out resol);

@@ -137,10 +137,7 @@ namespace Galrelia
         {
             foreach (Control control in ctrl.Controls)
             {
-                foreach (Control ctrl2 in control.Controls)
-                {
-                    this.SetInputTextFont(ctrl2, f);
-                }
+                this.SetInputTextFont(control, f);
                 if (control is TextBox)
                 {
                     control.Font = f;

@@ -376,16 +376,20 @@ namespace Galrelia
             if (f.ShowDialog() == System.Windows.Forms.DialogResult.OK)
             {
                 // The index is saved before reloading the data, because rebinding the DataSource
-                // resets the selection. It is restored only while it is still in range.
+                // resets the selection. LoadDBModels rebinds through BeginInvoke, so the index is
+                // restored the same way, after it, and only while it is still in range.
                 int index_prec = cmbModel.SelectedIndex;
                 _db_models.Clear();
                 _db_models.ReadXml(_db_name);
                 LoadDBModels();
 
-                if (index_prec < cmbModel.Items.Count)
+                this.BeginInvoke(new MethodInvoker(delegate
                 {
-                    cmbModel.SelectedIndex = index_prec;
-                }
+                    if (index_prec < cmbModel.Items.Count)
+                    {
+                        cmbModel.SelectedIndex = index_prec;
+                    }
+                }));
             }
         }
 

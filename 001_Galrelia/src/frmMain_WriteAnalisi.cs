@@ -214,7 +214,7 @@ namespace Galrelia
 						// When the last written position is deleted, the device's last-memory
 						// pointer is moved back to its predecessor, in both configuration copies,
 						// and the configuration is written out.
-						if (posizione==_chemist_data._ConfigOperator.memory)
+						if (posizione==_chemist_data._ConfigOperator.memory_last)
 						{
                             _chemist_data._ConfigOperator.memory_last = prev;
 							_original_chemist_data._ConfigOperator.memory_last=prev;
