@@ -276,7 +276,7 @@ namespace Tests
         {
             Connect();
             string[] buttons = { "btnConfig", "btnTesti", "btnCombustibili", "btnAllarmi", "btnAnalisi", "btnInfo" };
-            string[] pages = { "groupConfigurazione", "groupTesti", "groupCombustibili", "groupAllarmi", "groupAnalisi", "groupInfoDispoistivo" };
+            string[] pages = { "groupConfigurazione", "groupTesti", "groupCombustibili", "groupAllarmi", "groupAnalisi", "groupInfoDispositivo" };
             for (int i = 0; i < buttons.Length; i++)
             {
                 UI.Field<UserButton>(_main, buttons[i]).GetType().GetMethod("OnClick", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)

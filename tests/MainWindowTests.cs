@@ -18,10 +18,10 @@ namespace Tests
                 Assert.True(UI.Pump(() => UI.Find<TextInput>(main, "txtState").Text == "Non connesso", 5000));
                 Assert.Equal(new[] { "File", "Comunicazione", "Finestre", "Strumenti", "Aiuto" },
                     main.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
-                foreach (string page in new[] { "groupInfoDispoistivo", "groupConfigurazione", "groupTesti", "groupCombustibili", "groupAllarmi", "groupAnalisi" })
+                foreach (string page in new[] { "groupInfoDispositivo", "groupConfigurazione", "groupTesti", "groupCombustibili", "groupAllarmi", "groupAnalisi" })
                     Assert.NotNull(UI.Find<GroupBox>(main, page));
-                Assert.True(UI.Find<GroupBox>(main, "groupInfoDispoistivo").Visible);
-                Assert.Equal("Informazioni strumento", UI.Find<GroupBox>(main, "groupInfoDispoistivo").Text);
+                Assert.True(UI.Find<GroupBox>(main, "groupInfoDispositivo").Visible);
+                Assert.Equal("Informazioni strumento", UI.Find<GroupBox>(main, "groupInfoDispositivo").Text);
                 Assert.Equal(frmMain.SECURITYLEVEL.CLIENTE, UI.Field<frmMain.SECURITYLEVEL>(main, "_security_level"));
                 Assert.Equal("Chemist 400B", UI.Find<ComboBox>(main, "cmbModel").Text);
                 main.Close();

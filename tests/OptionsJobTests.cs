@@ -105,7 +105,7 @@ namespace Tests
                 UI.Click(UI.Menu(_main, "Strumenti", "Lingua"));
                 Assert.Equal(new[] { "File", "Communication", "Windows", "Tools", "Help" },
                     _main.MainMenuStrip.Items.Cast<ToolStripItem>().Select(i => i.Text).ToArray());
-                Assert.Equal("Device information", UI.Find<GroupBox>(_main, "groupInfoDispoistivo").Text);
+                Assert.Equal("Device information", UI.Find<GroupBox>(_main, "groupInfoDispositivo").Text);
                 UserButton connect = UI.Field<UserButton>(_main, "btnConnect");
                 Assert.Equal(new[] { "Connect", "Disconnect" }, new[] { connect.OffText, connect.OnText });
                 Assert.Equal("Analysis", UI.Field<ListView>(_main, "listAnalisi").Columns[4].Text);

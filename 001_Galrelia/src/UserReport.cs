@@ -401,41 +401,41 @@ namespace Galrelia
 
             int yy = 17;
 
-            Rectangle rrr = new Rectangle(0, y, 200, yy);
+            Rectangle rect = new Rectangle(0, y, 200, yy);
 
             format.Alignment = StringAlignment.Near;
             format.LineAlignment = StringAlignment.Near;
-            g.DrawString(header, fb, br, rrr, format);
+            g.DrawString(header, fb, br, rect, format);
 
-            rrr.X = 120;
-            g.DrawString(um, fi, br, rrr, format);
+            rect.X = 120;
+            g.DrawString(um, fi, br, rect, format);
 
             if (ShowColumn[0])
             {
-                rrr.X = 140;
+                rect.X = 140;
                 format.Alignment = StringAlignment.Far;
-                g.DrawString(v1, fn, br, rrr, format);
+                g.DrawString(v1, fn, br, rect, format);
             }
 
             if (ShowColumn[1])
             {
-                rrr.X = 340;
+                rect.X = 340;
                 format.Alignment = StringAlignment.Far;
-                g.DrawString(v2, fn, br, rrr, format);
+                g.DrawString(v2, fn, br, rect, format);
             }
 
             if (ShowColumn[2])
             {
-                rrr.X = 540;
+                rect.X = 540;
                 format.Alignment = StringAlignment.Far;
-                g.DrawString(v3, fn, br, rrr, format);
+                g.DrawString(v3, fn, br, rect, format);
             }
 
             if (ShowColumn[3])
             {
-                rrr.X = 740;
+                rect.X = 740;
                 format.Alignment = StringAlignment.Far;
-                g.DrawString(avg, fn, br, rrr, format);
+                g.DrawString(avg, fn, br, rect, format);
             }
             format.Dispose();
 
@@ -457,30 +457,30 @@ namespace Galrelia
 
             int yy = 17;
 
-            Rectangle rrr = new Rectangle(0, y, 200, yy);
+            Rectangle rect = new Rectangle(0, y, 200, yy);
 
             format.Alignment = StringAlignment.Near;
             format.LineAlignment = StringAlignment.Near;
-            g.DrawString(header, fb, br, rrr, format);
+            g.DrawString(header, fb, br, rect, format);
 
-            rrr.X = 120;
-            g.DrawString(um, fi, br, rrr, format);
+            rect.X = 120;
+            g.DrawString(um, fi, br, rect, format);
 
-            rrr.X = 140;
+            rect.X = 140;
             format.Alignment = StringAlignment.Far;
-            g.DrawString(v1, fn, br, rrr, format);
+            g.DrawString(v1, fn, br, rect, format);
 
-            rrr.X = 340;
+            rect.X = 340;
             format.Alignment = StringAlignment.Far;
-            g.DrawString(v2, fn, br, rrr, format);
+            g.DrawString(v2, fn, br, rect, format);
 
-            rrr.X = 540;
+            rect.X = 540;
             format.Alignment = StringAlignment.Far;
-            g.DrawString(v3, fn, br, rrr, format);
+            g.DrawString(v3, fn, br, rect, format);
 
-            rrr.X = 740;
+            rect.X = 740;
             format.Alignment = StringAlignment.Far;
-            g.DrawString(avg, fn, br, rrr, format);
+            g.DrawString(avg, fn, br, rect, format);
 
             y += (yy + 4);
         }

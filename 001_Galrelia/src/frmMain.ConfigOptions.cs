@@ -2,12 +2,8 @@ namespace Galrelia
 {
     using System;
     using System.Windows.Forms;
-    using System.Windows.Forms.DataVisualization.Charting;
     using System.Management;
-    using System.Reflection.Emit;
-    using System.ComponentModel.Design;
     using Rebex.Net;
-    using System.Web;
 
     public partial class frmMain : Form
     {

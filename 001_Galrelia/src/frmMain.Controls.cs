@@ -18,7 +18,7 @@ namespace Galrelia
             tab_page.SuspendLayout();
 
             tab_page.BackColor = System.Drawing.SystemColors.Control;
-            int num = 28;
+            int row_height = 28;
             for (int fu = 1; fu <= 16; fu++)
             {
                 Label label = new System.Windows.Forms.Label();
@@ -26,62 +26,62 @@ namespace Galrelia
                 label.TextAlign = ContentAlignment.MiddleCenter;
                 label.Text = (fu + start_idx).ToString();
                 label.Size = new Size(25, 23);
-                label.Location = new Point(2, 53 + num * (fu - 1));
+                label.Location = new Point(2, 53 + row_height * (fu - 1));
                 label.Font = new Font(label.Font.FontFamily, 8f, FontStyle.Regular);
                 label.BackColor = System.Drawing.SystemColors.Control;
                 TextInput textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtNomeComb" + (fu + start_idx).ToString(), new Point(37, 53 + num * (fu - 1)), new Size(95, 23), false, 0m, 0m, 17, tab_page, ro);
+                this.SetupTI(textInput, "txtNomeComb" + (fu + start_idx).ToString(), new Point(37, 53 + row_height * (fu - 1)), new Size(95, 23), false, 0m, 0m, 17, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtCO2max" + (fu + start_idx).ToString(), new Point(142, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtCO2max" + (fu + start_idx).ToString(), new Point(142, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtA1_" + (fu + start_idx).ToString(), new Point(200, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtA1_" + (fu + start_idx).ToString(), new Point(200, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtA2_" + (fu + start_idx).ToString(), new Point(258, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtA2_" + (fu + start_idx).ToString(), new Point(258, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtB_" + (fu + start_idx).ToString(), new Point(316, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 0.1m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtB_" + (fu + start_idx).ToString(), new Point(316, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 0.1m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtCOconv" + (fu + start_idx).ToString(), new Point(374, 53 + num * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtCOconv" + (fu + start_idx).ToString(), new Point(374, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtNOconv" + (fu + start_idx).ToString(), new Point(432, 53 + num * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtNOconv" + (fu + start_idx).ToString(), new Point(432, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtNOxconv" + (fu + start_idx).ToString(), new Point(490, 53 + num * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtNOxconv" + (fu + start_idx).ToString(), new Point(490, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtSOxconv" + (fu + start_idx).ToString(), new Point(548, 53 + num * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtSOxconv" + (fu + start_idx).ToString(), new Point(548, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0.5m, 5m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtPCI" + (fu + start_idx).ToString(), new Point(606, 53 + num * (fu - 1)), new Size(55, 23), true, 1000m, 65535m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtPCI" + (fu + start_idx).ToString(), new Point(606, 53 + row_height * (fu - 1)), new Size(55, 23), true, 1000m, 65535m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtPCS" + (fu + start_idx).ToString(), new Point(664, 53 + num * (fu - 1)), new Size(55, 23), true, 1000m, 65535m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtPCS" + (fu + start_idx).ToString(), new Point(664, 53 + row_height * (fu - 1)), new Size(55, 23), true, 1000m, 65535m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtmH2O" + (fu + start_idx).ToString(), new Point(722, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtmH2O" + (fu + start_idx).ToString(), new Point(722, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 10m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtmAria" + (fu + start_idx).ToString(), new Point(780, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtmAria" + (fu + start_idx).ToString(), new Point(780, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
                 textInput = new TextInput();
                 tab_page.Controls.Add(textInput);
-                this.SetupTI(textInput, "txtVGasDry" + (fu + start_idx).ToString(), new Point(838, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
+                this.SetupTI(textInput, "txtVGasDry" + (fu + start_idx).ToString(), new Point(838, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 100m, 32767, tab_page, ro);
                 if (!ro)
                 {
                     textInput = new TextInput();
                     tab_page.Controls.Add(textInput);
-                    this.SetupTI(textInput, "txtRho" + (fu + start_idx).ToString(), new Point(896, 53 + num * (fu - 1)), new Size(55, 23), true, 0m, 10000m, 32767, tab_page, ro);
+                    this.SetupTI(textInput, "txtRho" + (fu + start_idx).ToString(), new Point(896, 53 + row_height * (fu - 1)), new Size(55, 23), true, 0m, 10000m, 32767, tab_page, ro);
                 }
                 if (!ro)
                 {
                     UserCombo userCombo = new UserCombo();
                     tab_page.Controls.Add(userCombo);
-                    this.SetupUserCombo(userCombo, "txtPhaseUser" + (fu + start_idx).ToString(), new Point(954, 53 + num * (fu - 1)), new Size(70, 22), tab_page, ro);
+                    this.SetupUserCombo(userCombo, "txtPhaseUser" + (fu + start_idx).ToString(), new Point(954, 53 + row_height * (fu - 1)), new Size(70, 22), tab_page, ro);
                 }
             }
             tab_page.ResumeLayout(false);
@@ -102,11 +102,11 @@ namespace Galrelia
 
             if (ro)
             {
-                ((TextInput)ti).TextEnabled = false;
+                ti.TextEnabled = false;
             }
             else
             {
-                ((TextInput)ti).TextEnabled = true;
+                ti.TextEnabled = true;
             }
 
             ti.Font = new Font("Arial", 8);
@@ -122,11 +122,11 @@ namespace Galrelia
 
             if (ro)
             {
-                ((UserCombo)cmb).Enabled = false;
+                cmb.Enabled = false;
             }
             else
             {
-                ((UserCombo)cmb).Enabled = true;
+                cmb.Enabled = true;
             }
 
             cmb.Font = new Font("Arial", 8);
@@ -147,41 +147,39 @@ namespace Galrelia
 
         private void SetFuelsLabels(Font f)
         {
-            foreach (object obj in this.tabPageFixedFuels.Controls)
+            foreach (Control control in this.tabPageFixedFuels.Controls)
             {
-                Control control = (Control)obj;
                 if (control is Label)
                 {
                     control.Font = f;
                 }
             }
-            foreach (object obj2 in this.tabPageUserFuels.Controls)
+            foreach (Control control in this.tabPageUserFuels.Controls)
             {
-                Control control2 = (Control)obj2;
-                if (control2 is Label)
+                if (control is Label)
                 {
-                    control2.Font = f;
+                    control.Font = f;
                 }
             }
         }
 
         private void txtDiluitorThres_Leave(object sender, EventArgs e)
         {
-            ushort num = 0;
-            ushort num2 = 0;
-            if (ushort.TryParse(this.txtDiluitorThres.Text, out num))
+            ushort value = 0;
+            ushort rounded = 0;
+            if (ushort.TryParse(this.txtDiluitorThres.Text, out value))
             {
-                if (num >= 100 && num <= 3000)
+                if (value >= 100 && value <= 3000)
                 {
-                    num2 = (ushort)(Math.Round((double)num / 100.0, 0) * 100.0);
+                    rounded = (ushort)(Math.Round((double)value / 100.0, 0) * 100.0);
                 }
                 else
                 {
-                    num2 = (ushort)(Math.Round((double)num / 500.0, 0) * 500.0);
+                    rounded = (ushort)(Math.Round((double)value / 500.0, 0) * 500.0);
                 }
-                if (num2 != num)
+                if (rounded != value)
                 {
-                    this.txtDiluitorThres.Text = num2.ToString();
+                    this.txtDiluitorThres.Text = rounded.ToString();
                 }
             }
         }
@@ -191,22 +189,21 @@ namespace Galrelia
             if (this._chemist_comm.IsConnected)
             {
                 Communication.LinguaDispositivo linguaDispositivo = (Communication.LinguaDispositivo)this.cmbLingua.SelectedItem;
-                byte[] array;
-                if (linguaDispositivo.CodiceLingua != this._chemist_data._ConfigOperator.language && this._chemist_comm.ReadCombustibiliLingua(linguaDispositivo.CodiceLingua, out array))
+                byte[] buffer_combustibili;
+                if (linguaDispositivo.CodiceLingua != this._chemist_data._ConfigOperator.language && this._chemist_comm.ReadCombustibiliLingua(linguaDispositivo.CodiceLingua, out buffer_combustibili))
                 {
                     this._chemist_data._ConfigOperator.language = linguaDispositivo.CodiceLingua;
                     for (int i = 0; i < 16; i++)
                     {
-                        int num = 128;
-                        byte[] array2 = new byte[num];
-                        Buffer.BlockCopy(array, num * i, array2, 0, array2.Length);
-                        CopyStruct<ChemistStruct.CoefUNI10389>.ByteToStruct(ref this._chemist_data._CoefUNI10389[i], array2);
-                        byte[] array3 = new byte[num - 2];
-                        Buffer.BlockCopy(array2, 0, array3, 0, array3.Length);
-                        ushort value = CRC.CalcCRC(array3, "anewznfbes");
+                        byte[] buffer_comb = new byte[ChemistStruct.STRUCT_LEN_CoefUNI10389];
+                        Buffer.BlockCopy(buffer_combustibili, ChemistStruct.STRUCT_LEN_CoefUNI10389 * i, buffer_comb, 0, buffer_comb.Length);
+                        CopyStruct<ChemistStruct.CoefUNI10389>.ByteToStruct(ref this._chemist_data._CoefUNI10389[i], buffer_comb);
+                        byte[] buffer_crc = new byte[ChemistStruct.STRUCT_LEN_CoefUNI10389 - 2];
+                        Buffer.BlockCopy(buffer_comb, 0, buffer_crc, 0, buffer_crc.Length);
+                        ushort value = CRC.CalcCRC(buffer_crc, "anewznfbes");
                         this._chemist_data._CoefUNI10389[i].crc16 = value;
                     }
-                    this.LoadDataFiledsCombustibili();
+                    this.LoadDataFieldsCombustibili();
                     this.UpdateComboBox();
                 }
             }
@@ -256,146 +253,146 @@ namespace Galrelia
                 return list;
             }
             ChemistStruct.PLANT plant = this._chemist_data._plant[index];
-            ChemistStruct.CALCULATION[] array = new ChemistStruct.CALCULATION[4];
-            array[0] = this._chemist_data._calculation[0, index];
-            array[1] = this._chemist_data._calculation[1, index];
-            array[2] = this._chemist_data._calculation[2, index];
-            array[3] = this._chemist_data._calculation[3, index];
-            ChemistStruct.ANALYSIS[] array2 = new ChemistStruct.ANALYSIS[4];
-            array2[0] = this._chemist_data._analysis[0, index];
-            array2[1] = this._chemist_data._analysis[1, index];
-            array2[2] = this._chemist_data._analysis[2, index];
-            array2[3] = this._chemist_data._analysis[3, index];
-            decimal d;
-            F24.F24STATE f24STATE;
+            ChemistStruct.CALCULATION[] calcArray = new ChemistStruct.CALCULATION[4];
+            calcArray[0] = this._chemist_data._calculation[0, index];
+            calcArray[1] = this._chemist_data._calculation[1, index];
+            calcArray[2] = this._chemist_data._calculation[2, index];
+            calcArray[3] = this._chemist_data._calculation[3, index];
+            ChemistStruct.ANALYSIS[] analysisArray = new ChemistStruct.ANALYSIS[4];
+            analysisArray[0] = this._chemist_data._analysis[0, index];
+            analysisArray[1] = this._chemist_data._analysis[1, index];
+            analysisArray[2] = this._chemist_data._analysis[2, index];
+            analysisArray[3] = this._chemist_data._analysis[3, index];
+            decimal value;
+            F24.F24STATE status;
             F24.F24TYPE type;
-            bool flag;
-            int num;
+            bool alarm;
+            int resol;
             GasAnalysis gasAnalysis = new GasAnalysis();
-            F24.F24ToDecimal(array2[3].gas1, out d, out f24STATE, out type, out flag, out num);
+            F24.F24ToDecimal(analysisArray[3].gas1, out value, out status, out type, out alarm, out resol);
             gasAnalysis.TYPE = type;
             gasAnalysis.gas = new int[]
             {
-                array2[0].gas1,
-                array2[1].gas1,
-                array2[2].gas1,
-                array2[3].gas1
+                analysisArray[0].gas1,
+                analysisArray[1].gas1,
+                analysisArray[2].gas1,
+                analysisArray[3].gas1
             };
             gasAnalysis.gas_ref0 = new int[]
             {
-                array[0].gas1_ref0,
-                array[1].gas1_ref0,
-                array[2].gas1_ref0,
-                array[3].gas1_ref0
+                calcArray[0].gas1_ref0,
+                calcArray[1].gas1_ref0,
+                calcArray[2].gas1_ref0,
+                calcArray[3].gas1_ref0
             };
             gasAnalysis.gas_refO2 = new int[]
             {
-                array[0].gas1_refO2,
-                array[1].gas1_refO2,
-                array[2].gas1_refO2,
-                array[3].gas1_refO2
+                calcArray[0].gas1_refO2,
+                calcArray[1].gas1_refO2,
+                calcArray[2].gas1_refO2,
+                calcArray[3].gas1_refO2
             };
             list.Add(gasAnalysis);
             gasAnalysis = new GasAnalysis();
-            F24.F24ToDecimal(array2[3].gas2, out d, out f24STATE, out type, out flag, out num);
+            F24.F24ToDecimal(analysisArray[3].gas2, out value, out status, out type, out alarm, out resol);
             gasAnalysis.TYPE = type;
             gasAnalysis.gas = new int[]
             {
-                array2[0].gas2,
-                array2[1].gas2,
-                array2[2].gas2,
-                array2[3].gas2
+                analysisArray[0].gas2,
+                analysisArray[1].gas2,
+                analysisArray[2].gas2,
+                analysisArray[3].gas2
             };
             gasAnalysis.gas_ref0 = new int[]
             {
-                array[0].gas2_ref0,
-                array[1].gas2_ref0,
-                array[2].gas2_ref0,
-                array[3].gas2_ref0
+                calcArray[0].gas2_ref0,
+                calcArray[1].gas2_ref0,
+                calcArray[2].gas2_ref0,
+                calcArray[3].gas2_ref0
             };
             gasAnalysis.gas_refO2 = new int[]
             {
-                array[0].gas2_refO2,
-                array[1].gas2_refO2,
-                array[2].gas2_refO2,
-                array[3].gas2_refO2
+                calcArray[0].gas2_refO2,
+                calcArray[1].gas2_refO2,
+                calcArray[2].gas2_refO2,
+                calcArray[3].gas2_refO2
             };
             list.Add(gasAnalysis);
             gasAnalysis = new GasAnalysis();
-            F24.F24ToDecimal(array2[3].gas3, out d, out f24STATE, out type, out flag, out num);
+            F24.F24ToDecimal(analysisArray[3].gas3, out value, out status, out type, out alarm, out resol);
             gasAnalysis.TYPE = type;
             gasAnalysis.gas = new int[]
             {
-                array2[0].gas3,
-                array2[1].gas3,
-                array2[2].gas3,
-                array2[3].gas3
+                analysisArray[0].gas3,
+                analysisArray[1].gas3,
+                analysisArray[2].gas3,
+                analysisArray[3].gas3
             };
             gasAnalysis.gas_ref0 = new int[]
             {
-                array[0].gas3_ref0,
-                array[1].gas3_ref0,
-                array[2].gas3_ref0,
-                array[3].gas3_ref0
+                calcArray[0].gas3_ref0,
+                calcArray[1].gas3_ref0,
+                calcArray[2].gas3_ref0,
+                calcArray[3].gas3_ref0
             };
             gasAnalysis.gas_refO2 = new int[]
             {
-                array[0].gas3_refO2,
-                array[1].gas3_refO2,
-                array[2].gas3_refO2,
-                array[3].gas3_refO2
+                calcArray[0].gas3_refO2,
+                calcArray[1].gas3_refO2,
+                calcArray[2].gas3_refO2,
+                calcArray[3].gas3_refO2
             };
             list.Add(gasAnalysis);
             gasAnalysis = new GasAnalysis();
-            F24.F24ToDecimal(array2[3].gas4, out d, out f24STATE, out type, out flag, out num);
+            F24.F24ToDecimal(analysisArray[3].gas4, out value, out status, out type, out alarm, out resol);
             gasAnalysis.TYPE = type;
             gasAnalysis.gas = new int[]
             {
-                array2[0].gas4,
-                array2[1].gas4,
-                array2[2].gas4,
-                array2[3].gas4
+                analysisArray[0].gas4,
+                analysisArray[1].gas4,
+                analysisArray[2].gas4,
+                analysisArray[3].gas4
             };
             gasAnalysis.gas_ref0 = new int[]
             {
-                array[0].gas4_ref0,
-                array[1].gas4_ref0,
-                array[2].gas4_ref0,
-                array[3].gas4_ref0
+                calcArray[0].gas4_ref0,
+                calcArray[1].gas4_ref0,
+                calcArray[2].gas4_ref0,
+                calcArray[3].gas4_ref0
             };
             gasAnalysis.gas_refO2 = new int[]
             {
-                array[0].gas4_refO2,
-                array[1].gas4_refO2,
-                array[2].gas4_refO2,
-                array[3].gas4_refO2
+                calcArray[0].gas4_refO2,
+                calcArray[1].gas4_refO2,
+                calcArray[2].gas4_refO2,
+                calcArray[3].gas4_refO2
             };
             list.Add(gasAnalysis);
             gasAnalysis = new GasAnalysis();
-            F24.F24ToDecimal(array[3].gasNOx, out d, out f24STATE, out type, out flag, out num);
-            if (f24STATE == F24.F24STATE.MEAS_OK)
+            F24.F24ToDecimal(calcArray[3].gasNOx, out value, out status, out type, out alarm, out resol);
+            if (status == F24.F24STATE.MEAS_OK)
             {
                 gasAnalysis.TYPE = F24.F24TYPE.TYPE_TrueNOx;
                 gasAnalysis.gas = new int[]
                 {
-                    array[0].gasNOx,
-                    array[1].gasNOx,
-                    array[2].gasNOx,
-                    array[3].gasNOx
+                    calcArray[0].gasNOx,
+                    calcArray[1].gasNOx,
+                    calcArray[2].gasNOx,
+                    calcArray[3].gasNOx
                 };
                 gasAnalysis.gas_ref0 = new int[]
                 {
-                    array[0].gasNOx_ref0,
-                    array[1].gasNOx_ref0,
-                    array[2].gasNOx_ref0,
-                    array[3].gasNOx_ref0
+                    calcArray[0].gasNOx_ref0,
+                    calcArray[1].gasNOx_ref0,
+                    calcArray[2].gasNOx_ref0,
+                    calcArray[3].gasNOx_ref0
                 };
                 gasAnalysis.gas_refO2 = new int[]
                 {
-                    array[0].gasNOx_refO2,
-                    array[1].gasNOx_refO2,
-                    array[2].gasNOx_refO2,
-                    array[3].gasNOx_refO2
+                    calcArray[0].gasNOx_refO2,
+                    calcArray[1].gasNOx_refO2,
+                    calcArray[2].gasNOx_refO2,
+                    calcArray[3].gasNOx_refO2
                 };
                 gasAnalysis.trueNOx = (type == F24.F24TYPE.TYPE_TrueNOx || type == F24.F24TYPE.TYPE_TrueNOx_LOW);
                 list.Add(gasAnalysis);

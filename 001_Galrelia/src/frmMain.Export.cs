@@ -102,13 +102,13 @@ namespace Galrelia
 					string	unit, un_tgas, un_tair, un_flow, un_lamda;
 					// Each call overwrites un_tgas, so the unit label comes from the fourth call.
 					// All four slots are assumed to share one unit.
-					object[] held   = new object[4]{ConvF24Value(an[0].Tgas, out un_tgas, out types),
+					object[] tgas   = new object[4]{ConvF24Value(an[0].Tgas, out un_tgas, out types),
 																	ConvF24Value(an[1].Tgas, out un_tgas, out types),
                                                                     ConvF24Value(an[2].Tgas, out un_tgas, out types),
                                                                     ConvF24Value(an[3].Tgas, out un_tgas, out types)};
-					export.AddField(LanguageManager.GetTextFromID("1087"), un_tgas, held);
+					export.AddField(LanguageManager.GetTextFromID("1087"), un_tgas, tgas);
 
-					object[] hera   = new object[4]{ConvF24Value(an[0].Tair, out un_tair, out types),
+					object[] tair   = new object[4]{ConvF24Value(an[0].Tair, out un_tair, out types),
 																	ConvF24Value(an[1].Tair, out un_tair, out types),
                                                                     ConvF24Value(an[2].Tair, out un_tair, out types),
                                                                     ConvF24Value(an[3].Tair, out un_tair, out types)};
@@ -119,11 +119,11 @@ namespace Galrelia
                         (F24.GetF24Type(an[2].Tair) == F24.F24TYPE.TYPE_T_Boiler) ||
                         (F24.GetF24Type(an[3].Tair) == F24.F24TYPE.TYPE_T_Boiler))
 					{
-						export.AddField(LanguageManager.GetTextFromID("1088") + "*", un_tair, hera);
+						export.AddField(LanguageManager.GetTextFromID("1088") + "*", un_tair, tair);
 					}
 					else
 					{
-						export.AddField(LanguageManager.GetTextFromID("1088"), un_tair, hera);
+						export.AddField(LanguageManager.GetTextFromID("1088"), un_tair, tair);
 					}
 
                     List<GasAnalysis>   gas_an_list = BuildListGasAnalysis(n);
@@ -358,37 +358,37 @@ namespace Galrelia
                                                                 ConvF24Value(cl[3].lambda, out un_lamda, out types)};
 					export.AddField(LanguageManager.GetTextFromID("1154"), "", lambda);
 
-					object[] b_l=new object[4]{ConvF24Value(cl[0].Qs, out un_flow, out types), 
+					object[] values=new object[4]{ConvF24Value(cl[0].Qs, out un_flow, out types), 
 																	ConvF24Value(cl[1].Qs, out un_flow, out types),
                                                                     ConvF24Value(cl[2].Qs, out un_flow, out types),
                                                                     ConvF24Value(cl[3].Qs, out un_flow, out types)};
-					export.AddField(LanguageManager.GetTextFromID("1157"), "%", b_l);
+					export.AddField(LanguageManager.GetTextFromID("1157"), "%", values);
 
-					b_l=new object[4]{	ConvF24Value(cl[0].Es, out unit, out types), 
+					values=new object[4]{	ConvF24Value(cl[0].Es, out unit, out types), 
 																	ConvF24Value(cl[1].Es, out unit, out types),
                                                                     ConvF24Value(cl[2].Es, out unit, out types),
                                                                     ConvF24Value(cl[3].Es, out unit, out types)};
-                    export.AddField(LanguageManager.GetTextFromID("1155"), "%", b_l);
+                    export.AddField(LanguageManager.GetTextFromID("1155"), "%", values);
 
-					b_l=new object[4]{	ConvF24Value(cl[0].Ec, out unit, out types), 
+					values=new object[4]{	ConvF24Value(cl[0].Ec, out unit, out types), 
 										ConvF24Value(cl[1].Ec, out unit, out types),
                                         ConvF24Value(cl[2].Ec, out unit, out types),
                                         ConvF24Value(cl[3].Ec, out unit, out types)};
-					export.AddField(LanguageManager.GetTextFromID("1194"), "%", b_l);
+					export.AddField(LanguageManager.GetTextFromID("1194"), "%", values);
 					
-					b_l=new object[4]{	ConvF24Value(cl[0].Et, out unit, out types), 
+					values=new object[4]{	ConvF24Value(cl[0].Et, out unit, out types), 
 																	ConvF24Value(cl[1].Et, out unit, out types),
                                                                     ConvF24Value(cl[2].Et, out unit, out types),
                                                                     ConvF24Value(cl[3].Et, out unit, out types)};
-                    export.AddField(LanguageManager.GetTextFromID("1156"), "%", b_l);
+                    export.AddField(LanguageManager.GetTextFromID("1156"), "%", values);
 
                     // ΔT uses the delta conversion, not the plain value conversion, and its unit
                     // comes from the fourth call.
-                    b_l=new object[4]{	ConvF24DeltaT(cl[0].dT, out unit, out types), 
+                    values=new object[4]{	ConvF24DeltaT(cl[0].dT, out unit, out types), 
                                                                 ConvF24DeltaT(cl[1].dT, out unit, out types),
                                                                 ConvF24DeltaT(cl[2].dT, out unit, out types),
                                                                 ConvF24DeltaT(cl[3].dT, out unit, out types)};
-                    export.AddField("ΔT", unit, b_l);
+                    export.AddField("ΔT", unit, values);
 
                     if (NOx_factor != null)
                     {
@@ -493,26 +493,26 @@ namespace Galrelia
 					}
 					else
 					{
-						int	n_s = 0;
+						int	nero_sum = 0;
 						int	count = 0;
 						if(pl.nero1 != 0xFF)
 						{
 							count++;
-							n_s += pl.nero1;
+							nero_sum += pl.nero1;
 						}
 						if(pl.nero2 != 0xFF)
 						{
 							count++;
-							n_s += pl.nero2;
+							nero_sum += pl.nero2;
 						}
 						if(pl.nero3 != 0xFF)
 						{
 							count++;
-							n_s += pl.nero3;
+							nero_sum += pl.nero3;
 						}
 						// The average covers only the readings that were taken, and count is at
 						// least 1 here. Integer division truncates it, so 2 and 3 give 2.
-						nero = (byte)(n_s/count);
+						nero = (byte)(nero_sum/count);
 					}
 
 					object[]	fum_opa = new object[4]{GetNero  (pl.nero1),
@@ -584,7 +584,7 @@ namespace Galrelia
 
             frmWait_pc.AutoProgress = false;
             frmWait_pc.Message = LanguageManager.GetTextFromID("1193");
-            frmWait_pc.Tittle = LanguageManager.GetTextFromID("1192");			
+            frmWait_pc.Title = LanguageManager.GetTextFromID("1192");			
             frmWait_pc.SearchingDevice = false;
 
             frmWait_pc.Show();
@@ -744,9 +744,9 @@ namespace Galrelia
 		{		
 			RegistryKey oKey;
 			RegistryKey oSubKey;
-			bool foundAcrobin;
+			bool foundAcrobat;
 
-			foundAcrobin = false;
+			foundAcrobat = false;
 			
 			// open the registry key that holds all software and version details
 			oKey = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("Adobe");
@@ -762,11 +762,11 @@ namespace Galrelia
 				{
 					Console.WriteLine("The following version(s) of Acrobat Reader are installed: ");
 
-					foundAcrobin = true;
+					foundAcrobat = true;
 				}				
 			}
 			
-			return foundAcrobin;
+			return foundAcrobat;
 		}
 
 		private void LaunchHelpFile()

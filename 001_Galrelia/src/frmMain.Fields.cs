@@ -13,7 +13,7 @@ namespace Galrelia
 
         #region * Gestione Combustibile
 
-        private void LoadDataFiledsCombustibili()
+        private void LoadDataFieldsCombustibili()
         {
             bool show = ShowGasDry(_chemist_data);
 
@@ -216,10 +216,10 @@ namespace Galrelia
                     chkStampaNormative.Checked = _file_data._ConfigNoOperator.standard == 1;
 
                 cmbLingua.Items.Clear();
-                cmbLingua.Items.AddRange(_lingue_dispostivio.ToArray());
+                cmbLingua.Items.AddRange(_lingue_dispositivo.ToArray());
                 if (_file_data.language >= 0)
                 {
-                    foreach (Communication.LinguaDispositivo ld in _lingue_dispostivio)
+                    foreach (Communication.LinguaDispositivo ld in _lingue_dispositivo)
                     {
                         if (ld.CodiceLingua == _file_data.language)
                         {
@@ -826,7 +826,7 @@ namespace Galrelia
             frmWait f = new frmWait(this);
             f.AutoProgress = false;
             f.Message = LanguageManager.GetTextFromID("1005");
-            f.Tittle = LanguageManager.GetTextFromID("1130");
+            f.Title = LanguageManager.GetTextFromID("1130");
             f.SearchingDevice = false;
             f.Show();
             f.OnAbort += new Galrelia.frmWait._on_abort(frm_OnAbort);

@@ -4,7 +4,6 @@ using System.Windows.Forms;
 using System.Collections.Generic;
 using System.IO.Ports;
 using System.Management;
-using System.Security.Cryptography;
 
 
 namespace Galrelia
@@ -47,11 +46,11 @@ namespace Galrelia
 				chkStampaNormative.Checked = _chemist_data._ConfigNoOperator.standard == 1;
 
 				cmbLingua.Items.Clear();
-				cmbLingua.Items.AddRange(_lingue_dispostivio.ToArray());
+				cmbLingua.Items.AddRange(_lingue_dispositivo.ToArray());
 
 				if (_chemist_data.language >= 0)
 				{
-					foreach (Communication.LinguaDispositivo l in _lingue_dispostivio)
+					foreach (Communication.LinguaDispositivo l in _lingue_dispositivo)
 					{
 						if (l.CodiceLingua == _chemist_data.language)
 						{
@@ -280,7 +279,7 @@ namespace Galrelia
 				this.txtPresM4.Text = _chemist_data.GetStringPresentationMagg(3);
 				
 				//inserisco i dati nei campi comb
-				LoadDataFiledsCombustibili();
+				LoadDataFieldsCombustibili();
 				
 				//inserisco i dati nei campi allarmi
 				SetAllarme(cmbAlarm1, cmbStatoAlarm1, txtSogliaAlarm1, cmbUM1, _chemist_data._ConfAllAllarm.Conf_Allarm[0]);

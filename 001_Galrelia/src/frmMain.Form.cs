@@ -87,7 +87,7 @@ namespace Galrelia
         private bool _readConfigNoOperator, _readConfigOperator, _readCoefUNI10389, _readConfAllarm, _readStringHeaderPrint,
             _readStringOperator, _readStringService, _readStringPresentationNorm, _readStringPresentationMagg, _readMaintenance, _readSensors;
         private List<Combustibile> _combustibili = new List<Combustibile>();
-        private List<Communication.LinguaDispositivo> _lingue_dispostivio = new List<Communication.LinguaDispositivo>();
+        private List<Communication.LinguaDispositivo> _lingue_dispositivo = new List<Communication.LinguaDispositivo>();
         private List<string> _nomi_clienti_analisi = new List<string>();
         private F24.F24TYPE[] _sensors_type = new F24.F24TYPE[4];
         private TextInput _selected_comb;
@@ -106,7 +106,7 @@ namespace Galrelia
         private TextInput txtState;
         private System.Windows.Forms.Timer timerConnessione;
 
-        private GroupBox groupInfoDispoistivo;
+        private GroupBox groupInfoDispositivo;
         private Label lblModello, lblVersioneFW, lblVersioneHW, lblVersioneEEP, lblProtocol;
         private UserCombo cmbModel, cmbRetailer;
         private TextInput txtMarchioGalrelia, txtSeriale, txtPassword, txtManutenzione, txtOreFunzionamento;
@@ -344,7 +344,7 @@ namespace Galrelia
 
         private void InitializePageInfo()
         {
-            GroupBox g = groupInfoDispoistivo = AddPage("groupInfoDispoistivo", "0173");
+            GroupBox g = groupInfoDispositivo = AddPage("groupInfoDispositivo", "0173");
             lblModello = new Label { Location = new Point(20, 24), Size = new Size(420, 28), Font = new Font("Arial", 14, FontStyle.Bold) };
             g.Controls.Add(lblModello);
             AddLabel(g, "2100", 20, 60, 160);

@@ -318,8 +318,8 @@ namespace Galrelia
 
             // The list is cleared before each attempt so that a retried read does not add the same
             // languages twice.
-            _lingue_dispostivio.Clear();
-            if(!_chemist_comm.ReadLingueDispositivo(_lingue_dispostivio))
+            _lingue_dispositivo.Clear();
+            if(!_chemist_comm.ReadLingueDispositivo(_lingue_dispositivo))
             {
               _read_chemist_retry++;
             }
@@ -969,7 +969,7 @@ namespace Galrelia
         _form_wait = new frmWait(this);
         _form_wait.AutoProgress = true;
         _form_wait.Message = LanguageManager.GetTextFromID("1038") + " " + _chemist_comm.CurrentComPort;
-        _form_wait.Tittle = LanguageManager.GetTextFromID("1039");
+        _form_wait.Title = LanguageManager.GetTextFromID("1039");
         _form_wait.FormClosed += _form_wait_FormClosed;
         _form_wait.SearchingDevice = true;
         _form_wait.Show();
@@ -1145,9 +1145,9 @@ namespace Galrelia
 
     private void btnInfo_Click(object sender, EventArgs e)
     {
-      groupInfoDispoistivo.Visible = true;
-      groupInfoDispoistivo.Dock = DockStyle.Fill;
-      groupInfoDispoistivo.BringToFront();
+      groupInfoDispositivo.Visible = true;
+      groupInfoDispositivo.Dock = DockStyle.Fill;
+      groupInfoDispositivo.BringToFront();
     }
 
     private void btnConfig_Click(object sender, EventArgs e)

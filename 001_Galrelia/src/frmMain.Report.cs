@@ -169,22 +169,22 @@ namespace Galrelia
             gasAnalysisO2 = this.GetGasAnalysis(F24.F24TYPE.TYPE_O2, listGasAnalysis);
             if (gasAnalysisO2 != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisO2.gas[0], gasAnalysisO2.gas[1], gasAnalysisO2.gas[2], gasAnalysisO2.gas[3] },
                     new int[] { gasAnalysisO2.gas_ref0[0], gasAnalysisO2.gas_ref0[1], gasAnalysisO2.gas_ref0[2], gasAnalysisO2.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_O2 = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
                 report.Gas_O2_Type = F24.TYPEtoString(gasAnalysisO2.TYPE, this.LanguageManager);
                 report.Gas_O2_UM = unit;
@@ -193,22 +193,22 @@ namespace Galrelia
             gasAnalysisCO = this.GetGasAnalysis(F24.F24TYPE.TYPE_CO, listGasAnalysis);
             if (gasAnalysisCO != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisCO.gas[0], gasAnalysisCO.gas[1], gasAnalysisCO.gas[2], gasAnalysisCO.gas[3] },
                     new int[] { gasAnalysisCO.gas_ref0[0], gasAnalysisCO.gas_ref0[1], gasAnalysisCO.gas_ref0[2], gasAnalysisCO.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_CO = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_CO_Type = F24.TYPEtoString(gasAnalysisCO.TYPE, this.LanguageManager);
@@ -225,16 +225,16 @@ namespace Galrelia
                         new int[] { gasAnalysisCO.gas_refO2[0], gasAnalysisCO.gas_refO2[1], gasAnalysisCO.gas_refO2[2], gasAnalysisCO.gas_refO2[3] },
                         new int[] { gasAnalysisCO.gas_ref0[0], gasAnalysisCO.gas_ref0[1], gasAnalysisCO.gas_ref0[2], gasAnalysisCO.gas_ref0[3] },
                         (int)combType,
-                        out array,
+                        out values,
                         out unit,
                         out resol
                     );
                     report.Gas_CO_refO2 = new string[]
 					{
-						FormatResol(array[0], resol),
-						FormatResol(array[1], resol),
-						FormatResol(array[2], resol),
-						FormatResol(array[3], resol)
+						FormatResol(values[0], resol),
+						FormatResol(values[1], resol),
+						FormatResol(values[2], resol),
+						FormatResol(values[3], resol)
 					};
                 }
             }
@@ -242,22 +242,22 @@ namespace Galrelia
             gasAnalysisNO = this.GetGasAnalysis(F24.F24TYPE.TYPE_NO, listGasAnalysis);
             if (gasAnalysisNO != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisNO.gas[0], gasAnalysisNO.gas[1], gasAnalysisNO.gas[2], gasAnalysisNO.gas[3] },
                     new int[] { gasAnalysisNO.gas_ref0[0], gasAnalysisNO.gas_ref0[1], gasAnalysisNO.gas_ref0[2], gasAnalysisNO.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_NO = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_NO_Type = F24.TYPEtoString(gasAnalysisNO.TYPE, this.LanguageManager);
@@ -275,16 +275,16 @@ namespace Galrelia
                         new int[] { gasAnalysisNO.gas_refO2[0], gasAnalysisNO.gas_refO2[1], gasAnalysisNO.gas_refO2[2], gasAnalysisNO.gas_refO2[3] },
                         new int[] { gasAnalysisNO.gas_ref0[0], gasAnalysisNO.gas_ref0[1], gasAnalysisNO.gas_ref0[2], gasAnalysisNO.gas_ref0[3] },
                         (int)combType,
-                        out array,
+                        out values,
                         out unit,
                         out resol
                     );
                     report.Gas_NO_refO2 = new string[]
 					{
-						FormatResol(array[0], resol),
-						FormatResol(array[1], resol),
-						FormatResol(array[2], resol),
-						FormatResol(array[3], resol)
+						FormatResol(values[0], resol),
+						FormatResol(values[1], resol),
+						FormatResol(values[2], resol),
+						FormatResol(values[3], resol)
 					};
                 }
             }
@@ -292,22 +292,22 @@ namespace Galrelia
             gasAnalysisNO2 = this.GetGasAnalysis(F24.F24TYPE.TYPE_NO2, listGasAnalysis);
             if (gasAnalysisNO2 != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisNO2.gas[0], gasAnalysisNO2.gas[1], gasAnalysisNO2.gas[2], gasAnalysisNO2.gas[3] },
                     new int[] { gasAnalysisNO2.gas_ref0[0], gasAnalysisNO2.gas_ref0[1], gasAnalysisNO2.gas_ref0[2], gasAnalysisNO2.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_NO2 = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_NO2_Type = F24.TYPEtoString(gasAnalysisNO2.TYPE, this.LanguageManager);
@@ -321,16 +321,16 @@ namespace Galrelia
                           new int[] { gasAnalysisNO2.gas_refO2[0], gasAnalysisNO2.gas_refO2[1], gasAnalysisNO2.gas_refO2[2], gasAnalysisNO2.gas_refO2[3] },
                           new int[] { gasAnalysisNO2.gas_ref0[0], gasAnalysisNO2.gas_ref0[1], gasAnalysisNO2.gas_ref0[2], gasAnalysisNO2.gas_ref0[3] },
                           (int)combType,
-                          out array,
+                          out values,
                           out unit,
                           out resol
                     );
                     report.Gas_NO2_refO2 = new string[]
 					{
-						FormatResol(array[0], resol),
-						FormatResol(array[1], resol),
-						FormatResol(array[2], resol),
-						FormatResol(array[3], resol)
+						FormatResol(values[0], resol),
+						FormatResol(values[1], resol),
+						FormatResol(values[2], resol),
+						FormatResol(values[3], resol)
 					};
                 }
             }
@@ -338,22 +338,22 @@ namespace Galrelia
             gasAnalysisSO2 = this.GetGasAnalysis(F24.F24TYPE.TYPE_SO2, listGasAnalysis);
             if (gasAnalysisSO2 != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisSO2.gas[0], gasAnalysisSO2.gas[1], gasAnalysisSO2.gas[2], gasAnalysisSO2.gas[3] },
                     new int[] { gasAnalysisSO2.gas_ref0[0], gasAnalysisSO2.gas_ref0[1], gasAnalysisSO2.gas_ref0[2], gasAnalysisSO2.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_SO2 = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_SO2_Type = F24.TYPEtoString(gasAnalysisSO2.TYPE, this.LanguageManager);
@@ -367,16 +367,16 @@ namespace Galrelia
                           new int[] { gasAnalysisSO2.gas_refO2[0], gasAnalysisSO2.gas_refO2[1], gasAnalysisSO2.gas_refO2[2], gasAnalysisSO2.gas_refO2[3] },
                           new int[] { gasAnalysisSO2.gas_ref0[0], gasAnalysisSO2.gas_ref0[1], gasAnalysisSO2.gas_ref0[2], gasAnalysisSO2.gas_ref0[3] },
                           (int)combType,
-                          out array,
+                          out values,
                           out unit,
                           out resol
                     );
                     report.Gas_SO2_refO2 = new string[]
 					{
-						FormatResol(array[0], resol),
-						FormatResol(array[1], resol),
-						FormatResol(array[2], resol),
-						FormatResol(array[3], resol)
+						FormatResol(values[0], resol),
+						FormatResol(values[1], resol),
+						FormatResol(values[2], resol),
+						FormatResol(values[3], resol)
 					};
                 }
             }
@@ -387,22 +387,22 @@ namespace Galrelia
                 report.TrueNOx = gasAnalysisTrueNOx.trueNOx;
                 // NOx_fact is stored in hundredths, e.g. 150 is shown as "1.50".
                 report.NOxPerc = String.Format("{0:0.00}", (this._chemist_data._ConfigOperator.NOx_fact) / 100f);
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisTrueNOx.gas[0], gasAnalysisTrueNOx.gas[1], gasAnalysisTrueNOx.gas[2], gasAnalysisTrueNOx.gas[3] },
                     new int[] { gasAnalysisTrueNOx.gas_ref0[0], gasAnalysisTrueNOx.gas_ref0[1], gasAnalysisTrueNOx.gas_ref0[2], gasAnalysisTrueNOx.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_NOx = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_NOx_Type = "NOx";
@@ -416,16 +416,16 @@ namespace Galrelia
                         new int[] { gasAnalysisTrueNOx.gas_refO2[0], gasAnalysisTrueNOx.gas_refO2[1], gasAnalysisTrueNOx.gas_refO2[2], gasAnalysisTrueNOx.gas_refO2[3] },
                         new int[] { gasAnalysisTrueNOx.gas_ref0[0], gasAnalysisTrueNOx.gas_ref0[1], gasAnalysisTrueNOx.gas_ref0[2], gasAnalysisTrueNOx.gas_ref0[3] },
                         (int)combType,
-                        out array,
+                        out values,
                         out unit,
                         out resol
                     );
                     report.Gas_NOx_refO2 = new string[]
 					{
-						FormatResol(array[0], resol),
-						FormatResol(array[1], resol),
-						FormatResol(array[2], resol),
-						FormatResol(array[3], resol)
+						FormatResol(values[0], resol),
+						FormatResol(values[1], resol),
+						FormatResol(values[2], resol),
+						FormatResol(values[3], resol)
 					};
                 }
             }
@@ -453,22 +453,22 @@ namespace Galrelia
             gasAnalysisCO2IR = this.GetGasAnalysis(F24.F24TYPE.TYPE_CO2IR, listGasAnalysis);
             if (gasAnalysisCO2IR != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisCO2IR.gas[0], gasAnalysisCO2IR.gas[1], gasAnalysisCO2IR.gas[2], gasAnalysisCO2IR.gas[3] },
                     new int[] { gasAnalysisCO2IR.gas_ref0[0], gasAnalysisCO2IR.gas_ref0[1], gasAnalysisCO2IR.gas_ref0[2], gasAnalysisCO2IR.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_CO2IR = new string[]
 				{
-					FormatResol(array[0], resol),
-					FormatResol(array[1], resol),
-					FormatResol(array[2], resol),
-					FormatResol(array[3], resol)
+					FormatResol(values[0], resol),
+					FormatResol(values[1], resol),
+					FormatResol(values[2], resol),
+					FormatResol(values[3], resol)
 				};
 
                 report.Gas_CO2IR_Type = F24.TYPEtoString(gasAnalysisCO2IR.TYPE, this.LanguageManager);
@@ -483,39 +483,39 @@ namespace Galrelia
                     new int[] { gasAnalysisCO2IR.gas_refO2[0], gasAnalysisCO2IR.gas_refO2[1], gasAnalysisCO2IR.gas_refO2[2], gasAnalysisCO2IR.gas_refO2[3] },
                     new int[] { gasAnalysisCO2IR.gas_ref0[0], gasAnalysisCO2IR.gas_ref0[1], gasAnalysisCO2IR.gas_ref0[2], gasAnalysisCO2IR.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_CO2IR_refO2 = new string[]
 				{
-					FormatResol(array[0], resol).ToString(),
-					FormatResol(array[1], resol).ToString(),
-					FormatResol(array[2], resol).ToString(),
-					FormatResol(array[3], resol).ToString()
+					FormatResol(values[0], resol).ToString(),
+					FormatResol(values[1], resol).ToString(),
+					FormatResol(values[2], resol).ToString(),
+					FormatResol(values[3], resol).ToString()
 				};
             }
             
             gasAnalysisCxHy = this.GetGasAnalysis(F24.F24TYPE.TYPE_CxHy, listGasAnalysis);
             if (gasAnalysisCxHy != null)
             {
-                object[] array;
+                object[] values;
                 this.GetMisuraLettaGas
                 (
                     new int[] { gasAnalysisCxHy.gas[0], gasAnalysisCxHy.gas[1], gasAnalysisCxHy.gas[2], gasAnalysisCxHy.gas[3] },
                     new int[] { gasAnalysisCxHy.gas_ref0[0], gasAnalysisCxHy.gas_ref0[1], gasAnalysisCxHy.gas_ref0[2], gasAnalysisCxHy.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 // CxHy values are formatted by unit and not by resolution. See FormatResolCxHy.
                 report.Gas_CxHy = new string[]
 				{
-					FormatResolCxHy(array[0], unit),
-					FormatResolCxHy(array[1], unit),
-					FormatResolCxHy(array[2], unit),
-					FormatResolCxHy(array[3], unit)
+					FormatResolCxHy(values[0], unit),
+					FormatResolCxHy(values[1], unit),
+					FormatResolCxHy(values[2], unit),
+					FormatResolCxHy(values[3], unit)
 				};
 
                 report.Gas_CxHy_Type = F24.TYPEtoString(gasAnalysisCxHy.TYPE, this.LanguageManager);
@@ -527,16 +527,16 @@ namespace Galrelia
                     new int[] { gasAnalysisCxHy.gas_refO2[0], gasAnalysisCxHy.gas_refO2[1], gasAnalysisCxHy.gas_refO2[2], gasAnalysisCxHy.gas_refO2[3] },
                     new int[] { gasAnalysisCxHy.gas_ref0[0], gasAnalysisCxHy.gas_ref0[1], gasAnalysisCxHy.gas_ref0[2], gasAnalysisCxHy.gas_ref0[3] },
                     (int)combType,
-                    out array,
+                    out values,
                     out unit,
                     out resol
                 );
                 report.Gas_CxHy_refO2 = new string[]
 				{
-					FormatResolCxHy(array[0], unit),
-					FormatResolCxHy(array[1], unit),
-					FormatResolCxHy(array[2], unit),
-					FormatResolCxHy(array[3], unit)
+					FormatResolCxHy(values[0], unit),
+					FormatResolCxHy(values[1], unit),
+					FormatResolCxHy(values[2], unit),
+					FormatResolCxHy(values[3], unit)
 				};
             }
             report.Lambda = new string[]
@@ -881,7 +881,7 @@ namespace Galrelia
             sUM = "";
             try
             {
-                int num = 0;
+                int unit_index = 0;
                 resol = 0;
                 decimal unit;
                 decimal unit_ref0;
@@ -912,34 +912,34 @@ namespace Galrelia
                         case F24.F24TYPE.TYPE_CO_20000:
                         case F24.F24TYPE.TYPE_CO_20000_DIL:
                         case F24.F24TYPE.TYPE_CO_100000:
-                            num = this._chemist_data._ConfigOperator.unit_CO;
+                            unit_index = this._chemist_data._ConfigOperator.unit_CO;
                             int CO_conv = this._chemist_data._CoefUNI10389[num_comb].CO_conv;
-                            result = Conversion.CfgUnitConv_CO(unit, unit_ref0, CO_conv, num, type, out resol);
-                            sUM = this.CONCENTRAZIONE[num];
+                            result = Conversion.CfgUnitConv_CO(unit, unit_ref0, CO_conv, unit_index, type, out resol);
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
 
                         case F24.F24TYPE.TYPE_NO:
                         case F24.F24TYPE.TYPE_NO_LOW:
-                            num = this._chemist_data._ConfigOperator.unit_NO2;
+                            unit_index = this._chemist_data._ConfigOperator.unit_NO2;
                             int NO_conv = this._chemist_data._CoefUNI10389[num_comb].NO_conv;
-                            result = Conversion.CfgUnitConv_NO(unit, unit_ref0, NO_conv, num, type, out resol);
-                            sUM = this.CONCENTRAZIONE[num];
+                            result = Conversion.CfgUnitConv_NO(unit, unit_ref0, NO_conv, unit_index, type, out resol);
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
 
                         case F24.F24TYPE.TYPE_NO2:
                         case F24.F24TYPE.TYPE_NO2_LOW:
-                            num = this._chemist_data._ConfigOperator.unit_NO2;
+                            unit_index = this._chemist_data._ConfigOperator.unit_NO2;
                             int NO2_conv = this._chemist_data._CoefUNI10389[num_comb].NO2_conv;
-                            result = Conversion.CfgUnitConv_NO2(unit, unit_ref0, NO2_conv, num, type, out resol);
-                            sUM = this.CONCENTRAZIONE[num];
+                            result = Conversion.CfgUnitConv_NO2(unit, unit_ref0, NO2_conv, unit_index, type, out resol);
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
 
                         case F24.F24TYPE.TYPE_SO2:
                         case F24.F24TYPE.TYPE_SO2_LOW:
-                            num = this._chemist_data._ConfigOperator.unit_SO2;
+                            unit_index = this._chemist_data._ConfigOperator.unit_SO2;
                             int SO2_conv = this._chemist_data._CoefUNI10389[num_comb].SO2_conv;
-                            result = Conversion.CfgUnitConv_SO2(unit, unit_ref0, SO2_conv, num, type, out resol);
-                            sUM = this.CONCENTRAZIONE[num];
+                            result = Conversion.CfgUnitConv_SO2(unit, unit_ref0, SO2_conv, unit_index, type, out resol);
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
 
                        
@@ -947,18 +947,18 @@ namespace Galrelia
                         case F24.F24TYPE.TYPE_CalcNOx_LOW:
                         case F24.F24TYPE.TYPE_TrueNOx:
                         case F24.F24TYPE.TYPE_TrueNOx_LOW:
-                            num = this._chemist_data._ConfigOperator.unit_NO2;
+                            unit_index = this._chemist_data._ConfigOperator.unit_NO2;
                             int NOx_conv = this._chemist_data._CoefUNI10389[num_comb].NO2_conv;
-                            result = Conversion.CfgUnitConv_NOx(unit, unit_ref0, NOx_conv, num, type, out resol);
-                            sUM = this.CONCENTRAZIONE[num];
+                            result = Conversion.CfgUnitConv_NOx(unit, unit_ref0, NOx_conv, unit_index, type, out resol);
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
 
                         // CxHy keeps the raw value and only takes its unit label from the
                         // configuration. O2 and any type not listed here are also returned
                         // unchanged.
                         case F24.F24TYPE.TYPE_CxHy:
-                            num = this._chemist_data._ConfigOperator.unit_CxHy;
-                            sUM = this.CONCENTRAZIONE[num];
+                            unit_index = this._chemist_data._ConfigOperator.unit_CxHy;
+                            sUM = this.CONCENTRAZIONE[unit_index];
                             break;
                         default:
                             break;
@@ -987,7 +987,7 @@ namespace Galrelia
            sUM = "";
             try
             {
-                int num = 0;
+                int unit_index = 0;
                 decimal unit;
                 F24.F24STATE sEffSPI;
                 F24.F24TYPE eSPI;
@@ -1008,22 +1008,22 @@ namespace Galrelia
                                 case F24.F24TYPE.TYPE_T_RTD:
                                 case F24.F24TYPE.TYPE_T_TcK:
                                 case F24.F24TYPE.TYPE_T_Boiler:
-                                    num = this._chemist_data._ConfigOperator.unit_T;
-                                    result = Conversion.CfgUnitConv_Temp(unit, (byte)num, eSPI, out resol);
-                                    sUM = this.TEMPERATURA[num];
+                                    unit_index = this._chemist_data._ConfigOperator.unit_T;
+                                    result = Conversion.CfgUnitConv_Temp(unit, (byte)unit_index, eSPI, out resol);
+                                    sUM = this.TEMPERATURA[unit_index];
                                     break; 
 
                                 case F24.F24TYPE.TYPE_P_DIFF:
                                 case F24.F24TYPE.TYPE_P_LOW:
-                                    num = this._chemist_data._ConfigOperator.unit_P;
-                                    result = Conversion.CfgUnitConv_Press(unit, (byte)num, eSPI, out resol);
-                                    sUM = this.PRESSIONE[num];
+                                    unit_index = this._chemist_data._ConfigOperator.unit_P;
+                                    result = Conversion.CfgUnitConv_Press(unit, (byte)unit_index, eSPI, out resol);
+                                    sUM = this.PRESSIONE[unit_index];
                                     break;
 
-                                // num is still 0 at this point, so the current unit is always the
+                                // unit_index is still 0 at this point, so the current unit is always the
                                 // first entry of CORRENTE.
                                 case F24.F24TYPE.TYPE_Iion:
-                                    sUM = this.CORRENTE[num];
+                                    sUM = this.CORRENTE[unit_index];
                                     break;
                             }
                             return result;
@@ -1053,7 +1053,7 @@ namespace Galrelia
             sUM = "";
             try
             {
-                int num = 0;
+                int unit_index = 0;
                 decimal unit;
                 F24.F24STATE sEffSPI;
                 F24.F24TYPE eSPI;
@@ -1064,9 +1064,9 @@ namespace Galrelia
                 switch (sEffSPI)
                 {
                     case F24.F24STATE.MEAS_OK:
-                        num = this._chemist_data._ConfigOperator.unit_T;
-                        decimal result = Conversion.CfgUnitConv_DeltaTemp(unit, (byte)num, F24.F24TYPE.TYPE_T_TcK, out resol);
-                        sUM = this.TEMPERATURA[num];
+                        unit_index = this._chemist_data._ConfigOperator.unit_T;
+                        decimal result = Conversion.CfgUnitConv_DeltaTemp(unit, (byte)unit_index, F24.F24TYPE.TYPE_T_TcK, out resol);
+                        sUM = this.TEMPERATURA[unit_index];
                         return result;
 
                     case F24.F24STATE.MEAS_ABSENT:

@@ -28,7 +28,7 @@ namespace Galrelia
             {
                 _chemist_data.nseriale = txtSeriale.Text;
             }
-            catch (Exception _except1)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1048"));
                 return false;
@@ -39,7 +39,7 @@ namespace Galrelia
             {
                 _chemist_data.password = txtPassword.Text;
             }
-            catch (Exception _except2)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1049"));
                 return false;
@@ -60,7 +60,7 @@ namespace Galrelia
                     _chemist_data.trademark = 255;
 
             }
-            catch (Exception _except2)
+            catch (Exception)
             {
                 return false;
             }
@@ -96,7 +96,7 @@ namespace Galrelia
             {
                 _chemist_data.Autozero = Convert.ToUInt16(txtTempoAutozero.Text);
             }
-            catch (Exception _except4)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1052"));
                 return false;
@@ -106,7 +106,7 @@ namespace Galrelia
             {
                 _chemist_data._ConfigOperator.memory = Convert.ToUInt16(txtPosMemoria.Text);
             }
-            catch (Exception _except5)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1146"));
                 return false;
@@ -199,7 +199,7 @@ namespace Galrelia
                 _chemist_data._ConfigOperator.altitude = (byte)(tmp / 100);
 
             }
-            catch (Exception _ex)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1056"));
                 return false;
@@ -210,7 +210,7 @@ namespace Galrelia
                 byte tmp = Byte.Parse(this.txtUmidita.Text);
                 _chemist_data._ConfigOperator.rh_air = tmp;
             }
-            catch (Exception _ex)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1057"));
                 return false;
@@ -224,7 +224,7 @@ namespace Galrelia
 
                 _chemist_data._ConfigOperator.report_number = tmp;
             }
-            catch (Exception _ex)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1058"));
                 return false;
@@ -239,7 +239,7 @@ namespace Galrelia
                 decimal tmp = decimal.Parse(this.txtNOx_PERC.Text);
                 _chemist_data._ConfigOperator.NOx_fact = (ushort)(tmp * 100);
             }
-            catch (Exception _ex)
+            catch (Exception)
             {
                 MessageBox.Show(LanguageManager.GetTextFromID("1153"));
                 return false;

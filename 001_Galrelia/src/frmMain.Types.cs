@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Windows.Forms;
 using Rebex.Net;
 using System.Drawing.Imaging;
-using System.Security.Permissions;
 using Microsoft.Win32;
 
 namespace Galrelia

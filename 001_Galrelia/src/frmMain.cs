@@ -59,7 +59,7 @@ namespace Galrelia
             LanguageManager.AddControl(colDataOraAnalisi, "0192");
             LanguageManager.AddControl(colCliente, "0193");
 
-            SetTextInputLanguageID(groupInfoDispoistivo);
+            SetTextInputLanguageID(groupInfoDispositivo);
             SetTextInputLanguageID(groupCombustibili);
             SetTextInputLanguageID(groupConfigurazione);
             SetTextInputLanguageID(groupAllarmi);
@@ -101,9 +101,9 @@ namespace Galrelia
             CheckLicense();
 
             btnResetNMI.Enabled = false;
-            groupInfoDispoistivo.Visible = true;
-            groupInfoDispoistivo.Dock = DockStyle.Fill;
-            groupInfoDispoistivo.BringToFront();
+            groupInfoDispositivo.Visible = true;
+            groupInfoDispositivo.Dock = DockStyle.Fill;
+            groupInfoDispositivo.BringToFront();
             this.AutoScaleMode = AutoScaleMode.Font;
         }
 
@@ -257,7 +257,7 @@ namespace Galrelia
         {
             _security_level = level;
             
-            SetSecurityGroup(groupInfoDispoistivo, level);            
+            SetSecurityGroup(groupInfoDispositivo, level);            
             SetSecurityGroup(groupTesti, level);            
             
 
@@ -628,9 +628,9 @@ namespace Galrelia
 
         private void toolInformazioni_Click(object sender, EventArgs e)
         {
-            groupInfoDispoistivo.Visible = true;
-            groupInfoDispoistivo.Dock = DockStyle.Fill;
-            groupInfoDispoistivo.BringToFront();
+            groupInfoDispositivo.Visible = true;
+            groupInfoDispositivo.Dock = DockStyle.Fill;
+            groupInfoDispositivo.BringToFront();
         }
 
         private void toolImpostazioni_Click(object sender, EventArgs e)
@@ -677,7 +677,7 @@ namespace Galrelia
                     frmWait f = new frmWait(this);
                     f.AutoProgress = true;
                     f.Message = LanguageManager.GetTextFromID("1152");
-                    f.Tittle = LanguageManager.GetTextFromID("1148");
+                    f.Title = LanguageManager.GetTextFromID("1148");
                     f.SearchingDevice = true;
                     f.Show();
                     f.Refresh();
@@ -753,7 +753,7 @@ namespace Galrelia
                          }
                         _form_read.AutoProgress = false;
                         _form_read.Message = LanguageManager.GetTextFromID("1005");
-                        _form_read.Tittle = LanguageManager.GetTextFromID("1130");
+                        _form_read.Title = LanguageManager.GetTextFromID("1130");
                         _form_read.SearchingDevice = false;
                         _form_read.Show();
 
@@ -822,7 +822,7 @@ namespace Galrelia
                 }
                 _form_read.AutoProgress = false;
                 _form_read.Message = LanguageManager.GetTextFromID("1009");
-                _form_read.Tittle = LanguageManager.GetTextFromID("1010");
+                _form_read.Title = LanguageManager.GetTextFromID("1010");
                 _form_read.SearchingDevice = false;
                 _form_read.Show();
 
@@ -847,7 +847,7 @@ namespace Galrelia
                 }
                 _form_read.AutoProgress = false;
                 _form_read.Message = LanguageManager.GetTextFromID("1005");
-                _form_read.Tittle = LanguageManager.GetTextFromID("1130");
+                _form_read.Title = LanguageManager.GetTextFromID("1130");
                 _form_read.SearchingDevice = false;
                 _form_read.Show();
 
@@ -904,7 +904,7 @@ namespace Galrelia
                 }
                 _form_read.AutoProgress = false;
                 _form_read.Message = LanguageManager.GetTextFromID("1005");
-                _form_read.Tittle = LanguageManager.GetTextFromID("1131");
+                _form_read.Title = LanguageManager.GetTextFromID("1131");
                 _form_read.SearchingDevice = false;
                 _form_read.Show();
 

@@ -28,7 +28,7 @@ namespace Galrelia
 			frm=new frmWait(this);
 			frm.AutoProgress=false;
 			frm.Message=LanguageManager.GetTextFromID("1005");
-			frm.Tittle=LanguageManager.GetTextFromID("1130");
+			frm.Title=LanguageManager.GetTextFromID("1130");
 			frm.SearchingDevice=false;
 			frm.Show();
 

@@ -50,7 +50,7 @@ namespace Galrelia
                 action();
         }
 
-        public string Tittle
+        public string Title
         {
             set { Run(delegate { Text = value; }); }
         }
