@@ -20,13 +20,13 @@ public static class MyExtensions
     /// </summary>
     public static byte ToHexByte (this string s, int offset = 0)
     {
-        string nto255 = s.Substring (offset, Math.Min (2, s.Length - offset)); 
-        return System.Convert.ToByte (nto255, 16);
+        string hex = s.Substring (offset, Math.Min (2, s.Length - offset)); 
+        return System.Convert.ToByte (hex, 16);
     }
 
     public static int ToHexInt32 (this string s, int offset = 0)
     {
-        string nto255 = s.Substring (offset, Math.Min (8, s.Length - offset));
-        return System.Convert.ToInt32 (nto255, 16);
+        string hex = s.Substring (offset, Math.Min (8, s.Length - offset));
+        return System.Convert.ToInt32 (hex, 16);
     }
 }

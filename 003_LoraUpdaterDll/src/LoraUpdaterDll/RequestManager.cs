@@ -18,8 +18,8 @@ namespace LoraUpdaterDll
         {
             // The patched image is written to a fixed temp path, so this overload flashes the
             // copy, never the file at fwPath.
-            string fwS = CreateFWwithSIN(fwPath, sin1, sin2, sin3, device);
-            return UpdateFirmwareLoraProcedure(selectedPort, fwS, checkFirmwareDownload, baudRate, parity, stopBits);
+            string sinFwPath = CreateFWwithSIN(fwPath, sin1, sin2, sin3, device);
+            return UpdateFirmwareLoraProcedure(selectedPort, sinFwPath, checkFirmwareDownload, baudRate, parity, stopBits);
         }
 
         public bool UpdateFirmwareLoraProcedure(string selectedPort, string fwPath, bool checkFirmwareDownload, int baudRate = 115200, Parity parity = Parity.Even, StopBits stopBits = StopBits.One)
@@ -43,7 +43,7 @@ namespace LoraUpdaterDll
             System.Threading.Thread.Sleep(500);
 
             //Disabilitazione protezione
-            DisableWriteProection(selectedPort, fwPath, baudRate, parity, stopBits);
+            DisableWriteProtection(selectedPort, fwPath, baudRate, parity, stopBits);
 
             myDevice = OpenFTDI(selectedPort);
             EnterBootMode(myDevice);
@@ -211,7 +211,7 @@ namespace LoraUpdaterDll
             return true;
         }
 
-        private bool DisableWriteProection(string selectedPort, string fwPath, int baudRate, Parity parity, StopBits stopBits)
+        private bool DisableWriteProtection(string selectedPort, string fwPath, int baudRate, Parity parity, StopBits stopBits)
         {
             NotifyEventStatus("Disabilitazione protezione lettura", true);
 
@@ -335,25 +335,25 @@ namespace LoraUpdaterDll
         {
             NotifyEventStatus("Downloading FW " + fwPath, true);
 
-            STM32F10xxx stm2 = new STM32F10xxx(selectedPort, baudRate, parity, stopBits, 5);
+            STM32F10xxx stm = new STM32F10xxx(selectedPort, baudRate, parity, stopBits, 5);
 
-            bool b = stm2.ConvertFromINTEL_hex(fwPath);
-            if (!b) { stm2.CloseConnection(); return false; }
+            bool b = stm.ConvertFromINTEL_hex(fwPath);
+            if (!b) { stm.CloseConnection(); return false; }
 
-            b = stm2.Boot();
-            if (!b) { stm2.CloseConnection(); return false; }
+            b = stm.Boot();
+            if (!b) { stm.CloseConnection(); return false; }
 
-            b = stm2.WriteMemory_Procedure(stm2.ByteMap, stm2.StartAddress, _notifier);
-            if (!b) { stm2.CloseConnection(); return false; }
+            b = stm.WriteMemory_Procedure(stm.ByteMap, stm.StartAddress, _notifier);
+            if (!b) { stm.CloseConnection(); return false; }
 
             if (checkFirmwareDownload)
             {
                 // Runs only when the caller asks for it, and re-reads the same ByteMap range just
                 // written.
-                b = stm2.ReadEntireMemory_Procedure(stm2.ByteMap, stm2.StartAddress, _notifier);
-                if (!b) { stm2.CloseConnection(); return false; }
+                b = stm.ReadEntireMemory_Procedure(stm.ByteMap, stm.StartAddress, _notifier);
+                if (!b) { stm.CloseConnection(); return false; }
             }
-            stm2.CloseConnection();
+            stm.CloseConnection();
             return true;
         }         
         #endregion Firmware

@@ -682,8 +682,8 @@ namespace STM32F10xxx_Programming
             int bufferLength = 0;
             byte[] bufferRead = null;
             byte[] bufferToVerify = null;
-            int cycleru = 0;
-            int timeru = 3;
+            int retryCount = 0;
+            int retryLimit = 3;
             // Uses the same rounding as the write loop, so the check covers the same byte range.
             int totCycles = CyclesNumberToDo(dataBuffer.Length, _max_bytes_to_read);
             if (_notifier != null)
@@ -714,7 +714,7 @@ namespace STM32F10xxx_Programming
                         Array.Clear(bufferToVerify, 0, bufferToVerify.Length);
                         // The retry budget is reset after each good block, so the limit applies
                         // per block and not to the whole check.
-                        cycleru = 0;
+                        retryCount = 0;
                         cycleExecuted++;
                         if (_notifier != null)
                         {
@@ -731,11 +731,11 @@ namespace STM32F10xxx_Programming
                 {
                     // After three consecutive failed reads on one block, the loop stops with
                     // false.
-                    if (cycleru >= timeru)
+                    if (retryCount >= retryLimit)
                         ritorno = false;
                     else
                     {
-                        cycleru++;
+                        retryCount++;
                         bufferToVerify = null;
                         ritorno = true;
                     }

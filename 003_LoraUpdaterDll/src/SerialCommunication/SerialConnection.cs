@@ -27,11 +27,11 @@ namespace SerialCommunication
         {
             get
             {
-                return _timoutTimeLimit;
+                return _timeoutTimeLimit;
             }
             set
             {
-                _timoutTimeLimit = value;
+                _timeoutTimeLimit = value;
             }
         }
         public int TimeoutBeforeSendingMessage
@@ -49,11 +49,11 @@ namespace SerialCommunication
         {
             get
             {
-                return _timoutCounterLimit;
+                return _timeoutCounterLimit;
             }
             set
             {
-                _timoutCounterLimit = value;
+                _timeoutCounterLimit = value;
             }
         }
         public byte[] ReceivedFrame
@@ -118,8 +118,8 @@ namespace SerialCommunication
         private int _lastByteToRead = 0;
         private byte[] _bufferRX = new byte[1024];
         private int _sendCounter = 0;
-        private int _timoutCounterLimit = 0;
-        private int _timoutTimeLimit = 5000;
+        private int _timeoutCounterLimit = 0;
+        private int _timeoutTimeLimit = 5000;
         private bool _ready = false;
         private bool _comunicationTimeout = false;
         private int _timeoutBeforeSendingMessage = 15;
@@ -269,13 +269,13 @@ namespace SerialCommunication
             _dataReceivedBuffer = new byte[0];
 
 
-            // Resends the last message until _timoutCounterLimit retries have been used; with the
+            // Resends the last message until _timeoutCounterLimit retries have been used; with the
             // default of 0, the first timeout ends the exchange.
-            if (_sendCounter < _timoutCounterLimit)
+            if (_sendCounter < _timeoutCounterLimit)
             {
                 _sendCounter += 1;
                 // Resends with the expected byte count, so the retry takes the 20000 ms overload
-                // even if the first send used _timoutTimeLimit.
+                // even if the first send used _timeoutTimeLimit.
                 SendSerial(lastMessageSent, _byteToRead);
             }
             else
@@ -372,7 +372,7 @@ namespace SerialCommunication
 
                     // Uses the configurable limit, 5000 ms by default, rather than the fixed 20000
                     // ms.
-                    TimeOutTimer.Change(_timoutTimeLimit, System.Threading.Timeout.Infinite);
+                    TimeOutTimer.Change(_timeoutTimeLimit, System.Threading.Timeout.Infinite);
                     return true;
                 }
                 else
