@@ -53,12 +53,12 @@ namespace Wm15FwUpdateDll
 
         }
 
-        public void AsyncStartUpdateFirmwareProcedureWithEvent(string deviceIp, string firmwarePath, IStatusNotifier notifier = null)
+        public void AsyncStartUpdateFirmwareProcedureWithEvent(string connectionPort, string firmwarePath, IStatusNotifier notifier = null)
         {
 
             // The update runs on a new foreground thread, so the process stays alive until the
             // update returns, and its result is discarded.
-            Thread t = new Thread(() => UcsFwUpdate(deviceIp, firmwarePath, notifier ?? this));
+            Thread t = new Thread(() => UcsFwUpdate(connectionPort, firmwarePath, notifier ?? this));
             t.Start();
         }
 
@@ -68,48 +68,48 @@ namespace Wm15FwUpdateDll
         /// </summary>
         private bool UcsFwUpdate(string connectionPort, string firmwarePath, IStatusNotifier notifier = null)
         {
-            RequestManager EvsMaster = new RequestManager(connectionPort, notifier);
+            RequestManager master = new RequestManager(connectionPort, notifier);
 
-            if (!EvsMaster.Step3_LoadFirmware(firmwarePath))
+            if (!master.Step3_LoadFirmware(firmwarePath))
             {
-                EvsMaster.CloseComPort();
-                EvsMaster = null;
+                master.CloseComPort();
+                master = null;
                 return false;
             }
 
 
-            if (!EvsMaster.Step4_EraseEEprom())
+            if (!master.Step4_EraseEEprom())
             {
-                EvsMaster.CloseComPort();
-                EvsMaster = null;
+                master.CloseComPort();
+                master = null;
                 return false;
             }
 
             // The 40 is passed through as the wait bound for the erase to finish.
-            if (!EvsMaster.Step5_WaitErase(40))
+            if (!master.Step5_WaitErase(40))
             {
-                EvsMaster.CloseComPort();
-                EvsMaster = null;
+                master.CloseComPort();
+                master = null;
                 return false;
             }
 
-            if (!EvsMaster.Step6_DownloadFirmware(connectionPort, firmwarePath))
+            if (!master.Step6_DownloadFirmware(connectionPort, firmwarePath))
             {
-                EvsMaster.CloseComPort();
-                EvsMaster = null;
+                master.CloseComPort();
+                master = null;
                 return false;
             }
 
-            if (!EvsMaster.Step7_BootCommand())
+            if (!master.Step7_BootCommand())
             {
-                EvsMaster.CloseComPort();
-                EvsMaster = null;
+                master.CloseComPort();
+                master = null;
                 return false;
             }
 
 
-            EvsMaster.CloseComPort();
-            EvsMaster = null;
+            master.CloseComPort();
+            master = null;
 
 
 

@@ -20,13 +20,13 @@ namespace Wm15FwUpdateDll
     }
     public static class SBL1_cmd
     {
-        public const byte SBL_PCK_CMD_BOOT = (byte)0x00;
-        public const byte SBL_PCK_CMD_REBOOT = (byte)0x01;
-        public const byte SBL_PCK_CMD_FW_ERASE = (byte)0x02;
-        public const byte SBL_PCK_CMD_FW_RST = (byte)0x03;
-        public const byte SBL_PCK_CMD_FW_END = (byte)0x04;
-        public const byte SBL_PCK_CMD_FW_PCK = (byte)0x05;
-        public const byte SBL_PCK_CMD_GET_STATE = (byte)0x0a;
-        public const byte SBL_PCK_CMD_GET_REV = (byte)0x0b;
+        public const byte SBL_PCK_CMD_BOOT = 0x00;
+        public const byte SBL_PCK_CMD_REBOOT = 0x01;
+        public const byte SBL_PCK_CMD_FW_ERASE = 0x02;
+        public const byte SBL_PCK_CMD_FW_RST = 0x03;
+        public const byte SBL_PCK_CMD_FW_END = 0x04;
+        public const byte SBL_PCK_CMD_FW_PCK = 0x05;
+        public const byte SBL_PCK_CMD_GET_STATE = 0x0a;
+        public const byte SBL_PCK_CMD_GET_REV = 0x0b;
     }
 }
