@@ -98,20 +98,20 @@ namespace Galrelia
 					byte	hr = pl.rh_air;
 					export.AddField(LanguageManager.GetTextFromID("1086"), "%", hr);
 
-					int		types = 0;
+					int		resol = 0;
 					string	unit, un_tgas, un_tair, un_flow, un_lamda;
 					// Each call overwrites un_tgas, so the unit label comes from the fourth call.
 					// All four slots are assumed to share one unit.
-					object[] tgas   = new object[4]{ConvF24Value(an[0].Tgas, out un_tgas, out types),
-																	ConvF24Value(an[1].Tgas, out un_tgas, out types),
-                                                                    ConvF24Value(an[2].Tgas, out un_tgas, out types),
-                                                                    ConvF24Value(an[3].Tgas, out un_tgas, out types)};
+					object[] tgas   = new object[4]{ConvF24Value(an[0].Tgas, out un_tgas, out resol),
+																	ConvF24Value(an[1].Tgas, out un_tgas, out resol),
+                                                                    ConvF24Value(an[2].Tgas, out un_tgas, out resol),
+                                                                    ConvF24Value(an[3].Tgas, out un_tgas, out resol)};
 					export.AddField(LanguageManager.GetTextFromID("1087"), un_tgas, tgas);
 
-					object[] tair   = new object[4]{ConvF24Value(an[0].Tair, out un_tair, out types),
-																	ConvF24Value(an[1].Tair, out un_tair, out types),
-                                                                    ConvF24Value(an[2].Tair, out un_tair, out types),
-                                                                    ConvF24Value(an[3].Tair, out un_tair, out types)};
+					object[] tair   = new object[4]{ConvF24Value(an[0].Tair, out un_tair, out resol),
+																	ConvF24Value(an[1].Tair, out un_tair, out resol),
+                                                                    ConvF24Value(an[2].Tair, out un_tair, out resol),
+                                                                    ConvF24Value(an[3].Tair, out un_tair, out resol)};
 					// The ambient-temperature label gets a trailing asterisk if any of the four
 					// readings is of boiler-temperature type.
 					if((F24.GetF24Type(an[0].Tair) == F24.F24TYPE.TYPE_T_Boiler) || 
@@ -162,7 +162,7 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga.gas[0], ga.gas[1], ga.gas[2], ga.gas[3] }, new int[] { ga.gas_ref0[0], ga.gas_ref0[1], ga.gas_ref0[2], ga.gas_ref0[3] }, c, out gas, out unit,  out types);
+                        GetMisuraLettaGas(new int[] { ga.gas[0], ga.gas[1], ga.gas[2], ga.gas[3] }, new int[] { ga.gas_ref0[0], ga.gas_ref0[1], ga.gas_ref0[2], ga.gas_ref0[3] }, c, out gas, out unit,  out resol);
                         // O2 is always labelled "%", whatever unit GetMisuraLettaGas returns.
                         O2 = new ExportField(F24.TYPEtoString(ga.TYPE, LanguageManager), "%", gas);
                     }
@@ -171,14 +171,14 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_CO.gas[0], ga_CO.gas[1], ga_CO.gas[2], ga_CO.gas[3] }, new int[] { ga_CO.gas_ref0[0], ga_CO.gas_ref0[1], ga_CO.gas_ref0[2], ga_CO.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_CO.gas[0], ga_CO.gas[1], ga_CO.gas[2], ga_CO.gas[3] }, new int[] { ga_CO.gas_ref0[0], ga_CO.gas_ref0[1], ga_CO.gas_ref0[2], ga_CO.gas_ref0[3] }, c, out gas, out unit, out resol);
                         CO = new ExportField(F24.TYPEtoString(ga_CO.TYPE, LanguageManager), unit, gas);
                         // Rows referred to O2 are added only when the selected unit does not
                         // depend on the fuel. The O2 reference is stored in tenths, so 30 is
                         // exported as 3.0 %.
                         if (!Conversion.Unit_CO.comb_depend[_chemist_data._ConfigOperator.unit_CO])
                         {
-                            GetMisuraLettaGas(new int[] { ga_CO.gas_refO2[0], ga_CO.gas_refO2[1], ga_CO.gas_refO2[2], ga_CO.gas_refO2[3] }, new int[] { ga_CO.gas_ref0[0], ga_CO.gas_ref0[1], ga_CO.gas_ref0[2], ga_CO.gas_ref0[3] }, c, out gas, out unit, out types);
+                            GetMisuraLettaGas(new int[] { ga_CO.gas_refO2[0], ga_CO.gas_refO2[1], ga_CO.gas_refO2[2], ga_CO.gas_refO2[3] }, new int[] { ga_CO.gas_ref0[0], ga_CO.gas_ref0[1], ga_CO.gas_ref0[2], ga_CO.gas_ref0[3] }, c, out gas, out unit, out resol);
                             O2_CO = new ExportField(LanguageManager.GetTextFromID("1125"), "%", _chemist_data._ConfigOperator.O2ref_CO / 10f);
                             CO_CO2 = new ExportField(LanguageManager.GetTextFromID("1184"), unit, gas);
                         }
@@ -188,11 +188,11 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_NO.gas[0], ga_NO.gas[1], ga_NO.gas[2], ga_NO.gas[3] }, new int[] { ga_NO.gas_ref0[0], ga_NO.gas_ref0[1], ga_NO.gas_ref0[2], ga_NO.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_NO.gas[0], ga_NO.gas[1], ga_NO.gas[2], ga_NO.gas[3] }, new int[] { ga_NO.gas_ref0[0], ga_NO.gas_ref0[1], ga_NO.gas_ref0[2], ga_NO.gas_ref0[3] }, c, out gas, out unit, out resol);
                         NO = new ExportField(F24.TYPEtoString(ga_NO.TYPE, LanguageManager), unit, gas);
                         if (!Conversion.Unit_NO.comb_depend[_chemist_data._ConfigOperator.unit_NO2])
                         {
-                            GetMisuraLettaGas(new int[] { ga_NO.gas_refO2[0], ga_NO.gas_refO2[1], ga_NO.gas_refO2[2], ga_NO.gas_refO2[3] }, new int[] { ga_NO.gas_ref0[0], ga_NO.gas_ref0[1], ga_NO.gas_ref0[2], ga_NO.gas_ref0[3] }, c, out gas, out unit, out types);
+                            GetMisuraLettaGas(new int[] { ga_NO.gas_refO2[0], ga_NO.gas_refO2[1], ga_NO.gas_refO2[2], ga_NO.gas_refO2[3] }, new int[] { ga_NO.gas_ref0[0], ga_NO.gas_ref0[1], ga_NO.gas_ref0[2], ga_NO.gas_ref0[3] }, c, out gas, out unit, out resol);
                             O2_NO = new ExportField(LanguageManager.GetTextFromID("1126"), "%", _chemist_data._ConfigOperator.O2ref_NO2 / 10f);
                             NO_CO2 = new ExportField(LanguageManager.GetTextFromID("1185"), unit, gas);
                         }
@@ -203,11 +203,11 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_NO2.gas[0], ga_NO2.gas[1], ga_NO2.gas[2], ga_NO2.gas[3] }, new int[] { ga_NO2.gas_ref0[0], ga_NO2.gas_ref0[1], ga_NO2.gas_ref0[2], ga_NO2.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_NO2.gas[0], ga_NO2.gas[1], ga_NO2.gas[2], ga_NO2.gas[3] }, new int[] { ga_NO2.gas_ref0[0], ga_NO2.gas_ref0[1], ga_NO2.gas_ref0[2], ga_NO2.gas_ref0[3] }, c, out gas, out unit, out resol);
                         NO2 = new ExportField(F24.TYPEtoString(ga_NO2.TYPE, LanguageManager), unit, gas);
                         if (!Conversion.Unit_NO2.comb_depend[_chemist_data._ConfigOperator.unit_NO2])
                         {
-                            GetMisuraLettaGas(new int[] { ga_NO2.gas_refO2[0], ga_NO2.gas_refO2[1], ga_NO2.gas_refO2[2], ga_NO2.gas_refO2[3] }, new int[] { ga_NO2.gas_ref0[0], ga_NO2.gas_ref0[1], ga_NO2.gas_ref0[2], ga_NO2.gas_ref0[3] }, c, out gas, out unit, out types);
+                            GetMisuraLettaGas(new int[] { ga_NO2.gas_refO2[0], ga_NO2.gas_refO2[1], ga_NO2.gas_refO2[2], ga_NO2.gas_refO2[3] }, new int[] { ga_NO2.gas_ref0[0], ga_NO2.gas_ref0[1], ga_NO2.gas_ref0[2], ga_NO2.gas_ref0[3] }, c, out gas, out unit, out resol);
                             O2_NO2 = new ExportField(LanguageManager.GetTextFromID("1127"), "%", _chemist_data._ConfigOperator.O2ref_NO2 / 10f);
                             NO2_CO2 = new ExportField(LanguageManager.GetTextFromID("1186"), unit, gas);
                         }
@@ -218,11 +218,11 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_SO2.gas[0], ga_SO2.gas[1], ga_SO2.gas[2], ga_SO2.gas[3] }, new int[] { ga_SO2.gas_ref0[0], ga_SO2.gas_ref0[1], ga_SO2.gas_ref0[2], ga_SO2.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_SO2.gas[0], ga_SO2.gas[1], ga_SO2.gas[2], ga_SO2.gas[3] }, new int[] { ga_SO2.gas_ref0[0], ga_SO2.gas_ref0[1], ga_SO2.gas_ref0[2], ga_SO2.gas_ref0[3] }, c, out gas, out unit, out resol);
                         SO2 = new ExportField(F24.TYPEtoString(ga_SO2.TYPE, LanguageManager), unit, gas);
                         if (!Conversion.Unit_SO2.comb_depend[_chemist_data._ConfigOperator.unit_SO2])
                         {
-                            GetMisuraLettaGas(new int[] { ga_SO2.gas_refO2[0], ga_SO2.gas_refO2[1], ga_SO2.gas_refO2[2], ga_SO2.gas_refO2[3] }, new int[] { ga_SO2.gas_ref0[0], ga_SO2.gas_ref0[1], ga_SO2.gas_ref0[2], ga_SO2.gas_ref0[3] }, c, out gas, out unit, out types);
+                            GetMisuraLettaGas(new int[] { ga_SO2.gas_refO2[0], ga_SO2.gas_refO2[1], ga_SO2.gas_refO2[2], ga_SO2.gas_refO2[3] }, new int[] { ga_SO2.gas_ref0[0], ga_SO2.gas_ref0[1], ga_SO2.gas_ref0[2], ga_SO2.gas_ref0[3] }, c, out gas, out unit, out resol);
                             O2_SO2 = new ExportField(LanguageManager.GetTextFromID("1128"), "%", _chemist_data._ConfigOperator.O2ref_SO2 / 10f);
                             SO2_CO2 = new ExportField(LanguageManager.GetTextFromID("1187"), unit, gas);
                         }
@@ -233,7 +233,7 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_NOx.gas[0], ga_NOx.gas[1], ga_NOx.gas[2], ga_NOx.gas[3] }, new int[] { ga_NOx.gas_ref0[0], ga_NOx.gas_ref0[1], ga_NOx.gas_ref0[2], ga_NOx.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_NOx.gas[0], ga_NOx.gas[1], ga_NOx.gas[2], ga_NOx.gas[3] }, new int[] { ga_NOx.gas_ref0[0], ga_NOx.gas_ref0[1], ga_NOx.gas_ref0[2], ga_NOx.gas_ref0[3] }, c, out gas, out unit, out resol);
                         // When trueNOx is false the NOx value is calculated. It is exported with
                         // the NOx factor in a later section, instead of next to the measured
                         // gases.
@@ -249,7 +249,7 @@ namespace Galrelia
                         }
                         if (!Conversion.Unit_NO2.comb_depend[_chemist_data._ConfigOperator.unit_NO2])
                         {
-                            GetMisuraLettaGas(new int[] { ga_NOx.gas_refO2[0], ga_NOx.gas_refO2[1], ga_NOx.gas_refO2[2], ga_NOx.gas_refO2[3] }, new int[] { ga_NOx.gas_ref0[0], ga_NOx.gas_ref0[1], ga_NOx.gas_ref0[2], ga_NOx.gas_ref0[3] }, c, out gas, out unit, out types);
+                            GetMisuraLettaGas(new int[] { ga_NOx.gas_refO2[0], ga_NOx.gas_refO2[1], ga_NOx.gas_refO2[2], ga_NOx.gas_refO2[3] }, new int[] { ga_NOx.gas_ref0[0], ga_NOx.gas_ref0[1], ga_NOx.gas_ref0[2], ga_NOx.gas_ref0[3] }, c, out gas, out unit, out resol);
                             O2_NOx = new ExportField(LanguageManager.GetTextFromID("1129"), "%", _chemist_data._ConfigOperator.O2ref_NO2 / 10f);
                             NOx_CO2 = new ExportField(LanguageManager.GetTextFromID("1188"), unit, gas);
                         }
@@ -261,13 +261,13 @@ namespace Galrelia
                     bool        isexp;
                     // The validity state of the fourth calculation alone decides whether CO2 is
                     // exported. If that state is not OK, all four columns show dashes.
-                    F24.F24ToDecimal(cl[3].gasCO2, out dcv, out st, out tp, out isexp, out types);
+                    F24.F24ToDecimal(cl[3].gasCO2, out dcv, out st, out tp, out isexp, out resol);
                     if (st == F24.F24STATE.MEAS_OK)
                     {
-                        CO2 = new ExportField(LanguageManager.GetTextFromID("1197"), "%", ConvF24Value(cl[0].gasCO2, out unit, out types),
-                                                                                ConvF24Value(cl[1].gasCO2, out unit, out types),
-                                                                                ConvF24Value(cl[2].gasCO2, out unit, out types),
-                                                                                ConvF24Value(cl[3].gasCO2, out unit, out types));    
+                        CO2 = new ExportField(LanguageManager.GetTextFromID("1197"), "%", ConvF24Value(cl[0].gasCO2, out unit, out resol),
+                                                                                ConvF24Value(cl[1].gasCO2, out unit, out resol),
+                                                                                ConvF24Value(cl[2].gasCO2, out unit, out resol),
+                                                                                ConvF24Value(cl[3].gasCO2, out unit, out resol));    
                     }
                     else
                     {
@@ -278,12 +278,12 @@ namespace Galrelia
                     {
                         object[] gas;
                         unit = "";
-                        GetMisuraLettaGas(new int[] { ga_CO2ir.gas[0], ga_CO2ir.gas[1], ga_CO2ir.gas[2], ga_CO2ir.gas[3] }, new int[] { ga_CO2ir.gas_ref0[0], ga_CO2ir.gas_ref0[1], ga_CO2ir.gas_ref0[2], ga_CO2ir.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_CO2ir.gas[0], ga_CO2ir.gas[1], ga_CO2ir.gas[2], ga_CO2ir.gas[3] }, new int[] { ga_CO2ir.gas_ref0[0], ga_CO2ir.gas_ref0[1], ga_CO2ir.gas_ref0[2], ga_CO2ir.gas_ref0[3] }, c, out gas, out unit, out resol);
                         CO2IR = new ExportField(F24.TYPEtoString(ga_CO2ir.TYPE, LanguageManager), "%", gas);
 
                         // For CO2IR the O2-referred row is always produced, with no check on the
                         // unit's fuel dependency.
-                        GetMisuraLettaGas(new int[] { ga_CO2ir.gas_refO2[0], ga_CO2ir.gas_refO2[1], ga_CO2ir.gas_refO2[2], ga_CO2ir.gas_refO2[3] }, new int[] { ga_CO2ir.gas_ref0[0], ga_CO2ir.gas_ref0[1], ga_CO2ir.gas_ref0[2], ga_CO2ir.gas_ref0[3] }, c, out gas, out unit, out types);
+                        GetMisuraLettaGas(new int[] { ga_CO2ir.gas_refO2[0], ga_CO2ir.gas_refO2[1], ga_CO2ir.gas_refO2[2], ga_CO2ir.gas_refO2[3] }, new int[] { ga_CO2ir.gas_ref0[0], ga_CO2ir.gas_ref0[1], ga_CO2ir.gas_ref0[2], ga_CO2ir.gas_ref0[3] }, c, out gas, out unit, out resol);
                         
                         O2_CO2IR = new ExportField(LanguageManager.GetTextFromID("1310"), "%", _chemist_data._ConfigOperator.O2ref_CO2IR / 10f);
 						CO2IR_CO2 = new ExportField(LanguageManager.GetTextFromID("1311"), "%", gas);
@@ -294,7 +294,7 @@ namespace Galrelia
 					{
 						object[] gas;
 						unit = "";
-						GetMisuraLettaGas(new int[] { ga_cxhy.gas[0], ga_cxhy.gas[1], ga_cxhy.gas[2], ga_cxhy.gas[3] }, new int[] { ga_cxhy.gas_ref0[0], ga_cxhy.gas_ref0[1], ga_cxhy.gas_ref0[2], ga_cxhy.gas_ref0[3] }, c, out gas, out unit, out types);
+						GetMisuraLettaGas(new int[] { ga_cxhy.gas[0], ga_cxhy.gas[1], ga_cxhy.gas[2], ga_cxhy.gas[3] }, new int[] { ga_cxhy.gas_ref0[0], ga_cxhy.gas_ref0[1], ga_cxhy.gas_ref0[2], ga_cxhy.gas_ref0[3] }, c, out gas, out unit, out resol);
 						// This converts the array in place, and only when the unit is "%"; for any
 						// other unit the values stay as they are.
 						convertValuesForCxHy(gas, unit);
@@ -302,7 +302,7 @@ namespace Galrelia
 
 						if(!Conversion.Unit_CxHy.combDep[_chemist_data._ConfigOperator.unit_CxHy])
 						{
-							GetMisuraLettaGas(new int[] { ga_cxhy.gas_refO2[0], ga_cxhy.gas_refO2[1], ga_cxhy.gas_refO2[2], ga_cxhy.gas_refO2[3] }, new int[] { ga_cxhy.gas_ref0[0], ga_cxhy.gas_ref0[1], ga_cxhy.gas_ref0[2], ga_cxhy.gas_ref0[3] }, c, out gas, out unit, out types);
+							GetMisuraLettaGas(new int[] { ga_cxhy.gas_refO2[0], ga_cxhy.gas_refO2[1], ga_cxhy.gas_refO2[2], ga_cxhy.gas_refO2[3] }, new int[] { ga_cxhy.gas_ref0[0], ga_cxhy.gas_ref0[1], ga_cxhy.gas_ref0[2], ga_cxhy.gas_ref0[3] }, c, out gas, out unit, out resol);
 							convertValuesForCxHy(gas, unit);
 
 							O2_CxHy = new ExportField(LanguageManager.GetTextFromID("1304"), "%", _chemist_data._ConfigOperator.O2ref_CxHy / 10f);
@@ -352,42 +352,42 @@ namespace Galrelia
 
                     // Lambda is exported with an empty unit, so the un_lamda it returns is not
                     // used here.
-                    object[] lambda   = new object[4]{ConvF24Value(cl[0].lambda, out un_lamda, out types), 
-                                                                ConvF24Value(cl[1].lambda, out un_lamda, out types),
-                                                                ConvF24Value(cl[2].lambda, out un_lamda, out types),
-                                                                ConvF24Value(cl[3].lambda, out un_lamda, out types)};
+                    object[] lambda   = new object[4]{ConvF24Value(cl[0].lambda, out un_lamda, out resol), 
+                                                                ConvF24Value(cl[1].lambda, out un_lamda, out resol),
+                                                                ConvF24Value(cl[2].lambda, out un_lamda, out resol),
+                                                                ConvF24Value(cl[3].lambda, out un_lamda, out resol)};
 					export.AddField(LanguageManager.GetTextFromID("1154"), "", lambda);
 
-					object[] values=new object[4]{ConvF24Value(cl[0].Qs, out un_flow, out types), 
-																	ConvF24Value(cl[1].Qs, out un_flow, out types),
-                                                                    ConvF24Value(cl[2].Qs, out un_flow, out types),
-                                                                    ConvF24Value(cl[3].Qs, out un_flow, out types)};
+					object[] values=new object[4]{ConvF24Value(cl[0].Qs, out un_flow, out resol), 
+																	ConvF24Value(cl[1].Qs, out un_flow, out resol),
+                                                                    ConvF24Value(cl[2].Qs, out un_flow, out resol),
+                                                                    ConvF24Value(cl[3].Qs, out un_flow, out resol)};
 					export.AddField(LanguageManager.GetTextFromID("1157"), "%", values);
 
-					values=new object[4]{	ConvF24Value(cl[0].Es, out unit, out types), 
-																	ConvF24Value(cl[1].Es, out unit, out types),
-                                                                    ConvF24Value(cl[2].Es, out unit, out types),
-                                                                    ConvF24Value(cl[3].Es, out unit, out types)};
+					values=new object[4]{	ConvF24Value(cl[0].Es, out unit, out resol), 
+																	ConvF24Value(cl[1].Es, out unit, out resol),
+                                                                    ConvF24Value(cl[2].Es, out unit, out resol),
+                                                                    ConvF24Value(cl[3].Es, out unit, out resol)};
                     export.AddField(LanguageManager.GetTextFromID("1155"), "%", values);
 
-					values=new object[4]{	ConvF24Value(cl[0].Ec, out unit, out types), 
-										ConvF24Value(cl[1].Ec, out unit, out types),
-                                        ConvF24Value(cl[2].Ec, out unit, out types),
-                                        ConvF24Value(cl[3].Ec, out unit, out types)};
+					values=new object[4]{	ConvF24Value(cl[0].Ec, out unit, out resol), 
+										ConvF24Value(cl[1].Ec, out unit, out resol),
+                                        ConvF24Value(cl[2].Ec, out unit, out resol),
+                                        ConvF24Value(cl[3].Ec, out unit, out resol)};
 					export.AddField(LanguageManager.GetTextFromID("1194"), "%", values);
 					
-					values=new object[4]{	ConvF24Value(cl[0].Et, out unit, out types), 
-																	ConvF24Value(cl[1].Et, out unit, out types),
-                                                                    ConvF24Value(cl[2].Et, out unit, out types),
-                                                                    ConvF24Value(cl[3].Et, out unit, out types)};
+					values=new object[4]{	ConvF24Value(cl[0].Et, out unit, out resol), 
+																	ConvF24Value(cl[1].Et, out unit, out resol),
+                                                                    ConvF24Value(cl[2].Et, out unit, out resol),
+                                                                    ConvF24Value(cl[3].Et, out unit, out resol)};
                     export.AddField(LanguageManager.GetTextFromID("1156"), "%", values);
 
                     // ΔT uses the delta conversion, not the plain value conversion, and its unit
                     // comes from the fourth call.
-                    values=new object[4]{	ConvF24DeltaT(cl[0].dT, out unit, out types), 
-                                                                ConvF24DeltaT(cl[1].dT, out unit, out types),
-                                                                ConvF24DeltaT(cl[2].dT, out unit, out types),
-                                                                ConvF24DeltaT(cl[3].dT, out unit, out types)};
+                    values=new object[4]{	ConvF24DeltaT(cl[0].dT, out unit, out resol), 
+                                                                ConvF24DeltaT(cl[1].dT, out unit, out resol),
+                                                                ConvF24DeltaT(cl[2].dT, out unit, out resol),
+                                                                ConvF24DeltaT(cl[3].dT, out unit, out resol)};
                     export.AddField("ΔT", unit, values);
 
                     if (NOx_factor != null)
@@ -455,15 +455,15 @@ namespace Galrelia
                         export.AddField(CxHy_CO2);
                     }
 
-					object	press = ConvF24Value(pl.draft.P, out unit, out types);
+					object	press = ConvF24Value(pl.draft.P, out unit, out resol);
 					export.AddField(LanguageManager.GetTextFromID("1089"), unit, press);
 
-                    string temp = ConvF24Value(pl.draft.t, out unit, out types).ToString();
+                    string temp = ConvF24Value(pl.draft.t, out unit, out resol).ToString();
                     // The draught temperature row is added only when the converter does not return
                     // "-" or an empty string.
                     if (!string.IsNullOrEmpty(temp) && (temp.CompareTo("-") != 0))
                     {
-                        export.AddField(LanguageManager.GetTextFromID("1306"), un_tgas, ConvF24Value(pl.draft.t, out un_tgas, out types));
+                        export.AddField(LanguageManager.GetTextFromID("1306"), un_tgas, ConvF24Value(pl.draft.t, out un_tgas, out resol));
                     }                        
 					// A serial number whose first byte is 0xFF is treated as absent.
 					if(pl.draft.sernum != null && pl.draft.sernum[0] != 0xFF)
@@ -471,7 +471,7 @@ namespace Galrelia
 						export.AddField(LanguageManager.GetTextFromID("1307"), "", ChemistStruct.GetStringOld(pl.draft.sernum));
 					}
 
-					temp = ConvF24Value(pl.ion.C, out un_lamda, out types).ToString();
+					temp = ConvF24Value(pl.ion.C, out un_lamda, out resol).ToString();
 					if(!string.IsNullOrEmpty(temp) && (temp.CompareTo("-") != 0))
 					{
                         // The text made by ToString is parsed back under the same current culture,
@@ -521,10 +521,10 @@ namespace Galrelia
                                                             GetNero  (nero)};
 					export.AddField(LanguageManager.GetTextFromID("1094"), unit, fum_opa);
 
-					temp = ConvF24Value(pl.ambient_gas.CO, out un_lamda, out types).ToString();
+					temp = ConvF24Value(pl.ambient_gas.CO, out un_lamda, out resol).ToString();
 					export.AddField(LanguageManager.GetTextFromID("1095"), "ppm", temp);
 
-                    object amb_NO = ConvF24Value(pl.ambient_gas.NO, out un_lamda, out types);
+                    object amb_NO = ConvF24Value(pl.ambient_gas.NO, out un_lamda, out resol);
                     export.AddField(LanguageManager.GetTextFromID("1096"), "ppm", amb_NO);
 
                     try
