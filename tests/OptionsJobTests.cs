@@ -211,7 +211,9 @@ namespace Tests
                 UI.Click(UI.Menu(_main, "Strumenti", "Opzioni generali"));
                 giveUp.Dispose();
                 Assert.Contains("È disponibile un aggiornamento del programma.\r\nVersione 201", _dialogs.Messages);
-                // update.exe's arguments: the downloaded file, as a path under Mono, and the program
+                // update.exe's arguments: the downloaded file, as a path under Mono, and the program;
+                // update.exe is another process, its log is there once it has run
+                Assert.True(UI.Pump(() => File.Exists(log) && File.ReadAllText(log).EndsWith(Environment.NewLine), 20000));
                 Assert.Equal(new[] { "$TMPUPD/update.dat", "EJ.exe" }, File.ReadAllLines(log)[0].Split(' '));
                 Assert.Equal(setup, File.ReadAllBytes(Path.Combine(Application.StartupPath, "$TMPUPD", "update.dat")));
                 Assert.True(UI.Pump(() => _main.IsDisposed, 5000));
